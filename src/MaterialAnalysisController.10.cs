@@ -2,9 +2,7 @@ using System;
 using System.Collections;
 using System.Data;
 using System.Web.Http;
-using MP_RPT_API.Models;
 using MP_RPT_API.DAL;
-using MP_RPT_API.ComFunction;
 using CommonFunction;
 using Microsoft.VisualBasic;
  

@@ -5,7 +5,6 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Configuration;
 using System.Linq;
-using CommonFunction.Common;
 using Newtonsoft.Json;
 
 namespace MP_RPT_API.Controllers
@@ -47,13 +46,13 @@ namespace MP_RPT_API.Controllers
             double totalQty = 0;
             try
             {
-                string compList = fnSqlInList(sComp);
-                string parentList = fnSqlInList(parent);
-                string majGrpList = fnSqlInList(majGrp);
-                string prodGrpList = fnSqlInList(prodGrp);
-                string subProdList = fnSqlInList(subProd);
-                string deptList = fnSqlInList(dept);
-                string catList = fnSqlInList(cat);
+                string compList = fnSqlInListBody(sComp);
+                string parentList = fnSqlInListBody(parent);
+                string majGrpList = fnSqlInListBody(majGrp);
+                string prodGrpList = fnSqlInListBody(prodGrp);
+                string subProdList = fnSqlInListBody(subProd);
+                string deptList = fnSqlInListBody(dept);
+                string catList = fnSqlInListBody(cat);
                 mSql = "SELECT CONVERT(VARCHAR,EOMONTH('" + sDate.Replace("'", "''") + "'),23)";
                 sDate = objCon.Getstringvalue(mSql);
                 if (groupLvl == "PRODUCTGROUP" || groupLvl == "MAJORGROUP")
@@ -534,7 +533,7 @@ namespace MP_RPT_API.Controllers
             return returnjson;
         }
 
-        private static string fnSqlInList(string value)
+        private static string fnSqlInListBody(string value)
         {
             string[] parts = value.Split(new string[] { "','" }, StringSplitOptions.None);
             for (int i = 0; i < parts.Length; i++)

@@ -26,7 +26,7 @@ namespace MP_RPT_API.Controllers
         /// quote up to the next comma is dropped. An unquoted item runs to the next comma and is
         /// trimmed.
         /// </summary>
-        private static string fnSqlInList(string XLIST)
+        private static string fnSqlInListNumbersBare(string XLIST)
         {
             StringBuilder sb = new StringBuilder();
             int i = 0;
@@ -142,12 +142,12 @@ namespace MP_RPT_API.Controllers
                 // Any BASIS other than "G" or "S" applies no goods/services filter.
                 if (XBASIS == "G") mSql += " AND B.TRN_GS_CAT='G' "; else if (XBASIS == "S") mSql += " AND B.TRN_GS_CAT='S' ";
                 if (XMAJGRPID != "" && XMAJGRPID != null)
-                    mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + XCOMPANYID + "' and maj_grp_id in (" + fnSqlInList(XMAJGRPID) + ") ) ";
-                if (XGROUPID != "" && XGROUPID != null) mSql = mSql + " and E.prod_gr_id in (" + fnSqlInList(XGROUPID) + ") ";
+                    mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + XCOMPANYID + "' and maj_grp_id in (" + fnSqlInListNumbersBare(XMAJGRPID) + ") ) ";
+                if (XGROUPID != "" && XGROUPID != null) mSql = mSql + " and E.prod_gr_id in (" + fnSqlInListNumbersBare(XGROUPID) + ") ";
                 // Sub-group ids are matched as "subgroup-group", so the caller must pass each item
                 // in that combined form.
                 if (XSUBGROUPID != "" && XSUBGROUPID != null)
-                    mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlInList(XSUBGROUPID) + ") ";
+                    mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlInListNumbersBare(XSUBGROUPID) + ") ";
                 if (XPRODUCTID != "" && XPRODUCTID != null) mSql = mSql + "and E.prod_id='" + XPRODUCTID + "' ";
                 if (XSUPPIDS != "" && XSUPPIDS != null) mSql = mSql + "  and S.PARTY_ID = '" + XSUPPIDS + "' ";
                 // The grouping below relies on this ORDER BY putting rows of one group next to
@@ -354,20 +354,20 @@ namespace MP_RPT_API.Controllers
                 // transaction type 'I2' are excluded. Stores with no department are grouped under
                 // "No Department".
                 mSql = "SELECT ISNULL(A.INP_ITEM_CAT,0) AS INPITEMMCAT,IIF ( ISNULL(C.DEPART_ID,'')='', 'No Department',DP.DEPART_ID) AS DEPARTID,COMP.COMPANY_ID,COMP.COMPANY_NM,  MAX(IIF (ISNULL(C.DEPART_ID,'')='', 'No Department',DP.DEPART_NM)) AS DEPARTNM,   CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN ISNULL(J.PROD_GR_ID,'') ELSE '***' END AS PRODGRPID,   MAX(CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN J.PROD_GR_NM ELSE '" + XCATHDNM + "'  END)  AS PRODUCTGROUP ,    SUM(LAND_VAL_BASE)  VALUE FROM STR_TRN_PROD A    INNER JOIN STR_TRN B ON A.COMPANY_ID=B.COMPANY_ID AND A.STORE_ID=B.STORE_ID AND A.RECPT_ISSUE_IND=B.RECPT_ISSUE_IND AND A.STR_TRN_SNO=B.STR_TRN_SNO   INNER JOIN STR_STORE C ON C.COMPANY_ID=A.COMPANY_ID AND C.STORE_ID=A.COST_ID     LEFT OUTER  JOIN MST_PROD E ON E.COMPANY_ID=A.COMPANY_ID AND E.PROD_ID=A.PROD_ID    LEFT OUTER JOIN MST_UOM  U ON U.UOM_ID=A.UOM_ID     LEFT JOIN MST_COMPANY COMP ON COMP.COMPANY_ID = A.COMPANY_ID  LEFT OUTER  JOIN MST_PROD_GROUP J ON J.COMPANY_ID=E.COMPANY_ID AND J.PROD_GR_ID=E.PROD_GR_ID     LEFT OUTER  JOIN MST_PROD_category O ON O.COMPANY_ID=A.COMPANY_ID AND O.PROD_CAT_ID=A.PROD_CAT_ID     LEFT OUTER JOIN MST_DEPART DP ON DP.COMPANY_ID=C.COMPANY_ID AND DP.DEPART_ID=C.DEPART_ID  WHERE   A.COMPANY_ID IN ('" + XCOMPANYID + "') and B.STATUS=5 AND b.recpt_issue_ind in ('I','J')  AND b.STOCK_POST_DT BETWEEN '" + XFROMDATE + "' AND '" + XTODATE + "'   and C.APPL_GS_CAT IN('G','S')   AND ISNULL(A.BASE_STR_TRN_TY_ID,'')<>'I2'    ";
-                if (XSTOREID != "" && XSTOREID != null) mSql += " and a.store_id in (" + fnSqlInList(XSTOREID) + ") ";
+                if (XSTOREID != "" && XSTOREID != null) mSql += " and a.store_id in (" + fnSqlInListNumbersBare(XSTOREID) + ") ";
                 if (XBASIS == "G") mSql += " AND B.TRN_GS_CAT='G' "; else if (XBASIS == "S") mSql += " AND B.TRN_GS_CAT='S' ";
                 if (XPARENT != "" && XPARENT != null)
-                    mSql += " and a.cost_id in (select store_id from str_store where company_id IN ('" + XCOMPANYID + "') and cost_gr_id in (" + fnSqlInList(XPARENT) + ")) ";
+                    mSql += " and a.cost_id in (select store_id from str_store where company_id IN ('" + XCOMPANYID + "') and cost_gr_id in (" + fnSqlInListNumbersBare(XPARENT) + ")) ";
                 // This uses "=" with the list output, so it only forms valid SQL when GROUP holds
                 // a single item.
                 if (XGROUPID != "" && XGROUPID != null)
-                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id IN ('" + XCOMPANYID + "') and str_gr_id= " + fnSqlInList(XGROUPID) + ") ";
+                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id IN ('" + XCOMPANYID + "') and str_gr_id= " + fnSqlInListNumbersBare(XGROUPID) + ") ";
                 if (XDEPARTMENTIDS != "" && XDEPARTMENTIDS != null)
-                    mSql += "and a.cost_id in (select STORE_ID from str_store where company_id IN ('" + XCOMPANYID + "') and depart_id in (" + fnSqlInList(XDEPARTMENTIDS) + "))";
+                    mSql += "and a.cost_id in (select STORE_ID from str_store where company_id IN ('" + XCOMPANYID + "') and depart_id in (" + fnSqlInListNumbersBare(XDEPARTMENTIDS) + "))";
                 if (XMAJGRPIDS != "" && XMAJGRPIDS != null)
-                    mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id IN ('" + XCOMPANYID + "') and maj_grp_id in (" + fnSqlInList(XMAJGRPIDS) + ") ) ";
-                if (XGROUPIDS != "" && XGROUPIDS != null) mSql = mSql + " and E.prod_gr_id in (" + fnSqlInList(XGROUPIDS) + ") ";
-                if (XPRODCAT != "" && XPRODCAT != null) mSql = mSql + " and O.PROD_CAT_ID in (" + fnSqlInList(XPRODCAT) + ") ";
+                    mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id IN ('" + XCOMPANYID + "') and maj_grp_id in (" + fnSqlInListNumbersBare(XMAJGRPIDS) + ") ) ";
+                if (XGROUPIDS != "" && XGROUPIDS != null) mSql = mSql + " and E.prod_gr_id in (" + fnSqlInListNumbersBare(XGROUPIDS) + ") ";
+                if (XPRODCAT != "" && XPRODCAT != null) mSql = mSql + " and O.PROD_CAT_ID in (" + fnSqlInListNumbersBare(XPRODCAT) + ") ";
                 // Every non-aggregated select expression must appear in this GROUP BY. The ORDER
                 // BY keeps each company's departments contiguous, and the totals below rely on
                 // that.

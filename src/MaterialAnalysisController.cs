@@ -133,6 +133,9 @@ namespace MP_RPT_API.Controllers
                 case "GET_SUPPLIOERRECEIPT":
                     returnjson = fnGetSupplierReceipt(Param);
                     break;
+                case "GET_DEFDATEFORMAT":
+                    returnjson = fnGetDefDateFormat(Param);
+                    break;
             }
 
             return returnjson;

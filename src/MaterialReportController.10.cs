@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web;
 using System.Web.Http;
-using System.Web.Optimization;
 using System.Collections;
 namespace MP_RPT_API.Controllers
 {

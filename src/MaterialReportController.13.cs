@@ -13,15 +13,6 @@ namespace MP_RPT_API.Controllers
     public partial class MaterialReportController : ApiController
     {
         /// <summary>
-        /// Doubles single quotes so the value can sit inside a single-quoted SQL literal, as in
-        /// O'Neil giving O''Neil. Null becomes an empty string.
-        /// </summary>
-        private static string EscapeSqlLiteral(string value)
-        {
-            return value == null ? "" : value.Replace("'", "''");
-        }
-
-        /// <summary>
         /// Builds the goods-received report. Only goods (TRN_GS_CAT = 'G') and receipts
         /// (RECPT_ISSUE_IND = 'R') are included. The result is JSON rows in transaction serial
         /// order, a "Total" row with the landed-value subtotal after each run of one store, and a

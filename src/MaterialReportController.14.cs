@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using System.Transactions;
 using System.Data.SqlClient;
 using System.Data;
-using MP_RPT_API.Models;
 using MP_RPT_API.DAL;
 using Newtonsoft.Json.Linq;
 using CommonFunction;

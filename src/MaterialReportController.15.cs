@@ -8,7 +8,6 @@ using System.Web.Http;
 using System.Web.Http.Results;
 using System.Windows;
 using Newtonsoft.Json;
-using CommonFunction.dbDataAccess;
 
 namespace MP_RPT_API.Controllers
 {

@@ -13,7 +13,7 @@ namespace MP_RPT_API.Controllers
     {
         private string fnGetStockValSummary(Hashtable Param)
         {
-            string COMPANY_ID = fnSqlInList(Param["COMPID"] == null ? "" : Param["COMPID"].ToString().Trim());
+            string COMPANY_ID = fnSqlInListBody(Param["COMPID"] == null ? "" : Param["COMPID"].ToString().Trim());
             string DIND = Param["DIND"] == null ? "" : Param["DIND"].ToString().Trim();
             string SDATE = Param["SDATE"] == null ? "" : Param["SDATE"].ToString().Trim();
             string GROUPBY = Param["GROUP_BY"] == null ? "" : Param["GROUP_BY"].ToString().Trim();
@@ -267,7 +267,7 @@ namespace MP_RPT_API.Controllers
         /// For example, 01','O'B becomes 01','O''B. The caller supplies the outer quotes. An empty
         /// input yields "".
         /// </summary>
-        private static string fnSqlInList(string value)
+        private static string fnSqlInListBody(string value)
         {
             return string.Join("','", value.Split(new[] { "','" }, StringSplitOptions.None).Select(s => s.Replace("'", "''")));
         }

@@ -422,8 +422,8 @@ namespace MP_RPT_API.Controllers
 
         private string fnGetDateFormat(Hashtable parm)
         {
-            GMTCurDtTm = clsGMT.fnGetGMT(GreenwichMeanTime.GmtFormat.CurrentDateTime, glbalTm.Trim(), out Error);
-            GMTCurTmHHMM = clsGMT.fnGetGMT(GreenwichMeanTime.GmtFormat.TimeHHMM, glbalTm.Trim(), out Error);
+            GMTCurDtTm = clsGMT.fnGetGMT(GreenwichMeanTime.GmtFormat.CurrentDateTime, glbalTm.Trim(), ref Error);
+            GMTCurTmHHMM = clsGMT.fnGetGMT(GreenwichMeanTime.GmtFormat.TimeHHMM, glbalTm.Trim(), ref Error);
 
 
 

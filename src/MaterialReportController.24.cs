@@ -47,14 +47,14 @@ namespace MP_RPT_API.Controllers
             {
                 // Each list filter is checked before any SQL is built. A malformed list throws
                 // here, is logged by the catch block, and no query runs.
-                STORE = fnSqlValueList(STORE);
-                PARENT = fnSqlValueList(PARENT);
-                GROUP = fnSqlValueList(GROUP);
-                PROD_MAJ_GROUP = fnSqlValueList(PROD_MAJ_GROUP);
-                PROD_GROUP = fnSqlValueList(PROD_GROUP);
-                PROD_SUB_GROUP = fnSqlValueList(PROD_SUB_GROUP);
-                DEPARTMENT = fnSqlValueList(DEPARTMENT);
-                PROD_CAT = fnSqlValueList(PROD_CAT);
+                STORE = fnSqlValueListOrEmpty(STORE);
+                PARENT = fnSqlValueListOrEmpty(PARENT);
+                GROUP = fnSqlValueListOrEmpty(GROUP);
+                PROD_MAJ_GROUP = fnSqlValueListOrEmpty(PROD_MAJ_GROUP);
+                PROD_GROUP = fnSqlValueListOrEmpty(PROD_GROUP);
+                PROD_SUB_GROUP = fnSqlValueListOrEmpty(PROD_SUB_GROUP);
+                DEPARTMENT = fnSqlValueListOrEmpty(DEPARTMENT);
+                PROD_CAT = fnSqlValueListOrEmpty(PROD_CAT);
                 mSql = "SELECT CAT_HD_NM FROM STR_CONTROL WHERE COMPANY_ID='" + COMPID + "'";
                 string INP_ITEM_PNAME = objCon.Getstringvalue(mSql);
                 // When the company has no heading configured, this label names the category rows
@@ -319,14 +319,14 @@ namespace MP_RPT_API.Controllers
             double grandtotral = 0;
             try
             {
-                STORE = fnSqlValueList(STORE);
-                PARENT = fnSqlValueList(PARENT);
-                GROUP = fnSqlValueList(GROUP);
-                PROD_MAJ_GROUP = fnSqlValueList(PROD_MAJ_GROUP);
-                PROD_GROUP = fnSqlValueList(PROD_GROUP);
-                PROD_SUB_GROUP = fnSqlValueList(PROD_SUB_GROUP);
-                DEPARTMENT = fnSqlValueList(DEPARTMENT);
-                PROD_CAT = fnSqlValueList(PROD_CAT);
+                STORE = fnSqlValueListOrEmpty(STORE);
+                PARENT = fnSqlValueListOrEmpty(PARENT);
+                GROUP = fnSqlValueListOrEmpty(GROUP);
+                PROD_MAJ_GROUP = fnSqlValueListOrEmpty(PROD_MAJ_GROUP);
+                PROD_GROUP = fnSqlValueListOrEmpty(PROD_GROUP);
+                PROD_SUB_GROUP = fnSqlValueListOrEmpty(PROD_SUB_GROUP);
+                DEPARTMENT = fnSqlValueListOrEmpty(DEPARTMENT);
+                PROD_CAT = fnSqlValueListOrEmpty(PROD_CAT);
                 mSql = "SELECT CAT_HD_NM FROM STR_CONTROL WHERE COMPANY_ID='" + COMPID + "'";
                 string INP_ITEM_PNAME = objCon.Getstringvalue(mSql);
                 if (INP_ITEM_PNAME == null || INP_ITEM_PNAME == "") INP_ITEM_PNAME = "Product Category";
@@ -575,7 +575,7 @@ namespace MP_RPT_API.Controllers
         /// ArgumentException. Null or empty input comes back as is, and callers treat that as "no
         /// filter".
         /// </summary>
-        private static string fnSqlValueList(string value)
+        private static string fnSqlValueListOrEmpty(string value)
         {
             if (string.IsNullOrEmpty(value))
                 return value;

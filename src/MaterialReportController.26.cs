@@ -48,7 +48,7 @@ namespace MP_RPT_API.Controllers
                 // COMPID is wrapped in one pair of quotes and then checked by fnSqlLiteralList.
                 // "A" gives "'A'", but "A,B" becomes the single literal 'A,B', not two companies.
                 // A COMPID that holds a quote throws, and the catch below logs it.
-                string sCompIds = fnSqlLiteralList("'" + COMPID + "'");
+                string sCompIds = fnSqlLiteralListNormalized("'" + COMPID + "'");
                 mSql = " SELECT ISNULL(A.INP_ITEM_CAT,0) AS INPITEMMCAT, A.COST_ID as CCSTRID, MAX(C.STORE_NM) AS CCSTORE,COMP.COMPANY_ID,COMP.COMPANY_NM, " +
                         " CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN E.PROD_GR_ID ELSE '***' END AS GR_ID,"+
                         " MAX(CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN J.PROD_GR_NM ELSE  '" + XCATHDNM.Replace("'", "''") + "'  END) " +
@@ -72,26 +72,26 @@ namespace MP_RPT_API.Controllers
                         " AND ISNULL(A.BASE_STR_TRN_TY_ID,'')<>'I2' ";
 
                 if (STORE != "" && STORE != null)
-                    mSql = mSql + " and a.store_id in (" + fnSqlLiteralList(STORE) + ") ";
+                    mSql = mSql + " and a.store_id in (" + fnSqlLiteralListNormalized(STORE) + ") ";
 
                 if (BASIS == "G")
                     mSql = mSql + " AND B.TRN_GS_CAT='G' ";
                 else if (BASIS=="S")
                     mSql = mSql + " AND B.TRN_GS_CAT='S' ";
 
-                if (PARENT != "" && PARENT != null) mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id IN (" + sCompIds + ") and cost_gr_id in (" + fnSqlLiteralList(PARENT) + ")) ";
+                if (PARENT != "" && PARENT != null) mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id IN (" + sCompIds + ") and cost_gr_id in (" + fnSqlLiteralListNormalized(PARENT) + ")) ";
 
                 // Unlike the other filters, this one compares with "=", so GROUP must hold exactly
                 // one literal. A list of two gives invalid SQL, which is logged, not returned.
-                if (GROUP != "" && GROUP != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + sCompIds + ") and str_gr_id= " + fnSqlLiteralList(GROUP) + ") ";
-                if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null) mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id IN (" + sCompIds + ") and maj_grp_id in (" + fnSqlLiteralList(PROD_MAJ_GROUP) + ") ) ";
-                if (PROD_GROUP != "" && PROD_GROUP != null) mSql = mSql + " and E.prod_gr_id in (" + fnSqlLiteralList(PROD_GROUP) + ") ";
+                if (GROUP != "" && GROUP != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + sCompIds + ") and str_gr_id= " + fnSqlLiteralListNormalized(GROUP) + ") ";
+                if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null) mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id IN (" + sCompIds + ") and maj_grp_id in (" + fnSqlLiteralListNormalized(PROD_MAJ_GROUP) + ") ) ";
+                if (PROD_GROUP != "" && PROD_GROUP != null) mSql = mSql + " and E.prod_gr_id in (" + fnSqlLiteralListNormalized(PROD_GROUP) + ") ";
                 // A sub-group is matched as the sub-group id and the group id joined by '-', so
                 // callers must send values such as 'S1-G1'.
-                if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null) mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlLiteralList(PROD_SUB_GROUP) + ") ";
+                if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null) mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlLiteralListNormalized(PROD_SUB_GROUP) + ") ";
                 if (PRODUCT != "" && PRODUCT != null) mSql = mSql + "and E.prod_id='" + PRODUCT.Replace("'", "''") + "' ";
-                if (DEPARTMENT != "" && DEPARTMENT != null) mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id IN (" + sCompIds + ") and depart_id in (" + fnSqlLiteralList(DEPARTMENT) + "))";
-                if (PROD_CAT != "" && PROD_CAT != null) mSql = mSql + " and O.PROD_CAT_ID in (" + fnSqlLiteralList(PROD_CAT) + ") ";
+                if (DEPARTMENT != "" && DEPARTMENT != null) mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id IN (" + sCompIds + ") and depart_id in (" + fnSqlLiteralListNormalized(DEPARTMENT) + "))";
+                if (PROD_CAT != "" && PROD_CAT != null) mSql = mSql + " and O.PROD_CAT_ID in (" + fnSqlLiteralListNormalized(PROD_CAT) + ") ";
 
                 // The control-break loop below depends on this ORDER BY: company first, then cost
                 // center. Changing it would split subtotals.
@@ -258,7 +258,7 @@ namespace MP_RPT_API.Controllers
 
             try
             {
-                string sCompIds = fnSqlLiteralList("'" + COMPID + "'");
+                string sCompIds = fnSqlLiteralListNormalized("'" + COMPID + "'");
                 // A cost center with no COST_GR_ID stands for itself; otherwise rows roll up to
                 // their group's id and name. A cost center id and a group id with the same text
                 // would merge into one row.
@@ -287,21 +287,21 @@ namespace MP_RPT_API.Controllers
                       " AND ISNULL(A.BASE_STR_TRN_TY_ID,'')<>'I2' ";
 
                 if (STORE != "" && STORE != null)
-                    mSql = mSql + " and a.store_id in (" + fnSqlLiteralList(STORE) + ") ";
+                    mSql = mSql + " and a.store_id in (" + fnSqlLiteralListNormalized(STORE) + ") ";
 
                 if (BASIS == "G")
                     mSql = mSql + " AND B.TRN_GS_CAT='G' ";
                 else if (BASIS == "S")
                     mSql = mSql + " AND B.TRN_GS_CAT='S' ";
 
-                if (PARENT != "" && PARENT != null) mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id IN (" + sCompIds + ") and cost_gr_id in (" + fnSqlLiteralList(PARENT) + ")) ";
-                if (GROUP != "" && GROUP != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + sCompIds + ") and str_gr_id= " + fnSqlLiteralList(GROUP) + ") ";
-                if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null) mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id IN (" + sCompIds + ") and maj_grp_id in (" + fnSqlLiteralList(PROD_MAJ_GROUP) + ") ) ";
-                if (PROD_GROUP != "" && PROD_GROUP != null) mSql = mSql + " and E.prod_gr_id in (" + fnSqlLiteralList(PROD_GROUP) + ") ";
-                if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null) mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlLiteralList(PROD_SUB_GROUP) + ") ";
+                if (PARENT != "" && PARENT != null) mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id IN (" + sCompIds + ") and cost_gr_id in (" + fnSqlLiteralListNormalized(PARENT) + ")) ";
+                if (GROUP != "" && GROUP != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + sCompIds + ") and str_gr_id= " + fnSqlLiteralListNormalized(GROUP) + ") ";
+                if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null) mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id IN (" + sCompIds + ") and maj_grp_id in (" + fnSqlLiteralListNormalized(PROD_MAJ_GROUP) + ") ) ";
+                if (PROD_GROUP != "" && PROD_GROUP != null) mSql = mSql + " and E.prod_gr_id in (" + fnSqlLiteralListNormalized(PROD_GROUP) + ") ";
+                if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null) mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlLiteralListNormalized(PROD_SUB_GROUP) + ") ";
                 if (PRODUCT != "" && PRODUCT != null) mSql = mSql + "and E.prod_id='" + PRODUCT.Replace("'", "''") + "' ";
-                if (DEPARTMENT != "" && DEPARTMENT != null) mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id IN (" + sCompIds + ") and depart_id in (" + fnSqlLiteralList(DEPARTMENT) + "))";
-                if (PROD_CAT != "" && PROD_CAT != null) mSql = mSql + " and O.PROD_CAT_ID in (" + fnSqlLiteralList(PROD_CAT) + ") ";
+                if (DEPARTMENT != "" && DEPARTMENT != null) mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id IN (" + sCompIds + ") and depart_id in (" + fnSqlLiteralListNormalized(DEPARTMENT) + "))";
+                if (PROD_CAT != "" && PROD_CAT != null) mSql = mSql + " and O.PROD_CAT_ID in (" + fnSqlLiteralListNormalized(PROD_CAT) + ") ";
 
                 // Ordering by company lets the loop below close each company with one
                 // Property.Total when the company changes.
@@ -395,7 +395,7 @@ namespace MP_RPT_API.Controllers
         /// Example: " 'A' , 12 " becomes "'A',12". An empty or all-space list throws, because the
         /// empty item fails the number parse.
         /// </summary>
-        private static string fnSqlLiteralList(string sList)
+        private static string fnSqlLiteralListNormalized(string sList)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             int i = 0;

@@ -85,37 +85,37 @@ namespace MP_RPT_API.Controllers
                 // filters are ANDed together.
                 if (PARENT != "" && PARENT != null)
                 {
-                    mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id='" + COMPID + "' and cost_gr_id in (" + fnSqlInList(PARENT) + ")) ";
+                    mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id='" + COMPID + "' and cost_gr_id in (" + fnSqlQuotedInList(PARENT) + ")) ";
                 }
 
                 if (GROUP != "" && GROUP != null)
                 {
-                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id= " + fnSqlInList(GROUP) + ") ";
+                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id= " + fnSqlQuotedInList(GROUP) + ") ";
                 }
 
                 if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null)
                 {
-                    mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + COMPID + "' and maj_grp_id in (" + fnSqlInList(PROD_MAJ_GROUP) + ") ) ";
+                    mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + COMPID + "' and maj_grp_id in (" + fnSqlQuotedInList(PROD_MAJ_GROUP) + ") ) ";
                 }
 
                 if (PROD_GROUP != "" && PROD_GROUP != null)
-                    mSql = mSql + " and E.prod_gr_id in (" + fnSqlInList(PROD_GROUP) + ") ";
+                    mSql = mSql + " and E.prod_gr_id in (" + fnSqlQuotedInList(PROD_GROUP) + ") ";
 
                 // Each PROD_SUB_GROUP item has to be given as subgroup id, a hyphen, then group
                 // id, matching the concatenation here.
                 if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null)
-                    mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlInList(PROD_SUB_GROUP) + ") ";
+                    mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlQuotedInList(PROD_SUB_GROUP) + ") ";
 
                 if (PRODUCT != "" && PRODUCT != null)
                     mSql = mSql + "and E.prod_id='" + PRODUCT + "' ";
 
                 if (DEPARTMENT != "" && DEPARTMENT != null)
                 {
-                    mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id = '" + COMPID + "' and depart_id in (" + fnSqlInList(DEPARTMENT) + "))";
+                    mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id = '" + COMPID + "' and depart_id in (" + fnSqlQuotedInList(DEPARTMENT) + "))";
                 }
 
                 if (PROD_CAT != "" && PROD_CAT != null)
-                    mSql = mSql + " and O.PROD_CAT_ID in (" + fnSqlInList(PROD_CAT) + ") ";
+                    mSql = mSql + " and O.PROD_CAT_ID in (" + fnSqlQuotedInList(PROD_CAT) + ") ";
 
 
                 // The GROUP BY must repeat the SELECT expressions exactly. The ORDER BY puts
@@ -378,35 +378,35 @@ namespace MP_RPT_API.Controllers
 
                 if (PARENT != "" && PARENT != null)
                 {
-                    mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id='" + COMPID + "' and cost_gr_id in (" + fnSqlInList(PARENT) + ")) ";
+                    mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id='" + COMPID + "' and cost_gr_id in (" + fnSqlQuotedInList(PARENT) + ")) ";
                 }
 
                 if (GROUP != "" && GROUP != null)
                 {
-                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id= " + fnSqlInList(GROUP) + ") ";
+                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id= " + fnSqlQuotedInList(GROUP) + ") ";
                 }
 
                 if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null)
                 {
-                    mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + COMPID + "' and maj_grp_id in (" + fnSqlInList(PROD_MAJ_GROUP) + ") ) ";
+                    mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + COMPID + "' and maj_grp_id in (" + fnSqlQuotedInList(PROD_MAJ_GROUP) + ") ) ";
                 }
 
                 if (PROD_GROUP != "" && PROD_GROUP != null)
-                    mSql = mSql + " and E.prod_gr_id in (" + fnSqlInList(PROD_GROUP) + ") ";
+                    mSql = mSql + " and E.prod_gr_id in (" + fnSqlQuotedInList(PROD_GROUP) + ") ";
 
                 if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null)
-                    mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlInList(PROD_SUB_GROUP) + ") ";
+                    mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlQuotedInList(PROD_SUB_GROUP) + ") ";
 
                 if (PRODUCT != "" && PRODUCT != null)
                     mSql = mSql + "and E.prod_id='" + PRODUCT + "' ";
 
                 if (DEPARTMENT != "" && DEPARTMENT != null)
                 {
-                    mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id = '" + COMPID + "' and depart_id in (" + fnSqlInList(DEPARTMENT) + "))";
+                    mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id = '" + COMPID + "' and depart_id in (" + fnSqlQuotedInList(DEPARTMENT) + "))";
                 }
 
                 if (PROD_CAT != "" && PROD_CAT != null)
-                    mSql = mSql + " and O.PROD_CAT_ID in (" + fnSqlInList(PROD_CAT) + ") ";
+                    mSql = mSql + " and O.PROD_CAT_ID in (" + fnSqlQuotedInList(PROD_CAT) + ") ";
 
 
 
@@ -586,7 +586,7 @@ namespace MP_RPT_API.Controllers
 
 
         // Turns a comma-separated list (items quoted or not) into a list of SQL string literals.
-        private static string fnSqlInList(string list)
+        private static string fnSqlQuotedInList(string list)
         {
             var items = new System.Collections.Generic.List<string>();
             var cur = new System.Text.StringBuilder();

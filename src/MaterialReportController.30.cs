@@ -80,21 +80,21 @@ namespace MP_RPT_API.Controllers
                 // Each optional filter is added only when its parameter is non-empty. List values
                 // pass through fnSqlValueList first.
                 if (strPrntCC != "" && strPrntCC != null)
-                    mSql += " and a.cost_id in (select store_id from str_store where company_id='" + strCompId + "' and cost_gr_id in (" + fnSqlValueList(strPrntCC) + ")) ";
+                    mSql += " and a.cost_id in (select store_id from str_store where company_id='" + strCompId + "' and cost_gr_id in (" + fnSqlValueListNoCase(strPrntCC) + ")) ";
 
                 if (strSource != "" && strSource != null)
-                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + strCompId + "' and str_gr_id= " + fnSqlValueList(strSource) + ") ";
+                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + strCompId + "' and str_gr_id= " + fnSqlValueListNoCase(strSource) + ") ";
 
                 if (strMajGrp != "" && strMajGrp != null)
-                    mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + strCompId + "' and maj_grp_id in (" + fnSqlValueList(strMajGrp) + ") ) ";
+                    mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + strCompId + "' and maj_grp_id in (" + fnSqlValueListNoCase(strMajGrp) + ") ) ";
 
                 if (strProdGrp != "" && strProdGrp != null)
-                    mSql += " and E.prod_gr_id in (" + fnSqlValueList(strProdGrp) + ") ";
+                    mSql += " and E.prod_gr_id in (" + fnSqlValueListNoCase(strProdGrp) + ") ";
 
                 // Sub-group values are matched as 'subgroup-group' pairs, because sub-group ids
                 // are only distinct within a group.
                 if (strProdSubGrp != "" && strProdSubGrp != null)
-                    mSql += " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlValueList(strProdSubGrp) + ") ";
+                    mSql += " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlValueListNoCase(strProdSubGrp) + ") ";
 
                 // Quotes in the product id were doubled when it was read, so a single product is
                 // compared as a literal.
@@ -102,10 +102,10 @@ namespace MP_RPT_API.Controllers
                     mSql += "and E.prod_id='" + strProduct + "' ";
 
                 if (strDepart != "" && strDepart != null)
-                    mSql += "and a.cost_id in (select STORE_ID from str_store where company_id = '" + strCompId + "' and depart_id in (" + fnSqlValueList(strDepart) + "))";
+                    mSql += "and a.cost_id in (select STORE_ID from str_store where company_id = '" + strCompId + "' and depart_id in (" + fnSqlValueListNoCase(strDepart) + "))";
 
                 if (strInvCat != "" && strInvCat != null)
-                    mSql += " and O.PROD_CAT_ID in (" + fnSqlValueList(strInvCat) + ") ";
+                    mSql += " and O.PROD_CAT_ID in (" + fnSqlValueListNoCase(strInvCat) + ") ";
 
                 // The GROUP BY keys must match the SELECT expressions exactly. The ORDER BY
                 // sequence is what the control-break loop below depends on.
@@ -311,28 +311,28 @@ namespace MP_RPT_API.Controllers
                     mSql += " AND B.TRN_GS_CAT='S' ";
 
                 if (strPrntCC != "" && strPrntCC != null)
-                    mSql += " and a.cost_id in (select store_id from str_store where company_id='" + strCompId + "' and cost_gr_id in (" + fnSqlValueList(strPrntCC) + ")) ";
+                    mSql += " and a.cost_id in (select store_id from str_store where company_id='" + strCompId + "' and cost_gr_id in (" + fnSqlValueListNoCase(strPrntCC) + ")) ";
 
                 if (strSource != "" && strSource != null)
-                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + strCompId + "' and str_gr_id= " + fnSqlValueList(strSource) + ") ";
+                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + strCompId + "' and str_gr_id= " + fnSqlValueListNoCase(strSource) + ") ";
 
                 if (strMajGrp != "" && strMajGrp != null)
-                    mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + strCompId + "' and maj_grp_id in (" + fnSqlValueList(strMajGrp) + ") ) ";
+                    mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + strCompId + "' and maj_grp_id in (" + fnSqlValueListNoCase(strMajGrp) + ") ) ";
 
                 if (strProdGrp != "" && strProdGrp != null)
-                    mSql += " and E.prod_gr_id in (" + fnSqlValueList(strProdGrp) + ") ";
+                    mSql += " and E.prod_gr_id in (" + fnSqlValueListNoCase(strProdGrp) + ") ";
 
                 if (strProdSubGrp != "" && strProdSubGrp != null)
-                    mSql += " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlValueList(strProdSubGrp) + ") ";
+                    mSql += " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlValueListNoCase(strProdSubGrp) + ") ";
 
                 if (strProduct != "" && strProduct != null)
                     mSql += "and E.prod_id='" + strProduct + "' ";
 
                 if (strDepart != "" && strDepart != null)
-                    mSql += "and a.cost_id in (select STORE_ID from str_store where company_id = '" + strCompId + "' and depart_id in (" + fnSqlValueList(strDepart) + "))";
+                    mSql += "and a.cost_id in (select STORE_ID from str_store where company_id = '" + strCompId + "' and depart_id in (" + fnSqlValueListNoCase(strDepart) + "))";
 
                 if (strInvCat != "" && strInvCat != null)
-                    mSql += " and O.PROD_CAT_ID in (" + fnSqlValueList(strInvCat) + ") ";
+                    mSql += " and O.PROD_CAT_ID in (" + fnSqlValueListNoCase(strInvCat) + ") ";
 
 
                 // Grouping by the major group key keeps the '***' rows separate from product rows.
@@ -461,7 +461,7 @@ namespace MP_RPT_API.Controllers
         #endregion
 
         // Accepts only a comma-separated list of quoted string literals or numbers.
-        private static string fnSqlValueList(string strValues)
+        private static string fnSqlValueListNoCase(string strValues)
         {
             // A list item is either a single-quoted literal, with an optional N prefix and
             // embedded quotes doubled, or a plain signed integer or decimal number.

@@ -18,14 +18,6 @@ namespace MP_RPT_API.Controllers
             return value == null ? value : value.Replace("'", "''");
         }
 
-        private string fnSqlInList(string values)
-        {
-            return string.Join(",", values.Split(',')
-                .Select(v => v.Trim())
-                .Select(v => v.Length >= 2 && v.StartsWith("'") && v.EndsWith("'") ? v.Substring(1, v.Length - 2).Replace("''", "'") : v)
-                .Select(v => "'" + fnSqlEscape(v) + "'"));
-        }
-
         private string fnMRAuditReport(Hashtable Param)
         {          
             try

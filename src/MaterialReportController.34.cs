@@ -1,5 +1,4 @@
 using MP_RPT_API.DAL;
-using MP_RPT_API.Models;
 using Newtonsoft.Json;
 using System;
 using System.Collections;

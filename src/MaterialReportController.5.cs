@@ -7,7 +7,6 @@ using System.Web;
 using System.Web.Http;
 using Newtonsoft.Json;
 using System.Net.Mail;
-using CommonFunctions;
 
 namespace MP_RPT_API.Controllers
 {

@@ -2,10 +2,8 @@ using System;
 using System.Linq;
 using System.Web.Http;
 using Newtonsoft.Json;
-using MP_RPT_API.Models;
 using CommonFunction;
 using System.Data;
-using MP_RPT_API.Models.PP.PP_Material;
 using System.Net.Http;
 using MP_RPT_API.Controllers;
 
@@ -13,11 +11,6 @@ namespace MP_RPT_API.Controllers
 {
     public partial class MaterialReportController : ApiController
     {
-
-        private static string EscapeSqlLiteral(string value)
-        {
-            return value == null ? "" : value.Replace("'", "''");
-        }
 
         private string fnStockLedgerSummaryNONE(System.Collections.Hashtable Param)
         {

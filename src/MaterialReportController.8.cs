@@ -11,15 +11,6 @@ namespace MP_RPT_API.Controllers
     public partial class MaterialReportController : ApiController
     {
         /// <summary>
-        /// Doubles every single quote so the value can sit inside a '...' SQL literal. Null passes
-        /// through unchanged.
-        /// </summary>
-        private static string EscapeSqlLiteral(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
-
-        /// <summary>
         /// Builds the stock-ledger summary grouped by major product group. It runs three queries:
         /// opening stock at FrmDate, period transactions, and closing stock at ToDate. It joins
         /// them per store and product, inserts a "Total" row after each major group, appends a

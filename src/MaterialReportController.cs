@@ -234,6 +234,9 @@ namespace MP_RPT_API.Controllers
                 case "GET_RECIPTPOTYPE":
                     returnjson = fnGetPoTaxRecipt(ht);
                     break;
+                case "GETMSTUNIT":
+                    returnjson = fnMstUnitList(ht);
+                    break;
             }
             return returnjson;
         }

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="MP_RPT_API.WebApiApplication" Language="C#" %>
