@@ -5,10 +5,12 @@
 -- Stock movements are the posted lines of STR_TRN_PROD (STATUS_IND = 5, the status the reports
 -- treat as posted) at DN_STOCK_POST_DT / DN_STOCK_POST_TM, quantity RECPT_ISSUE_QTY x
 -- UOM_CONV_FACTOR_BASE (base units), value LAND_VAL_BASE. RECPT_ISSUE_IND:
---   'L' goods receipt from a supplier, 'R' other receipt (BASE_STR_TRN_TY_ID 'R2': transfer in),
---   'J' issue return: these add to stock;
---   'Q' return of a goods-receipt line (its LNK_STR_PROD_UID names the 'L' line),
---   'I' issue (BASE_STR_TRN_TY_ID 'I2': transfer out to TRANSFER_STORE_ID): these take from it.
+--   'Q' a store's receipt of a goods-receipt note's line (its LNK_STR_PROD_UID names the 'L' line
+--   of the note, which itself moves no stock: the item ledger counts 'Q' and 'R' as receipts),
+--   'R' other receipt (BASE_STR_TRN_TY_ID 'R2': transfer in): these add to stock;
+--   'I' issue (BASE_STR_TRN_TY_ID 'I2': transfer out to TRANSFER_STORE_ID) and 'J', the other
+--   issue kind, whose returns carry negative quantities (the consumption reports sum 'I' and 'J'
+--   lines as they stand): these take from it.
 -- A transfer is two postings, 'I2' in the giving store and 'R2' in the receiving one.
 -- A goods-receipt line names its PO line in STR_TRN_PROD.PO_PROD_UID, a PO line its purchase-request
 -- line in PO_PO_PROD.INDENT_PROD_UID (two columns schema.sql has for these functions only).
@@ -38,10 +40,10 @@ LANGUAGE sql STABLE AS $$
            CASE WHEN l.dn_stock_post_dt::date < d.dt
                   OR l.dn_stock_post_dt::date = d.dt AND (d.tm IS NULL OR d.tm > 0 AND
                      rpad(left(regexp_replace(coalesce(l.dn_stock_post_tm, ''), '\D', '', 'g'), 6), 6, '0')::int <= d.tm)
-                THEN CASE WHEN l.recpt_issue_ind IN ('Q', 'I') THEN -1 ELSE 1 END ELSE 0 END AS w
+                THEN CASE WHEN l.recpt_issue_ind IN ('I', 'J') THEN -1 ELSE 1 END ELSE 0 END AS w
     FROM str_trn_prod l, d
     WHERE l.company_id = p_company AND l.store_id = p_store AND (p_prod IS NULL OR l.prod_id = p_prod)
-      AND l.status_ind = 5 AND l.recpt_issue_ind IN ('L', 'R', 'J', 'Q', 'I')
+      AND l.status_ind = 5 AND l.recpt_issue_ind IN ('Q', 'R', 'I', 'J')
   ), s AS (
     SELECT company_id, store_id, prod_id, sum(w * qty) AS q, sum(w * val) AS v
     FROM m GROUP BY company_id, store_id, prod_id
@@ -59,9 +61,10 @@ LANGUAGE sql STABLE AS $$
 $$;
 
 -- Movements of each product of a store posted from p_from to p_to (whole days, both included), in
--- base units and values: RQ receipts ('L', and 'R' but transfers in), RTQ receipt returns ('Q'),
--- SIQ stock in (transfers in, 'R' with base type 'R2'), IQ issues ('I' but transfers out),
--- ITQ issue returns ('J'), SOQ stock out (transfers out, 'I' with base type 'I2'); *V the values.
+-- base units and values: RQ receipts ('Q', and 'R' but transfers in), RTQ receipt returns (no
+-- line kind of the program is one: 0), SIQ stock in (transfers in, 'R' with base type 'R2'),
+-- IQ issues ('I' but transfers out), ITQ issue returns ('J' lines, negated), SOQ stock out
+-- (transfers out, 'I' with base type 'I2'); *V the values.
 -- So RQ - RTQ + SIQ - (IQ - ITQ + SOQ) is STR_FN_DTSTOCKINFO_B at (p_to, '999999') less that at
 -- (p_from, '0'). One row per product that moved in the period; the last two arguments change nothing.
 CREATE OR REPLACE FUNCTION dbo.str_fn_strtrnsum_b(p_company text, p_from text, p_to text,
@@ -76,27 +79,26 @@ LANGUAGE sql STABLE AS $$
            coalesce(l.land_val_base, 0) AS val,
            CASE WHEN l.recpt_issue_ind = 'R' AND l.base_str_trn_ty_id = 'R2' THEN 'SI'
                 WHEN l.recpt_issue_ind = 'I' AND l.base_str_trn_ty_id = 'I2' THEN 'SO'
-                WHEN l.recpt_issue_ind IN ('L', 'R') THEN 'R'
-                WHEN l.recpt_issue_ind = 'Q' THEN 'RT'
+                WHEN l.recpt_issue_ind IN ('Q', 'R') THEN 'R'
                 WHEN l.recpt_issue_ind = 'I' THEN 'I'
                 ELSE 'IT' END AS k
     FROM str_trn_prod l
     WHERE l.company_id = p_company AND l.store_id = p_store
-      AND l.status_ind = 5 AND l.recpt_issue_ind IN ('L', 'R', 'J', 'Q', 'I')
+      AND l.status_ind = 5 AND l.recpt_issue_ind IN ('Q', 'R', 'I', 'J')
       AND l.dn_stock_post_dt::date BETWEEN nullif(trim(p_from), '')::date AND nullif(trim(p_to), '')::date
   )
   SELECT company_id, store_id, prod_id,
          coalesce(sum(qty) FILTER (WHERE k = 'R'), 0), coalesce(sum(qty) FILTER (WHERE k = 'RT'), 0),
          coalesce(sum(qty) FILTER (WHERE k = 'SI'), 0), coalesce(sum(qty) FILTER (WHERE k = 'I'), 0),
-         coalesce(sum(qty) FILTER (WHERE k = 'IT'), 0), coalesce(sum(qty) FILTER (WHERE k = 'SO'), 0),
+         coalesce(-sum(qty) FILTER (WHERE k = 'IT'), 0), coalesce(sum(qty) FILTER (WHERE k = 'SO'), 0),
          coalesce(sum(val) FILTER (WHERE k = 'R'), 0), coalesce(sum(val) FILTER (WHERE k = 'RT'), 0),
          coalesce(sum(val) FILTER (WHERE k = 'SI'), 0), coalesce(sum(val) FILTER (WHERE k = 'I'), 0),
-         coalesce(sum(val) FILTER (WHERE k = 'IT'), 0), coalesce(sum(val) FILTER (WHERE k = 'SO'), 0)
+         coalesce(-sum(val) FILTER (WHERE k = 'IT'), 0), coalesce(sum(val) FILTER (WHERE k = 'SO'), 0)
   FROM m GROUP BY company_id, store_id, prod_id
 $$;
 
 -- The last posted transaction of a product in a store up to p_date (its whole day; NULL: no limit)
--- of kind 'R' (receipts: 'L' and 'R'), 'I' (issues: 'I') or 'O' (any stock movement, the callers'
+-- of kind 'R' (receipts: 'Q' and 'R'), 'I' (issues: 'I') or 'O' (any stock movement, the callers'
 -- fallback when there is neither). Always exactly one row, all NULL when there is none.
 -- TRN_QTY is that transaction's quantity of the product in base units; PARTY_SHRT_NM the short
 -- name of its party (MST_PARTY by DN_SUB_AC_TY_IND / DN_SUB_AC_CD). The last two arguments change nothing.
@@ -116,8 +118,8 @@ LANGUAGE sql STABLE AS $$
     LEFT JOIN mst_party p ON p.company_id = l.company_id AND p.party_ty_id = l.dn_sub_ac_ty_ind
                          AND p.party_id = l.dn_sub_ac_cd
     WHERE l.company_id = p_company AND l.store_id = p_store AND l.prod_id = p_prod AND l.status_ind = 5
-      AND l.recpt_issue_ind = ANY (CASE p_kind WHEN 'R' THEN ARRAY['L', 'R'] WHEN 'I' THEN ARRAY['I']
-                                   ELSE ARRAY['L', 'R', 'J', 'Q', 'I'] END)
+      AND l.recpt_issue_ind = ANY (CASE p_kind WHEN 'R' THEN ARRAY['Q', 'R'] WHEN 'I' THEN ARRAY['I']
+                                   ELSE ARRAY['Q', 'R', 'I', 'J'] END)
       AND (nullif(trim(p_date), '') IS NULL OR l.dn_stock_post_dt::date <= nullif(trim(p_date), '')::date)
     ORDER BY l.dn_stock_post_dt DESC, l.dn_stock_post_tm DESC, l.str_trn_sno DESC
     LIMIT 1) t ON true
@@ -263,7 +265,7 @@ $$;
 
 -- PRC_M_EXPITEMLIST: the expiry list of one store as of scfordt ('MM/dd/yyyy'), called by the
 -- stand-in as SELECT * FROM prc_m_expitemlist(companyid => ..., ...). One row per posted receipt
--- line ('L', 'R') with an EXPIRY_DT whose quantity is still in stock at the date, taking issues
+-- line ('Q', 'R') with an EXPIRY_DT (its own, else its goods-receipt line's) whose quantity is still in stock at the date, taking issues
 -- from the oldest receipts first: STCKQTY is what is left of that receipt, RECPTISSUE_QTY what it
 -- received (both in the product's unit), AVGRATE the stock's average rate per product unit at the
 -- date, VAL = STCKQTY x AVGRATE, DAYDIF the days from the date to the expiry (negative: expired).
@@ -280,19 +282,20 @@ LANGUAGE sql STABLE AS $$
     SELECT k.prod_id, k.sqty, k.savgrate
     FROM dbo.str_fn_dtstockinfo_b(companyid, scfordt, NULL, '', storeid, NULL, NULL) k WHERE k.sqty > 0
   ), rc AS (   -- receipts up to the date, newest first; later = received after this one
-    SELECT l.*, s.sqty, s.savgrate, coalesce(l.recpt_issue_qty, 0) * coalesce(l.uom_conv_factor_base, 1) AS qty,
+    SELECT l.*, coalesce(l.expiry_dt, (SELECT g.expiry_dt FROM str_trn_prod g WHERE g.str_prod_uid = l.lnk_str_prod_uid)) AS exp_dt,
+           s.sqty, s.savgrate, coalesce(l.recpt_issue_qty, 0) * coalesce(l.uom_conv_factor_base, 1) AS qty,
            coalesce(sum(coalesce(l.recpt_issue_qty, 0) * coalesce(l.uom_conv_factor_base, 1)) OVER (
              PARTITION BY l.prod_id ORDER BY l.dn_stock_post_dt DESC, l.dn_stock_post_tm DESC,
                l.str_trn_sno DESC, l.prod_sno DESC ROWS BETWEEN UNBOUNDED PRECEDING AND 1 PRECEDING), 0) AS later
     FROM str_trn_prod l JOIN stk s ON s.prod_id = l.prod_id
     WHERE l.company_id = companyid AND l.store_id = storeid AND l.status_ind = 5
-      AND l.recpt_issue_ind IN ('L', 'R') AND l.dn_stock_post_dt::date <= scfordt::date
+      AND l.recpt_issue_ind IN ('Q', 'R') AND l.dn_stock_post_dt::date <= scfordt::date
   )
   SELECT g.prod_gr_nm, p.prod_id, p.prod_nm1, p.prod_uom, round(r.qty / f.cf, 6),
-         to_char(r.expiry_dt, 'DD/MM/YYYY')::varchar, round(r.savgrate * f.cf, 6), r.str_trn_sno,
+         to_char(r.exp_dt, 'DD/MM/YYYY')::varchar, round(r.savgrate * f.cf, 6), r.str_trn_sno,
          to_char(r.dn_str_trn_dt, 'DD/MM/YYYY')::varchar, t.sub_ac_nm, round(r.left_qty / f.cf, 6),
          p.prod_gr_id, p.prod_sub_gr_id, sg.prod_sub_gr_nm, r.ref_no, r.prod_sno,
-         (r.expiry_dt::date - scfordt::date), round(r.left_qty * r.savgrate, 6)
+         (r.exp_dt::date - scfordt::date), round(r.left_qty * r.savgrate, 6)
   FROM (SELECT rc.*, least(qty, sqty - later) AS left_qty FROM rc) r
   JOIN mst_prod p ON p.company_id = r.company_id AND p.prod_id = r.prod_id
   LEFT JOIN mst_uom_alternative au ON au.company_id = p.company_id AND au.prod_id = p.prod_id
@@ -302,8 +305,8 @@ LANGUAGE sql STABLE AS $$
   LEFT JOIN mst_prod_subgroup sg ON sg.company_id = p.company_id AND sg.prod_gr_id = p.prod_gr_id
                                  AND sg.prod_sub_gr_id = p.prod_sub_gr_id
   LEFT JOIN str_trn t ON t.str_trn_uid = r.str_trn_uid
-  WHERE r.left_qty > 0 AND r.expiry_dt IS NOT NULL
+  WHERE r.left_qty > 0 AND r.exp_dt IS NOT NULL
     AND (coalesce(trim(prodgrid), '') = '' OR p.prod_gr_id = ANY (string_to_array(replace(prodgrid, ' ', ''), ',')))
     AND (coalesce(trim(prodids), '') = '' OR p.prod_id = ANY (string_to_array(replace(prodids, ' ', ''), ',')))
-  ORDER BY g.prod_gr_nm, p.prod_gr_id, r.expiry_dt, p.prod_id
+  ORDER BY g.prod_gr_nm, p.prod_gr_id, r.exp_dt, p.prod_id
 $$;
