@@ -138,7 +138,19 @@ static class Lexer
     public static string Quote(string name) => "\"" + name.ToLowerInvariant().Replace("\"", "\"\"") + "\"";
 
     // Significant nodes written with a blank between them.
-    public static string Spaced(IEnumerable<Node> nodes) => string.Join(" ", nodes.Select(n => Emit(new[] { n })));
+    public static string Spaced(IEnumerable<Node> nodes)
+    {
+        var sb = new StringBuilder();
+        Node prev = null;
+        foreach (var n in nodes)
+        {
+            bool dot(Node x) => x is Tok t && t.IsOp(".");
+            if (prev != null && !dot(prev) && !dot(n) && !(n is Grp && prev is Tok p && p.Kind == K.Word)) sb.Append(' ');
+            sb.Append(Emit(new[] { n }));
+            prev = n;
+        }
+        return sb.ToString();
+    }
 
     public static List<Node> Sig(List<Node> nodes) => nodes.Where(n => !(n is Tok t && t.Kind == K.Space)).ToList();
 
@@ -454,7 +466,9 @@ static class Names
         aliased = false;
         for (int k = 0; k < n; k++)
         {
-            bool ok = k % 2 == 0 ? s[k] is Tok w && (w.Kind == K.QName || w.Kind == K.Word) : s[k] is Tok d && d.IsOp(".");
+            bool ok = k % 2 == 0
+                ? s[k] is Tok w && (w.Kind == K.QName || (w.Kind == K.Word && !NoAlias.Contains(w.Text) && !w.Text.StartsWith("@")))
+                : s[k] is Tok d && d.IsOp(".");
             if (!ok) return "";
         }
         return n % 2 == 1 ? ((Tok)s[n - 1]).Text : "";
