@@ -2,7 +2,6 @@
 using System.Net.Sockets;
 using System.Text;
 using Npgsql;
-using NpgsqlTypes;
 
 namespace SqlServer;
 

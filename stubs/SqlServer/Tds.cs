@@ -66,7 +66,7 @@ static class Tds
     public const int DONE_MORE = 1, DONE_ERROR = 2, DONE_COUNT = 0x10, DONE_ATTN = 0x20;
     // Data types
     public const int INTN = 0x26, BITN = 0x68, FLTN = 0x6D, DECIMALN = 0x6A, NUMERICN = 0x6C, DATETIMN = 0x6F,
-        NVARCHAR = 0xE7, BIGVARBIN = 0xA5, MONEYN = 0x6E, GUID = 0x24, DATEN = 0x28, TIMEN = 0x29,
+        NVARCHAR = 0xE7, BIGVARBIN = 0xA5, DATEN = 0x28, TIMEN = 0x29,
         DATETIME2N = 0x2A, DATETIMEOFFSETN = 0x2B;
 
     // SQL_Latin1_General_CP1_CI_AS
@@ -97,8 +97,6 @@ static class Tds
     }
 
     static decimal Pow10(int n) { decimal p = 1; for (int i = 0; i < n; i++) p *= 10; return p; }
-
-    public static int DecimalLength(int precision) => precision <= 9 ? 5 : precision <= 19 ? 9 : precision <= 28 ? 13 : 17;
 
     public static decimal ReadDecimal(byte[] b, int o, int len, int scale)
     {
