@@ -221,7 +221,6 @@ class Rewriter
     {
         var o = new List<Node>();
         string limit = null;
-        bool orderBy = false;
         for (int i = 0; i < items.Count; i++)
         {
             var n = items[i];
@@ -239,8 +238,8 @@ class Rewriter
             var t = (Tok)n;
             int j = Lexer.NextSig(items, i);
             var next = j >= 0 ? items[j] : null;
-            // 'name' as an alias, or as a sort item naming one.
-            if (t.Kind == K.Str && LastSig(o) is Tok a && (a.Is("AS") || (orderBy && (a.Is("BY") || a.IsOp(",")))))
+            // 'name' as an alias.
+            if (t.Kind == K.Str && LastSig(o) is Tok a && a.Is("AS"))
             {
                 o.Add(Raw(Lexer.Quote(t.Text[1..^1].Replace("''", "'"))));
                 continue;
@@ -253,8 +252,6 @@ class Rewriter
                 continue;
             }
             if (t.Kind != K.Word) { o.Add(t); continue; }
-            if (t.Is("BY") && LastSig(o) is Tok ob && ob.Is("ORDER")) orderBy = true;
-            else if (t.Is("OFFSET") || t.Is("FOR") || t.Is("UNION") || t.Is("SELECT")) orderBy = false;
             string u = t.Text.ToUpperInvariant();
             if (u.StartsWith("@") && parameters != null && parameters.ContainsKey(u))
             {
