@@ -86,6 +86,8 @@ static class Lexer
                     while (i < s.Length && char.IsDigit(s[i])) i++;
                 }
                 r.Add(new Tok(K.Num, s[st..i]));
+                // T-SQL reads 1ORDER as 1 ORDER; PostgreSQL wants the blank.
+                if (i < s.Length && WordChar(s[i])) r.Add(new Tok(K.Space, " "));
             }
             else if (WordChar(c))
             {
