@@ -92,10 +92,10 @@ namespace MP_RPT_API.Controllers
             }
             if (ddlProductSubGroup != "")
             {
-                // The subgroup list arrives split by '-', and each part is quoted here. The pass
-                // after this one splits again on ',' and adds no extra quoting, so the quotes
+                // The subgroup ids arrive as SUB-GRP joined by ',', and each part is quoted here. The
+                // pass after this one splits again on ',' and adds no extra quoting, so the quotes
                 // added here are kept.
-                string[] strarr = ddlProductSubGroup.Split('-');
+                string[] strarr = ddlProductSubGroup.Split('-', ',');
                 ddlProductSubGroup = "";
                 if (strarr.Length > 0)
                 {
@@ -222,7 +222,7 @@ namespace MP_RPT_API.Controllers
 
                 " LEFT OUTER JOIN STR_MR F ON   F.MR_TRN_UID=A.MR_TRN_UID  " +
 
-                " WHERE   A.COMPANY_ID='" + compId.Trim() + "' and B.STATUS=5 AND " +
+                " WHERE   A.COMPANY_ID='" + compId.Trim() + "' and B.STATUS=" + (ddlstatus == "1" ? "1" : "5") + " AND " +
                 "  b.RECPT_ISSUE_IND in ('I','J')       " +
                 "  AND b.STOCK_POST_DT BETWEEN '" + Convert.ToString(DateConvertion(FrmDate)).Replace("'", "''") + "' AND '" + Convert.ToString(DateConvertion(Todate)).Replace("'", "''") + "'";
 
@@ -262,9 +262,6 @@ namespace MP_RPT_API.Controllers
                 }
                 if (ddlProductSubGroup != "")
                     MPSql = MPSql + "  AND  E.PROD_SUB_GR_ID IN( " + ddlProductSubGroup.Trim() + " )";
-                // Adding STATUS=1 on top of STATUS=5 leaves no rows that can match.
-                if (ddlstatus == "1")
-                    MPSql = MPSql + " AND B.STATUS=" + ddlstatus.Trim() + "";
                 if (ddlTranscationtype != "")
                 {
                     MPSql = MPSql + " AND H.STR_TRN_TY_ID IN(" + ddlTranscationtype.Trim() + ")";
@@ -300,7 +297,7 @@ namespace MP_RPT_API.Controllers
                         // id, so two groups sharing a name in one store run together as one group.
                         // An empty string in product means no row has been read yet, so no
                         // subtotal is written before the first detail row.
-                        if (LASTROW1 != product && product != "")
+                        if ((LASTROW1 != product || LASTROW != PROD_ID) && product != "")
                         {
                             drTotal["LAND_VAL_BASE"] = Tot_LAND_VAL_BASE1;
                             drTotal["UM"] = "Pr.Gr.SubTotal";
@@ -402,7 +399,7 @@ namespace MP_RPT_API.Controllers
                         // (INP_ITEM_CAT 2) takes its name from S_ITEM_NM, so it can break apart
                         // from goods lines that sit near it.
                         LASTROW1 = dr["PROD_NMX"].ToString().Trim();
-                        if (LASTROW1 != product && product != "")
+                        if ((LASTROW1 != product || LASTROW != PROD_ID) && product != "")
                         {
                             drTotal["LAND_VAL_BASE"] = Tot_LAND_VAL_BASE1;
                             drTotal["UM"] = "Prod.Total";
