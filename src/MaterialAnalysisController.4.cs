@@ -314,7 +314,7 @@ namespace MP_RPT_API.Controllers
                             newRow["PROD_ID"] = dataTable.Rows[i]["PROD_ID"].ToString().Trim();
                             newRow["ITEMNAME"] = dataTable.Rows[i]["ITEMNAME"].ToString().Trim();
                             newRow["QTY"] = dataTable.Rows[i]["QTY"].ToString().Trim();
-                            itemROL = Convert.ToDouble((dataTable.Rows[i]["QTY"] == "" ? 0 : Convert.ToInt32(dataTable.Rows[i]["QTY"])));
+                            itemROL = Convert.ToDouble((dataTable.Rows[i]["QTY"] == "" ? 0 : Convert.ToDouble(dataTable.Rows[i]["QTY"])));
                             if (itemROL != 0)
                                 newRow["QTY"] = itemROL;
                             newRow["COMPVALDEC"] = VAL_DECIM_LIMIT;
