@@ -174,10 +174,6 @@ namespace MP_RPT_API.Controllers
                     MPSql = MPSql + "( A.COMPANY_ID,'" + dtfrmt + "','999999','',A.STORE_ID,NULL,NULL)  K1 ";
                 }
                 MPSql = MPSql + " WHERE A.COMPANY_ID in(" + companyIds.Trim() + ") ";
-                if (storeGrp != "")
-                {
-                    MPSql = MPSql + "AND A.COST_GR_ID ='" + storeGrp + "' ";
-                }
 
                 if (chkprod != "")
                 {
