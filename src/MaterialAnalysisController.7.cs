@@ -160,9 +160,9 @@ namespace MP_RPT_API.Controllers
                 // This adds a leading comma, so SORTBY only gives valid SQL when GROUPLVL1 has
                 // already started an ORDER BY.
                 if (XSORTBY == "ASC")
-                    mSql += " , STOCKDT ASC ";
+                    mSql += " , B.STOCK_POST_DT ASC ";
                 else if (XSORTBY == "DESC")
-                    mSql += " , STOCKDT DESC ";
+                    mSql += " , B.STOCK_POST_DT DESC ";
 
                 DataTable dtData = objCon.GetDatatable(mSql);
                 DataTable dt = new DataTable();
