@@ -327,7 +327,7 @@ namespace MP_RPT_API.Controllers
         /// </summary>
         private string fnGetProductGroupDeptConsumtion(Hashtable Param, string XCATHDNM)
         {
-            string XCOMPANYID = (Param["COMPID"] == null) ? "" : Param["COMPID"].ToString().Trim().Replace("'", "''");
+            string XCOMPANYID = (Param["COMPID"] == null) ? "" : Param["COMPID"].ToString().Trim().Replace("'", "''").Replace(",", "','");
             string XPRODCAT = (Param["PROD_CAT"] == null) ? "" : Param["PROD_CAT"].ToString().Trim();
             string XGROUPID = (Param["GROUP"] == null) ? "" : Param["GROUP"].ToString().Trim();
             string XPARENT = (Param["PARENT"] == null) ? "" : Param["PARENT"].ToString().Trim();
