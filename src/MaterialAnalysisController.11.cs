@@ -247,14 +247,14 @@ namespace MP_RPT_API.Controllers
                             DataRow r2 = r;
                             double amtTot = 0;
                             string amount = r2["AMT"].ToString().Trim();
-                            amtTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") == prevProp && a.Field<string>("ITEMNAME") == prevItem && a.Field<string>(amount) != null).Sum(g => Convert.ToDouble(g.Field<string>(amount)));
+                            amtTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("ITEMNAME") == prevItem && a.Field<string>(amount) != null).Sum(g => Convert.ToDouble(g.Field<string>(amount)));
                             if (Convert.ToDouble(amtTot) != 0)
                                 rowT[amount] = amtTot.ToString().Trim();
                             else
                                 rowT[amount] = null;
                             double qtyTot = 0;
                             string qty = r2["MNTH_ID"].ToString().Trim();
-                            qtyTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") == prevProp && a.Field<string>("ITEMNAME") == prevItem && a.Field<string>(qty) != null).Sum(g => Convert.ToDouble(g.Field<string>(qty)));
+                            qtyTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("ITEMNAME") == prevItem && a.Field<string>(qty) != null).Sum(g => Convert.ToDouble(g.Field<string>(qty)));
                             if (Convert.ToDouble(qtyTot) != 0)
                                 rowT[qty] = qtyTot.ToString().Trim();
                             else
@@ -300,14 +300,14 @@ namespace MP_RPT_API.Controllers
                             DataRow r2 = r;
                             double amtTot = 0;
                             string amount = r2["AMT"].ToString().Trim();
-                            amtTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") == prevProp && a.Field<string>(amount) != null).Sum(g => Convert.ToDouble(g.Field<string>(amount)));
+                            amtTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") == prevProp && a.Field<string>("ITEMNAME") == prevItem && a.Field<string>(amount) != null).Sum(g => Convert.ToDouble(g.Field<string>(amount)));
                             if (Convert.ToDouble(amtTot) != 0)
                                 rowP[amount] = amtTot.ToString().Trim();
                             else
                                 rowP[amount] = null;
                             double qtyTot = 0;
                             string qty = r2["MNTH_ID"].ToString().Trim();
-                            qtyTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") == prevProp && a.Field<string>(qty) != null).Sum(g => Convert.ToDouble(g.Field<string>(qty)));
+                            qtyTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") == prevProp && a.Field<string>("ITEMNAME") == prevItem && a.Field<string>(qty) != null).Sum(g => Convert.ToDouble(g.Field<string>(qty)));
                             if (Convert.ToDouble(qtyTot) != 0)
                                 rowP[qty] = qtyTot.ToString().Trim();
                             else
@@ -400,14 +400,14 @@ namespace MP_RPT_API.Controllers
                             DataRow r2 = r;
                             double amtTot = 0;
                             string amount = r2["AMT"].ToString().Trim();
-                            amtTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") == prevProp && a.Field<string>(amount) != null).Sum(g => Convert.ToDouble(g.Field<string>(amount)));
+                            amtTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") == prevProp && a.Field<string>("ITEMNAME") == prevItem && a.Field<string>(amount) != null).Sum(g => Convert.ToDouble(g.Field<string>(amount)));
                             if (Convert.ToDouble(amtTot) != 0)
                                 rowP[amount] = amtTot.ToString().Trim();
                             else
                                 rowP[amount] = null;
                             double qtyTot = 0;
                             string qty = r2["MNTH_ID"].ToString().Trim();
-                            qtyTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") == prevProp && a.Field<string>(qty) != null).Sum(g => Convert.ToDouble(g.Field<string>(qty)));
+                            qtyTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") == prevProp && a.Field<string>("ITEMNAME") == prevItem && a.Field<string>(qty) != null).Sum(g => Convert.ToDouble(g.Field<string>(qty)));
                             if (Convert.ToDouble(qtyTot) != 0)
                                 rowP[qty] = qtyTot.ToString().Trim();
                             else
@@ -449,14 +449,14 @@ namespace MP_RPT_API.Controllers
                         DataRow r2 = r;
                         double amtTot = 0;
                         string amount = r2["AMT"].ToString().Trim();
-                        amtTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") == prevProp && a.Field<string>(amount) != null).Sum(g => Convert.ToDouble(g.Field<string>(amount)));
+                        amtTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("ITEMNAME") == prevItem && a.Field<string>(amount) != null).Sum(g => Convert.ToDouble(g.Field<string>(amount)));
                         if (Convert.ToDouble(amtTot) != 0)
                             rowT[amount] = amtTot.ToString().Trim();
                         else
                             rowT[amount] = null;
                         double qtyTot = 0;
                         string qty = r2["MNTH_ID"].ToString().Trim();
-                        qtyTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") == prevProp && a.Field<string>(qty) != null).Sum(g => Convert.ToDouble(g.Field<string>(qty)));
+                        qtyTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("ITEMNAME") == prevItem && a.Field<string>(qty) != null).Sum(g => Convert.ToDouble(g.Field<string>(qty)));
                         if (Convert.ToDouble(qtyTot) != 0)
                             rowT[qty] = qtyTot.ToString().Trim();
                         else
@@ -500,7 +500,7 @@ namespace MP_RPT_API.Controllers
                             DataRow r2 = r;
                             double amtTot = 0;
                             string amount = r2["AMT"].ToString().Trim();
-                            amtTot = dtFinal.AsEnumerable().Where(a => a.Field<string>(amount) != null).Sum(g => Convert.ToDouble(g.Field<string>(amount)));
+                            amtTot = dtFinal.AsEnumerable().Where(a => a.Field<string>("COMPANY_ID") != null && a.Field<string>(amount) != null).Sum(g => Convert.ToDouble(g.Field<string>(amount)));
                             if (Convert.ToDouble(amtTot) != 0)
                                 rowTt[amount] = amtTot.ToString().Trim();
                             else
