@@ -358,10 +358,8 @@ namespace MP_RPT_API.Controllers
                 if (XBASIS == "G") mSql += " AND B.TRN_GS_CAT='G' "; else if (XBASIS == "S") mSql += " AND B.TRN_GS_CAT='S' ";
                 if (XPARENT != "" && XPARENT != null)
                     mSql += " and a.cost_id in (select store_id from str_store where company_id IN ('" + XCOMPANYID + "') and cost_gr_id in (" + fnSqlInListNumbersBare(XPARENT) + ")) ";
-                // This uses "=" with the list output, so it only forms valid SQL when GROUP holds
-                // a single item.
                 if (XGROUPID != "" && XGROUPID != null)
-                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id IN ('" + XCOMPANYID + "') and str_gr_id= " + fnSqlInListNumbersBare(XGROUPID) + ") ";
+                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id IN ('" + XCOMPANYID + "') and str_gr_id in (" + fnSqlInListNumbersBare(XGROUPID) + ")) ";
                 if (XDEPARTMENTIDS != "" && XDEPARTMENTIDS != null)
                     mSql += "and a.cost_id in (select STORE_ID from str_store where company_id IN ('" + XCOMPANYID + "') and depart_id in (" + fnSqlInListNumbersBare(XDEPARTMENTIDS) + "))";
                 if (XMAJGRPIDS != "" && XMAJGRPIDS != null)

@@ -85,7 +85,7 @@ namespace MP_RPT_API.Controllers
 
                 if (Grp != "" && Grp != null)
                 {
-                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + fnSqlInList(strCompid) + ") and str_gr_id= " + fnSqlInList(Grp) + ") ";
+                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + fnSqlInList(strCompid) + ") and str_gr_id in (" + fnSqlInList(Grp) + ")) ";
                 }
 
                 if (Department != "" && Department != null)
@@ -272,7 +272,7 @@ namespace MP_RPT_API.Controllers
 
                 if (Grp != "" && Grp != null)
                 {
-                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + fnSqlInList(strCompid) + ") and str_gr_id= " + fnSqlInList(Grp) + ") ";
+                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + fnSqlInList(strCompid) + ") and str_gr_id in (" + fnSqlInList(Grp) + ")) ";
                 }
 
                 if (Department != "" && Department != null)

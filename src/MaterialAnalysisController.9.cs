@@ -77,7 +77,7 @@ namespace MP_RPT_API.Controllers
                     mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id IN ("+ fnSqlList(COMP_ID) + ") and cost_gr_id in (" + fnSqlList(PARENT) + ")) ";
 
                 if (GROUP != "" && GROUP != null)
-                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + fnSqlList(COMP_ID) + ") and str_gr_id= " + fnSqlList(GROUP) + ") ";
+                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + fnSqlList(COMP_ID) + ") and str_gr_id in (" + fnSqlList(GROUP) + ")) ";
 
                 if (DEPARTMENT != "" && DEPARTMENT != null)
                      mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id IN  (" + fnSqlList(COMP_ID) + ") and depart_id in (" + fnSqlList(DEPARTMENT) + "))";
@@ -270,7 +270,7 @@ namespace MP_RPT_API.Controllers
                     mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id IN ("+fnSqlList(COMP_ID) + ") and cost_gr_id in (" + fnSqlList(PARENT) + ")) ";
 
                 if (GROUP != "" && GROUP != null)
-                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + fnSqlList(COMP_ID) + ") and str_gr_id= " + fnSqlList(GROUP) + ") ";
+                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + fnSqlList(COMP_ID) + ") and str_gr_id in (" + fnSqlList(GROUP) + ")) ";
 
                 if (DEPARTMENT != "" && DEPARTMENT != null)
                      mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id IN (" + fnSqlList(COMP_ID) + ") and depart_id in (" + fnSqlList(DEPARTMENT) + "))";

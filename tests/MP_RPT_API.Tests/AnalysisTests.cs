@@ -272,7 +272,7 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
     static string DepartmentRows(string co, string level, params (string, string)[] keys)
     {
         string col = level == "0" ? "DEPARTNM" : level;
-        return Render(Post("GET_DEPARTCONSUMPTIONSUMMARY", co, keys.Concat(new[] { ("GROUPLVL2", level), ("FROM_DT", "2024-01-01"), ("TO_DT", "2024-01-31") }).ToArray()),
+        return Render(Post("GET_DEPARTCONSUMPTIONSUMMARY", co, new[] { ("GROUPLVL2", level), ("FROM_DT", "2024-01-01"), ("TO_DT", "2024-01-31") }.Concat(keys).ToArray()),
             r => S(r["CLR"]) != "", r => S(r["CLR"]) != "" ? S(r[col]) + "=" + N(r["VALUE"])
                 : S(r["DEPARTNM"]) + (level == "0" ? "" : "/" + S(r[col])) + "=" + N(r["VALUE"]));
     }
@@ -297,7 +297,9 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
     [InlineData("COSTNM", "STORE", "S2", "Kitchen Dept/Kitchen=45 [Department.Total=45] [Gr.Total=45]")]
     [InlineData("PRODUCTGROUP", "GROUP", "RG2", "Kitchen Dept/Beverage=75 Kitchen Dept/Food=120 [Department.Total=195] [Gr.Total=195]")]
     [InlineData("0", "DEPARTMENT", "D1", "Stores Dept=20 [Gr.Total=20]")]
-    [InlineData("0", "GROUP", "RG1,RG2", "FAILED")]
+    [InlineData("0", "GROUP", "RG1,RG2", "Kitchen Dept=195 [Gr.Total=195]")]
+    [InlineData("0", "FROM_DT", "2024-13-01", "FAILED")]
+    [InlineData("MAJGRPNM", "FROM_DT", "2024-13-01", "null")]
     [InlineData("X", "PROD_GROUP", "PG1", "null")]
     public void DepartmentConsumptionFilters(string level, string key, string value, string expected)
     {
