@@ -426,7 +426,7 @@ namespace MP_RPT_API.Controllers
                 mSql = "SELECT RTRIM(PROD_ID) AS id ,CONCAT(LTRIM(RTRIM(PROD_NM1)),' ',LTRIM(RTRIM(PROD_NM2))) AS 'value' FROM MST_PROD  WHERE COMPANY_ID IN (" + fnSqlList(COMPID) + ") AND " +
                        "SALE_IND = 2 AND " +
                        " (NA1 IS NULL) AND " +
-                       "CONCAT(LTRIM(RTRIM(PROD_NM1)),' ',LTRIM(RTRIM(PROD_NM2))) LIKE '%" + PROD_NM.Replace("'", "''") + "%' ORDER BY 'value' ASC";
+                       "CONCAT(LTRIM(RTRIM(PROD_NM1)),' ',LTRIM(RTRIM(PROD_NM2))) LIKE '%" + PROD_NM.Replace("'", "''") + "%' ORDER BY value ASC";
                 
                 DataTable dtSldq = objCon.GetDatatable(mSql);
                 strResJson = JsonConvert.SerializeObject(dtSldq);
