@@ -344,7 +344,7 @@ namespace MP_RPT_API.Controllers
                 {
                     CurDts = "(CONVERT(VARCHAR,(SWITCHOFFSET(SYSDATETIMEOFFSET(),  '" + glbalTm.Trim() + "')) ,111))";
                     CurDts1 = "(CONVERT(VARCHAR,(SWITCHOFFSET(SYSDATETIMEOFFSET(),  '" + glbalTm.Trim() + "')) ,103))";
-                    CurDtTMM = "LEFT(CONVERT(VARCHAR,(SWITCHOFFSET (SYSDATETIMEOFFSET(),  '+05:30')) ,108),5)";
+                    CurDtTMM = "LEFT(CONVERT(VARCHAR,(SWITCHOFFSET (SYSDATETIMEOFFSET(),  '" + glbalTm.Trim() + "')) ,108),5)";
                 }
 
                 PuSql = "SELECT " + CurDts + " AS CURDT,"
