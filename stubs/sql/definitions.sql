@@ -187,9 +187,11 @@ CREATE OR REPLACE FUNCTION tsql_str(timestamp, integer) RETURNS text
 $$;
 CREATE OR REPLACE FUNCTION tsql_str(timestamptz, integer) RETURNS text
   LANGUAGE sql STABLE AS 'SELECT tsql_str($1::timestamp, $2)';
+-- A date has no time part: a style with a time gives the date alone.
 CREATE OR REPLACE FUNCTION tsql_str(date, integer) RETURNS text
   LANGUAGE sql IMMUTABLE AS $$
-  SELECT CASE WHEN $2 IN (0, 100) THEN to_char($1, 'YYYY-MM-DD') ELSE tsql_str($1::timestamp, $2) END
+  SELECT CASE WHEN $2 IN (0, 100) THEN to_char($1, 'YYYY-MM-DD')
+    ELSE regexp_replace(tsql_str($1::timestamp, $2), '[ T] ?\d{1,2}:\d\d.*$', '') END
 $$;
 CREATE OR REPLACE FUNCTION tsql_str(text, integer) RETURNS text LANGUAGE sql IMMUTABLE AS 'SELECT $1';
 CREATE OR REPLACE FUNCTION tsql_str(numeric, integer) RETURNS text LANGUAGE sql IMMUTABLE AS 'SELECT $1::text';
