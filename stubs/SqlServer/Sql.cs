@@ -284,6 +284,10 @@ class Rewriter
                 i = Apply(items, j, u == "OUTER", o);
                 continue;
             }
+            // FETCH NEXT 0 ROWS is an error on SQL Server (PostgreSQL gives no rows).
+            if (u == "FETCH" && next is Tok fn && (fn.Is("NEXT") || fn.Is("FIRST")) && Lexer.NextSig(items, j) is int c && c >= 0
+                && items[c] is Tok cnt && cnt.Kind == K.Num && cnt.Text.Trim('0') == "")
+                throw new InvalidOperationException("The number of rows provided for a FETCH clause must be greater then zero.");
             if (u == "LIKE") { o.Add(Raw("ILIKE")); continue; }
             o.Add(t);
         }
