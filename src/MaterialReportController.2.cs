@@ -466,11 +466,11 @@ namespace MP_RPT_API.Controllers
                 MPSql += " ORDER BY";
                 if (ISSUE_TRNTYPE_ID == "1")
                 {
-                    MPSql += " STOCK_POST_DT,";
+                    MPSql += " B.STOCK_POST_DT,";
                 }
                 if (ISSUE_TRNTYPE_ID == "2")
                 {
-                    MPSql += " STR_TRN_DT,";
+                    MPSql += " B.STR_TRN_DT,";
                 }
                 MPSql +="   C.STORE_NM,B.STR_TRN_UID ";
                 DataTable dt = objCon.GetDatatable(MPSql);
