@@ -407,6 +407,10 @@ namespace MP_RPT_API.Controllers
                 {
                     MPSql = MPSql + " AND A.RECPT_ISSUE_IND IN('Q') ";
                 }
+                if (ddlType == "ALL")
+                {
+                    MPSql = MPSql + " AND A.RECPT_ISSUE_IND IN('L','R') ";
+                }
 
                 MPSql = MPSql + " ORDER BY ";
                 if (ddlSortBy == "1")  // Sort By
@@ -430,11 +434,11 @@ namespace MP_RPT_API.Controllers
                 }
                 if (ddlType == "2")
                 {
-                    MPSql = MPSql + " A.STR_TRN_SNO,B.PROD_SNO";
+                    MPSql = MPSql + " A.STR_TRN_SNO,A.STR_TRN_UID,B.PROD_SNO";
                 }
-                if (ddlType == "1")
+                if (ddlType == "1" || ddlType == "ALL")
                 {
-                    MPSql = MPSql + "A.STR_TRN_SNO,B.PROD_SNO";
+                    MPSql = MPSql + "A.STR_TRN_SNO,A.STR_TRN_UID,B.PROD_SNO";
                 }
 
 
