@@ -59,7 +59,7 @@ namespace MP_RPT_API.Controllers
             {
                 MPSql = "SELECT TAX_ID,TAX_NM FROM PO_TAX WHERE COMPANY_ID='" + COMPID + "' AND ACT_IND IS NULL AND RESERVE_IND IS NULL ORDER BY ISNULL(T_IND,0), ISNULL(B_IND,0) DESC, COMPUTE_SEQ_NO ASC";
                 DataTable dt = objCon.GetDatatable(MPSql);
-                MPSql = " SELECT TOP 1 TAX_ID FROM PO_TAX WHERE T_IND BETWEEN 1 AND 16 AND ACT_IND  IS NULL ";
+                MPSql = " SELECT TOP 1 TAX_ID FROM PO_TAX WHERE COMPANY_ID='" + COMPID + "' AND T_IND BETWEEN 1 AND 16 AND ACT_IND  IS NULL ";
                 DataTable dt7 = objCon.GetDatatable(MPSql);
                 if (dt7.Rows.Count > 0)
                     gBASIS = "1";
@@ -128,7 +128,7 @@ namespace MP_RPT_API.Controllers
                 if (TRN_TYPE != null && TRN_TYPE.ToString().Trim() != "") mSql = mSql + " AND  H.STR_TRN_TY_ID IN('" + TRN_TYPE + "') ";
                 if (SUPPLIER != null && SUPPLIER.ToString().Trim() != "") mSql = mSql + " AND R1.PARTY_ID='" + SUPPLIER + "'";
                 if (PURCHASE != null && PURCHASE.ToString().Trim() != "") mSql = mSql + " AND A.PUR_TYPE ='" + PURCHASE + "'";
-                if (STATUS == "1") mSql = mSql + " AND A.STATUS IS NULL ";
+                if (STATUS == "1") mSql = mSql + " AND A.STATUS=1 ";
                 else mSql = mSql + " AND A.STATUS=5 ";
                 mSql = mSql + " AND A.RECPT_ISSUE_IND IN('L') ORDER BY A.STR_TRN_UID ";
                 if (GRP_BY == "2") mSql = mSql + ",R1.PARTY_ID";
@@ -141,12 +141,14 @@ namespace MP_RPT_API.Controllers
                     " FROM STR_TRN A INNER JOIN AASTRT0045 B ON B.STR_TRN_UID=A.STR_TRN_UID" +
                     " INNER JOIN STR_TRN_TYPE_V2 H ON H.COMPANY_ID=A.COMPANY_ID AND H.RECPT_ISSUE_IND=A.RECPT_ISSUE_IND AND H.STR_TRN_TY_ID=A.STR_TRN_TY_ID" +
                    "  LEFT OUTER JOIN MST_PARTY R1 ON R1.COMPANY_ID=A.COMPANY_ID AND R1.PARTY_TY_ID=A.SUB_AC_TY_IND  AND R1.PARTY_ID=A.SUB_AC_CD" +
-                   "  WHERE A.COMPANY_ID='" + COMPID + "' AND ( A.STATUS=5  AND A.STOCK_POST_DT >='" + FROM_DT + "' AND A.STOCK_POST_DT<='" + TO_DT + "') ";
+                   "  WHERE A.COMPANY_ID='" + COMPID + "' ";
+                if (RPT_DT == "1") mSql = mSql + " AND (A.STOCK_POST_DT >='" + FROM_DT + "' AND A.STOCK_POST_DT<='" + TO_DT + "') ";
+                else mSql = mSql + " AND (A.STR_TRN_DT >='" + FROM_DT + "' AND A.STR_TRN_DT<='" + TO_DT + "') ";
                 if (BASIS != "0" && BASIS.ToString().Trim() != "" && BASIS != null) mSql = mSql + " AND A.TRN_GS_CAT='" + BASIS + "' ";
                 if (TRN_TYPE != null && TRN_TYPE.ToString().Trim() != "") mSql = mSql + " AND  H.STR_TRN_TY_ID IN('" + TRN_TYPE + "') ";
                 if (SUPPLIER != null && SUPPLIER.ToString().Trim() != "") mSql = mSql + " AND R1.PARTY_ID='" + SUPPLIER + "'";
                 if (PURCHASE != null && PURCHASE.ToString().Trim() != "") mSql = mSql + " AND A.PUR_TYPE ='" + PURCHASE + "'";
-                if (STATUS == "1") mSql = mSql + " AND A.STATUS IS NULL ";
+                if (STATUS == "1") mSql = mSql + " AND A.STATUS=1 ";
                 else mSql = mSql + " AND A.STATUS=5 ";
                 mSql = mSql + " AND A.RECPT_ISSUE_IND IN('L') ORDER BY A.STR_TRN_UID ";
                 dtBill = objCon.GetDatatable(mSql);//Billamt Bind
