@@ -198,7 +198,7 @@ namespace MP_RPT_API.Controllers
                 }
                 if (chkprod != "")
                 {
-                    MPSql = MPSql + @" AND B.PROD_ID ='" + chkprod.Trim().Replace("'", "''") + "'";
+                    MPSql = MPSql + @" AND EXISTS (SELECT 1 FROM STR_TRN_PROD B WHERE B.STR_TRN_UID=Q.STR_TRN_UID AND B.PROD_ID ='" + chkprod.Trim().Replace("'", "''") + "')";
                 }
                 if (DDLSupplier != "")
                 {
@@ -206,7 +206,7 @@ namespace MP_RPT_API.Controllers
                 }
                 if (ddlDepartment != "")
                 {
-                    MPSql = MPSql + @"AND B.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID = '" + compId.Trim() + "' AND DEPART_ID IN (" + ddlDepartment + "))";
+                    MPSql = MPSql + @"AND EXISTS (SELECT 1 FROM STR_TRN_PROD B WHERE B.STR_TRN_UID=Q.STR_TRN_UID AND B.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID = '" + compId.Trim() + "' AND DEPART_ID IN (" + ddlDepartment + ")))";
                 }
  
                 if (ddlPurchase == "1")

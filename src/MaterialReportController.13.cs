@@ -14,8 +14,8 @@ namespace MP_RPT_API.Controllers
     {
         /// <summary>
         /// Builds the goods-received report. Only goods (TRN_GS_CAT = 'G') and receipts
-        /// (RECPT_ISSUE_IND = 'R') are included. The result is JSON rows in transaction serial
-        /// order, a "Total" row with the landed-value subtotal after each run of one store, and a
+        /// (RECPT_ISSUE_IND = 'R') are included. The result is JSON rows by store, then transaction
+        /// serial, a "Total" row with the landed-value subtotal after each store, and a
         /// final "Grand.Total" row. Every parameter is optional, and a missing key is treated as an
         /// empty string.
         /// </summary>
@@ -172,14 +172,14 @@ namespace MP_RPT_API.Controllers
                 {
                     MPSql = MPSql + " AND C.STORE_ID IN(" + CCSTORE.Trim() + ")";
                 }
-                // This filter and the product and department filters below refer to alias B, which
-                // exists only inside the outer apply subquery.
+                // This filter and the product and department filters below keep the transactions
+                // with a product line B that matches.
                 if (DDLParentCCGroup != "")
                 {
-                    MPSql = MPSql + " AND B.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID='" + compId.Trim() + "' AND COST_GR_ID IN ('" + EscapeSqlLiteral(DDLParentCCGroup) + "')";
+                    MPSql = MPSql + " AND EXISTS (SELECT 1 FROM STR_TRN_PROD B WHERE B.STR_TRN_UID=A.STR_TRN_UID AND B.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID='" + compId.Trim() + "' AND COST_GR_ID IN ('" + EscapeSqlLiteral(DDLParentCCGroup) + "')))";
                 }
                 if (chkprod != "")
-                    MPSql = MPSql + " AND B.PROD_ID ='" + EscapeSqlLiteral(chkprod.Trim()) + "'";
+                    MPSql = MPSql + " AND EXISTS (SELECT 1 FROM STR_TRN_PROD B WHERE B.STR_TRN_UID=A.STR_TRN_UID AND B.PROD_ID ='" + EscapeSqlLiteral(chkprod.Trim()) + "')";
 
                 if (DDLSupplier != "")
                     MPSql = MPSql + " AND R1.PARTY_ID ='" + EscapeSqlLiteral(DDLSupplier.Trim()) + "'";
@@ -187,7 +187,7 @@ namespace MP_RPT_API.Controllers
                     MPSql = MPSql + " AND A.STORE_ID in(" + ddlTransferfromstore + ")";
                 if (ddlDepartment != "")
                 {
-                    MPSql = MPSql + "AND B.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID = '" + compId.Trim() + "' AND DEPART_ID IN (" + ddlDepartment + "))";
+                    MPSql = MPSql + "AND EXISTS (SELECT 1 FROM STR_TRN_PROD B WHERE B.STR_TRN_UID=A.STR_TRN_UID AND B.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID = '" + compId.Trim() + "' AND DEPART_ID IN (" + ddlDepartment + ")))";
                 }
                 // Only "1" and "2" add a purchase type filter. Any other value leaves cash and
                 // credit both included.
@@ -199,7 +199,7 @@ namespace MP_RPT_API.Controllers
                     MPSql = MPSql + "  AND  H.STR_TRN_TY_ID IN(" + ddlTranscationtype.Trim() + ")";
                 // The ORDER BY must stay last, because every filter above is appended after the
                 // WHERE clause.
-                MPSql = MPSql + " AND A.TRN_GS_CAT='G'AND A.RECPT_ISSUE_IND IN('R') ORDER BY A.STR_TRN_SNO ";
+                MPSql = MPSql + " AND A.TRN_GS_CAT='G'AND A.RECPT_ISSUE_IND IN('R') ORDER BY C.STORE_NM,A.STR_TRN_SNO ";
                 dtDetails = objCon.GetDatatable(MPSql);
                 string Fromval = "";
                 double tot1 = 0;
@@ -232,9 +232,7 @@ namespace MP_RPT_API.Controllers
                         nrDssrow["STR_TRN_SNO"] = dtDetails.Rows[i]["STR_TRN_SNO"].ToString();
                         nrDssrow["STR_TRN_UID"] = dtDetails.Rows[i]["STR_TRN_UID"].ToString();
 
-                        // Rows arrive ordered by STR_TRN_SNO, not by store, so a store that
-                        // appears again after another store starts a new block and gets its own
-                        // separate subtotal row each time.
+                        // Rows arrive ordered by store, so each store is one block.
                         if (Fromval != Tofromval)
                         {
                             // No subtotal is emitted before the very first data row, because
@@ -243,10 +241,8 @@ namespace MP_RPT_API.Controllers
                             {
 
 
-                                // Subtotal for the store block just closed. The filter matches
-                                // every row with that store name added so far, including earlier
-                                // blocks of the same store, so a store that recurs has its earlier
-                                // amounts counted again.
+                                // Subtotal for the store block just closed: every row with that
+                                // store name.
                                 DataTable dt2 = new DataView(dtDss, "CC_STORENM='" + EscapeSqlLiteral(Fromval.Trim()) + "'", "", DataViewRowState.CurrentRows).ToTable();
                                 tot1 = 0;
                                 double tot2 = 0;
