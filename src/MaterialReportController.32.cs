@@ -85,7 +85,7 @@ namespace MP_RPT_API.Controllers
                         MPSql = " SELECT E1 FROM mst_User WHERE user_id ='" + dsmn.Rows[i]["C_BY"].ToString().Trim() + "'";
                         string usrname = objCon.Getstringvalue(MPSql);
 
-                        MPSql = " SELECT CA8 FROM STR_STORE WHERE STORE_ID ='" + dsmn.Rows[i]["STORE_ID"].ToString().Trim() + "' ";
+                        MPSql = " SELECT CA8 FROM STR_STORE WHERE COMPANY_ID='" + compId.Trim() + "' AND STORE_ID ='" + dsmn.Rows[i]["STORE_ID"].ToString().Trim() + "' ";
                         string str = objCon.Getstringvalue(MPSql);
 
                         MPSql = " select MR_SNO from STR_MR where company_id='" + compId.Trim() + "' AND MR_SNO ='" + dsmn.Rows[i]["MR_SNO"].ToString().Trim() + "'";
@@ -245,6 +245,7 @@ namespace MP_RPT_API.Controllers
                         }
 
                         string prodid = dsmn.Rows[i]["prod_id"].ToString().Trim();
+                        prductnm = "";
                         if (prodid != "")
                         {
                             MPSql = "select  prod_nm1,PROD_ID from mst_prod where company_id='" + compId.Trim() + "' AND prod_id='" + prodid.Trim() + "'";
