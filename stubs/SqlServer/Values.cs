@@ -143,16 +143,19 @@ static class Values
         T[] types;
         int[] scales;
         bool[] max;
+        bool[] column;  // a table's column, not an expression: SQL Server lets the client write it (DataTable.Load)
 
         public static Result Load(NpgsqlDataReader r)
         {
             int n = r.FieldCount;
-            var res = new Result { PgNames = new string[n], types = new T[n], scales = new int[n], max = new bool[n] };
+            var res = new Result { PgNames = new string[n], types = new T[n], scales = new int[n], max = new bool[n], column = new bool[n] };
             var oids = new uint[n];
+            var schema = r.GetColumnSchema();
             for (int i = 0; i < n; i++)
             {
                 res.PgNames[i] = r.GetName(i);
                 oids[i] = r.GetDataTypeOID(i);
+                res.column[i] = schema[i].TableOID != 0;
                 res.types[i] = oids[i] switch
                 {
                     16 => T.Bit, 20 => T.BigInt, 21 => T.SmallInt, 23 or 26 => T.Int, 700 => T.Real, 701 => T.Float,
@@ -232,7 +235,7 @@ static class Values
             for (int i = 0; i < types.Length; i++)
             {
                 w.Int(0);       // user type
-                w.UShort(1);    // nullable
+                w.UShort(column[i] ? 9 : 1);    // nullable, read/write or read-only
                 switch (types[i])
                 {
                     case T.Int: w.Byte(Tds.INTN); w.Byte(4); break;
