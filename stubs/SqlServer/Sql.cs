@@ -221,9 +221,15 @@ class Rewriter
     {
         var o = new List<Node>();
         string limit = null;
+        bool order = false;   // in an ORDER BY list
         for (int i = 0; i < items.Count; i++)
         {
             var n = items[i];
+            if (order && n is Tok e && (e.IsOp(",") || e.Kind == K.Word && OrderEnd.Contains(e.Text)))
+            {
+                o.Add(Nulls(o));
+                order = e.IsOp(",");
+            }
             if (n is Grp g)
             {
                 var s = Lexer.Sig(g.Items);
@@ -285,11 +291,19 @@ class Rewriter
                 continue;
             }
             if (u == "LIKE") { o.Add(Raw("ILIKE")); continue; }
+            if (u == "BY" && LastSig(o) is Tok ob && ob.Is("ORDER")) order = true;
             o.Add(t);
         }
+        if (order) o.Add(Nulls(o));
         if (limit != null) o.Add(Raw(" LIMIT " + limit));
         return o;
     }
+
+    // SQL Server sorts NULL below every value, PostgreSQL above.
+    static readonly HashSet<string> OrderEnd = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+    { "OFFSET", "FOR", "OPTION", "ROWS", "RANGE", "UNION", "EXCEPT", "INTERSECT" };
+
+    static Tok Nulls(List<Node> o) => Raw(LastSig(o) is Tok d && d.Is("DESC") ? " NULLS LAST" : " NULLS FIRST");
 
     Grp Group(Grp g)
     {
