@@ -426,8 +426,8 @@ namespace MP_RPT_API.Controllers
                 PuSql = PuSql + ",UM.VAL_DECIM_LIMIT";
                 PuSql = PuSql + "	FROM PO_PO A";
                 PuSql = PuSql + "	INNER JOIN  PO_PO_PROD B ON A.COMPANY_ID =B.COMPANY_ID AND A.UNIT_ID=B.UNIT_ID AND A.PO_TY_ID=B.PO_TY_ID AND A.PO_NO=B.PO_NO ";
-                PuSql = PuSql + "	 LEFT OUTER JOIN MST_PROD C ON B.COMPANY_ID=C.COMPANY_ID AND B.PROD_ID=C.PROD_ID LEFT OUTER JOIN  MST_PROD_CATEGORY D ON B.COMPANY_ID=C.COMPANY_ID ";
-                PuSql = PuSql + "	 AND B.PROD_CAT_ID=C.PROD_CAT_ID LEFT JOIN PO_PO E ON A.COMPANY_ID=E.COMPANY_ID ";
+                PuSql = PuSql + "	 LEFT OUTER JOIN MST_PROD C ON B.COMPANY_ID=C.COMPANY_ID AND B.PROD_ID=C.PROD_ID LEFT OUTER JOIN  MST_PROD_CATEGORY D ON B.COMPANY_ID=D.COMPANY_ID ";
+                PuSql = PuSql + "	 AND B.PROD_CAT_ID=D.PROD_CAT_ID LEFT JOIN PO_PO E ON A.COMPANY_ID=E.COMPANY_ID ";
                 PuSql = PuSql + "	 AND A.K_PO_TRN_UID=E.PO_TRN_UID ";
                 PuSql = PuSql + "	 LEFT OUTER JOIN MST_PARTY F ON A.COMPANY_ID=F.COMPANY_ID AND A.VEND_ID=F.PARTY_ID  AND  F.PARTY_TY_ID='S' ";
                 PuSql = PuSql + " LEFT OUTER JOIN MST_PROD G ON G.COMPANY_ID=B.COMPANY_ID AND G.PROD_ID=B.PROD_ID  AND G.PROD_ID=B.PROD_ID ";
@@ -820,7 +820,7 @@ namespace MP_RPT_API.Controllers
                 "	INNER JOIN MST_PROD C ON  " +
                 "	UPPER(A.COMPANY_ID) = UPPER(C.COMPANY_ID)  " +
                 "	AND UPPER(A.PROD_ID) = UPPER(C.PROD_ID)  " +
-                "   inner join  MST_PARTY f on f.PARTY_ID=a.DN_VEND_ID " +
+                "   inner join  MST_PARTY f on f.PARTY_ID=a.DN_VEND_ID and f.COMPANY_ID=a.COMPANY_ID and f.PARTY_TY_ID='S' " +
                 " WHERE  " +
                 "	UPPER(A.COMPANY_ID) = '" + compId + "' and DN_status_ind <>0 ";
                 if (PoType != "ALL")
@@ -1281,8 +1281,8 @@ namespace MP_RPT_API.Controllers
                     "	 and b.prod_id=c.prod_id " +
                     "	 left outer join  " +
                     "	 MST_PROD_CATEGORY D " +
-                    "	 on b.company_id=c.company_id " +
-                    "	 and b.prod_cat_id=c.prod_cat_id " +
+                    "	 on b.company_id=d.company_id " +
+                    "	 and b.prod_cat_id=d.prod_cat_id " +
                     "	 LEFT JOIN PO_PO E ON a.k_po_trn_uid=e.po_trn_uid " +
                     "	 LEFT OUTER JOIN MST_PARTY f " +
                     "	 ON A.COMPANY_ID=F.COMPANY_ID AND A.VEND_ID=f.PARTY_ID " +
@@ -1357,7 +1357,7 @@ namespace MP_RPT_API.Controllers
                         dr["PrItmSts"] = PO_DT.Rows[i]["POLineStatus"].ToString().Trim();
                         dr["grnnos"] = PO_DT.Rows[i]["grnnos"].ToString().Trim();
                         dr["PoValue"] = PO_DT.Rows[i]["PoValue"].ToString().Trim();
-                        dr["ProdNm"] = PO_DT.Rows[i]["prod_nm1"].ToString().Trim() + " " + PO_DT.Rows[i]["prod_nm1"].ToString().Trim();
+                        dr["ProdNm"] = PO_DT.Rows[i]["prod_nm1"].ToString().Trim() + " " + PO_DT.Rows[i]["prod_nm2"].ToString().Trim();
                         DataRow[] CategoryRows = Category_DT.Select(" prod_cat_id = '" + PO_DT.Rows[i]["prod_cat_id"].ToString().Trim() + "'");
                         if (CategoryRows.Count() > 0)
                             dr["Category"] = CategoryRows[0].ItemArray[1].ToString().Trim();
@@ -1392,7 +1392,7 @@ namespace MP_RPT_API.Controllers
                             BalUnit = (TotPoUnit - TotPoreceUnit);
                             dr["Balunit"] = BalUnit / UomConFactor;
                         }
-                        dr["ShortClsUnit"] = (TotPoUnit - TotPoreceUnit / UomConFactor);
+                        dr["ShortClsUnit"] = (TotPoUnit - TotPoreceUnit) / UomConFactor;
                         string deppri = PO_DT.Rows[i]["disp_sr_no"].ToString().Trim();
                         if (PreStatus != PoTrans)
                         {
@@ -1403,8 +1403,7 @@ namespace MP_RPT_API.Controllers
                                 for (int k = 0; k < dtPoRows.Rows.Count; k++)
                                 {
                                     if (!string.IsNullOrEmpty(dtPoRows.Rows[k]["PoValue"].ToString()))
-                                        PoValue = Convert.ToDouble(dtPoRows.Rows[k]["PoValue"].ToString());
-                                    subTotal += PoValue;
+                                        subTotal = Convert.ToDouble(dtPoRows.Rows[k]["PoValue"].ToString());
                                 }
                                 DataRow drTotal = dtdisplay.NewRow();
                                 drTotal["PoDt"] = "Total";
@@ -1424,8 +1423,7 @@ namespace MP_RPT_API.Controllers
                     for (int k = 0; k < dtLastPo.Rows.Count; k++)
                     {
                         if (!string.IsNullOrEmpty(dtLastPo.Rows[k]["PoValue"].ToString()))
-                            PoValue = Convert.ToDouble(dtLastPo.Rows[k]["PoValue"].ToString());
-                        subTotal += PoValue;
+                            subTotal = Convert.ToDouble(dtLastPo.Rows[k]["PoValue"].ToString());
                     }
                     dr = dtdisplay.NewRow();
                     dr["PoDt"] = "Total";
@@ -1659,8 +1657,9 @@ namespace MP_RPT_API.Controllers
 
                 if (ProdCat != "")
                 {
-                    PuSql = PuSql + "  INNER JOIN MST_PROD PR ON PR.COMPANY_ID = a.COMPANY_ID AND PR.PROD_ID = b.PROD_ID " +
-                                    " AND PR.PROD_GR_ID IN(" + ProdGrpId.Trim() + ")";
+                    PuSql = PuSql + "  INNER JOIN MST_PROD PR ON PR.COMPANY_ID = a.COMPANY_ID AND PR.PROD_ID = b.PROD_ID ";
+                    if (ProdGrpId != "")
+                        PuSql = PuSql + " AND PR.PROD_GR_ID IN(" + ProdGrpId.Trim() + ")";
                     if (ProdSubGrpId != "")
                     {
                         PuSql = PuSql + " AND PR.PROD_SUB_GR_ID +'-'+PR.PROD_GR_ID IN(" + ProdSubGrpId.Trim() + ")";
@@ -1796,7 +1795,7 @@ namespace MP_RPT_API.Controllers
                         BalUnit = (TotPoUnit - TotPoreceUnit);
                         dr["Balunit"] = BalUnit / UomConFactor;
                     }
-                    dr["ShortClsUnit"] = (TotPoUnit - TotPoreceUnit / UomConFactor);
+                    dr["ShortClsUnit"] = (TotPoUnit - TotPoreceUnit) / UomConFactor;
                     string deppri = PO_DT.Rows[i]["disp_sr_no"].ToString().Trim();
                     GrandTotal += PoValue;
                     dtdisplay.Rows.Add(dr);
@@ -2200,7 +2199,7 @@ namespace MP_RPT_API.Controllers
                         dr["ReqDate"] = PO_DT.Rows[i]["RequireDt"].ToString().Trim();
                         dr["ponos"] = PO_DT.Rows[i]["ponos"].ToString().Trim();
                         dr["POSTATUS"] = PO_DT.Rows[i]["POSTATUS"].ToString().Trim();
-                        dr["grnnos"] = PO_DT.Rows[i]["grnnos"].ToString().Trim() + " " + PO_DT.Rows[i]["grnnos"].ToString().Trim();
+                        dr["grnnos"] = PO_DT.Rows[i]["grnnos"].ToString().Trim();
                         dr["PrItemClr"] = PO_DT.Rows[i]["LineStsClr"].ToString().Trim();
                         dr["PrItmSts"] = PO_DT.Rows[i]["LineStatus"].ToString().Trim();
                         dr["LinepoCLR"] = PO_DT.Rows[i]["LinepoCLR"].ToString().Trim();
@@ -2237,7 +2236,7 @@ namespace MP_RPT_API.Controllers
                         {
                             dr["Value"] = "Qty";
                             dr["P.R.Qty"] = reqUnit / UomConFactor;
-                            dr["ReceiptQty"] = (TotPoreceUnit + PoUnits / UomConFactor);
+                            dr["ReceiptQty"] = (TotPoreceUnit + PoUnits) / UomConFactor;
                             dr["OrdQty"] = (TotPoUnit / UomConFactor);
                         }
                         else if (PO_DT.Rows[i]["value_basis"].ToString().Trim() == "F")
@@ -2253,7 +2252,7 @@ namespace MP_RPT_API.Controllers
                         if (strIX1 == "2")
                         {
                             dr["PenIndentQt"] = (TotPoUnit - reqUnit - TotPoreceUnit / UomConFactor);
-                            ClsUnit = reqUnit - TotPoUnit - TotPoreceUnit / UomConFactor;
+                            ClsUnit = reqUnit - TotPoUnit - TotPoreceUnit;
                             dr["PenIndentQt"] = ClsUnit / UomConFactor;
                         }
                         if (strIX1 == "6")
