@@ -462,7 +462,7 @@ namespace MP_RPT_API.Controllers
                     PuSql = PuSql + " AND C.PROD_NM1 IN(" + Item_id.Trim() + ")";
                 }
                 PuSql = PuSql + " AND A.PO_DT BETWEEN '" + DateConvertion(FromDt) + "' AND '" + DateConvertion(ToDt) + "'";
-                PuSql += " ORDER BY  C1.COMPANY_NM,C.PROD_NM1,PO_DT ";
+                PuSql += " ORDER BY  C1.COMPANY_NM,C.PROD_NM1,A.PO_DT ";
                 DataTable PO_DT = objCon.GetDatatable(PuSql);
                 PuSql = "SELECT PROD_CAT_ID,PROD_CAT_NM FROM MST_PROD_CATEGORY WHERE COMPANY_ID in (" + strCompId.Trim() + ")";
                 DataTable Category_DT = objCon.GetDatatable(PuSql);
