@@ -182,7 +182,7 @@ namespace MP_RPT_API.Controllers
                 }
                 if (CC_SUB_GRP != "")
                 {
-                    MPSql = MPSql + " AND A.COST_ID IN (SELECT STORE_ID FROM AASTRM0042 WHERE COMPANY_ID in (" + COMP_ID + ") AND STR_GR_ID= " + CC_SUB_GRP + ") ";
+                    MPSql = MPSql + " AND A.COST_ID IN (SELECT STORE_ID FROM AASTRM0042 WHERE COMPANY_ID in (" + COMP_ID + ") AND STR_GR_ID IN (" + CC_SUB_GRP + ")) ";
                 }
                 if (PROD_GRP != "")
                 {

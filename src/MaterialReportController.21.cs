@@ -359,7 +359,7 @@ namespace MP_RPT_API.Controllers
                 if (mReportOnBasis == "G") mSql = mSql + " AND B.TRN_GS_CAT='G' ";
                 else if (mReportOnBasis == "S") mSql = mSql + " AND B.TRN_GS_CAT='S' ";
                 if (mParent != "" && mParent != null) mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id='" + mCompId + "' and cost_gr_id in (" + fnSqlLiteralList(mParent) + ")) ";
-                if (mGroup != "" && mGroup != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + mCompId + "' and str_gr_id= " + fnSqlLiteralList(mGroup) + ") ";
+                if (mGroup != "" && mGroup != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + mCompId + "' and str_gr_id in (" + fnSqlLiteralList(mGroup) + ")) ";
                 if (mProdGroupMajor != "" && mProdGroupMajor != null) mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + mCompId + "' and maj_grp_id in (" + fnSqlLiteralList(mProdGroupMajor) + ") ) ";
                 if (mProdGroup != "" && mProdGroup != null) mSql = mSql + " and E.prod_gr_id in (" + fnSqlLiteralList(mProdGroup) + ") ";
                 if (mProdSubgroup != "" && mProdSubgroup != null) mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlLiteralList(mProdSubgroup) + ") ";

@@ -61,7 +61,7 @@ namespace MP_RPT_API.Controllers
                 if (BASIS == "G") mSql += " AND B.TRN_GS_CAT='G' ";
                 else if (BASIS == "S") mSql += " AND B.TRN_GS_CAT='S' ";
                 if (PARENT != "" && PARENT != null) mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id='" + COMPID + "' and cost_gr_id in (" + fnCcConsSqlList(PARENT) + ")) ";
-                if (GROUP != "" && GROUP != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id= " + fnCcConsSqlList(GROUP) + ") ";
+                if (GROUP != "" && GROUP != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id in (" + fnCcConsSqlList(GROUP) + ")) ";
                 if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null) mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + COMPID + "' and maj_grp_id in (" + fnCcConsSqlList(PROD_MAJ_GROUP) + ") ) ";
                 if (PROD_GROUP != "" && PROD_GROUP != null) mSql = mSql + " and E.prod_gr_id in (" + fnCcConsSqlList(PROD_GROUP) + ") ";
                 if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null) mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnCcConsSqlList(PROD_SUB_GROUP) + ") ";
@@ -225,7 +225,7 @@ namespace MP_RPT_API.Controllers
                 if (BASIS == "G") mSql += " AND B.TRN_GS_CAT='G' ";
                 else if (BASIS == "S") mSql += " AND B.TRN_GS_CAT='S' ";
                 if (PARENT != "" && PARENT != null) mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id='" + COMPID + "' and cost_gr_id in (" + fnCcConsSqlList(PARENT) + ")) ";
-                if (GROUP != "" && GROUP != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id= " + fnCcConsSqlList(GROUP) + ") ";
+                if (GROUP != "" && GROUP != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id in (" + fnCcConsSqlList(GROUP) + ")) ";
                 if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null) mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + COMPID + "' and maj_grp_id in (" + fnCcConsSqlList(PROD_MAJ_GROUP) + ") ) ";
                 if (PROD_GROUP != "" && PROD_GROUP != null) mSql = mSql + " and E.prod_gr_id in (" + fnCcConsSqlList(PROD_GROUP) + ") ";
                 if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null) mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnCcConsSqlList(PROD_SUB_GROUP) + ") ";

@@ -114,11 +114,8 @@ namespace MP_RPT_API.Controllers
 
                 if (PARENT != "" && PARENT != null)
                     mSql += " and a.cost_id in (select store_id from str_store where company_id='" + COMPID + "' and cost_gr_id in (" + fnSqlValueList(PARENT) + ")) ";
-                // This filter uses "=" instead of "in", so it only works when GROUP holds exactly
-                // one value. A list with more than one item makes the subquery compare against a
-                // list and the query fails.
                 if (GROUP != "" && GROUP != null)
-                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id= " + fnSqlValueList(GROUP) + ") ";
+                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id in (" + fnSqlValueList(GROUP) + ")) ";
                 if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null)
                     mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + COMPID + "' and maj_grp_id in (" + fnSqlValueList(PROD_MAJ_GROUP) + ") ) ";
                 if (PROD_GROUP != "" && PROD_GROUP != null)
@@ -339,7 +336,7 @@ namespace MP_RPT_API.Controllers
                 if (PARENT != "" && PARENT != null)
                     mSql += " and a.cost_id in (select store_id from str_store where company_id='" + COMPID + "' and cost_gr_id in (" + fnSqlValueList(PARENT) + ")) ";
                 if (GROUP != "" && GROUP != null)
-                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id= " + fnSqlValueList(GROUP) + ") ";
+                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id in (" + fnSqlValueList(GROUP) + ")) ";
                 if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null)
                     mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + COMPID + "' and maj_grp_id in (" + fnSqlValueList(PROD_MAJ_GROUP) + ") ) ";
                 if (PROD_GROUP != "" && PROD_GROUP != null)

@@ -118,9 +118,8 @@ namespace MP_RPT_API.Controllers
                 if (PARENT != "" && PARENT != null)
                     mSql += " and a.cost_id in (select store_id from str_store where company_id='" + COMPID + "' and cost_gr_id in (" + PARENT + ")) ";
 
-                // This compares with "=", so it expects a single value rather than a list.
                 if (GROUP != "" && GROUP != null)
-                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id= " + GROUP + ") ";
+                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id in (" + GROUP + ")) ";
 
                 if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null)
                     mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + COMPID + "' and maj_grp_id in (" + PROD_MAJ_GROUP + ") ) ";
@@ -377,7 +376,7 @@ namespace MP_RPT_API.Controllers
                     mSql += " and a.cost_id in (select store_id from str_store where company_id='" + COMPID + "' and cost_gr_id in (" + PARENT + ")) ";
 
                 if (GROUP != "" && GROUP != null)
-                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id= " + GROUP + ") ";
+                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id in (" + GROUP + ")) ";
 
                 if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null)
                     mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + COMPID + "' and maj_grp_id in (" + PROD_MAJ_GROUP + ") ) ";

@@ -88,7 +88,7 @@ namespace MP_RPT_API.Controllers
                     mSql += " and a.cost_id in (select store_id from str_store where company_id IN (" + fnSqlList(xComp_Id, true) + ") and cost_gr_id in (" + fnSqlList(xParent, false) + ")) ";
 
                 if (xGroup != "" && xGroup != null)
-                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + fnSqlList(xComp_Id, true) + ") and str_gr_id= " + fnSqlList(xGroup, false) + ") ";
+                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + fnSqlList(xComp_Id, true) + ") and str_gr_id in (" + fnSqlList(xGroup, false) + ")) ";
 
                 if (xProd_Maj_Group != "" && xProd_Maj_Group != null)
                     mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id IN (" + fnSqlList(xComp_Id, true) + ") and maj_grp_id in (" + fnSqlList(xProd_Maj_Group, false) + ") ) ";
@@ -248,7 +248,7 @@ namespace MP_RPT_API.Controllers
                 mSql += " and a.cost_id in (select store_id from str_store where company_id IN (" + fnSqlList(xComp_Id, true) + ") and cost_gr_id in (" + fnSqlList(xParent, false) + ")) ";
 
             if (xGroup != "" && xGroup != null)
-                mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + fnSqlList(xComp_Id, true) + ") and str_gr_id= " + fnSqlList(xGroup, false) + ") ";
+                mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + fnSqlList(xComp_Id, true) + ") and str_gr_id in (" + fnSqlList(xGroup, false) + ")) ";
 
             if (xProd_Maj_Group != "" && xProd_Maj_Group != null)
                 mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id IN (" + fnSqlList(xComp_Id, true) + ") and maj_grp_id in (" + fnSqlList(xProd_Maj_Group, false) + ") ) ";

@@ -81,9 +81,7 @@ namespace MP_RPT_API.Controllers
 
                 if (PARENT != "" && PARENT != null) mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id IN (" + sCompIds + ") and cost_gr_id in (" + fnSqlLiteralListNormalized(PARENT) + ")) ";
 
-                // Unlike the other filters, this one compares with "=", so GROUP must hold exactly
-                // one literal. A list of two gives invalid SQL, which is logged, not returned.
-                if (GROUP != "" && GROUP != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + sCompIds + ") and str_gr_id= " + fnSqlLiteralListNormalized(GROUP) + ") ";
+                if (GROUP != "" && GROUP != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + sCompIds + ") and str_gr_id in (" + fnSqlLiteralListNormalized(GROUP) + ")) ";
                 if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null) mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id IN (" + sCompIds + ") and maj_grp_id in (" + fnSqlLiteralListNormalized(PROD_MAJ_GROUP) + ") ) ";
                 if (PROD_GROUP != "" && PROD_GROUP != null) mSql = mSql + " and E.prod_gr_id in (" + fnSqlLiteralListNormalized(PROD_GROUP) + ") ";
                 // A sub-group is matched as the sub-group id and the group id joined by '-', so
@@ -295,7 +293,7 @@ namespace MP_RPT_API.Controllers
                     mSql = mSql + " AND B.TRN_GS_CAT='S' ";
 
                 if (PARENT != "" && PARENT != null) mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id IN (" + sCompIds + ") and cost_gr_id in (" + fnSqlLiteralListNormalized(PARENT) + ")) ";
-                if (GROUP != "" && GROUP != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + sCompIds + ") and str_gr_id= " + fnSqlLiteralListNormalized(GROUP) + ") ";
+                if (GROUP != "" && GROUP != null) mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + sCompIds + ") and str_gr_id in (" + fnSqlLiteralListNormalized(GROUP) + ")) ";
                 if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null) mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id IN (" + sCompIds + ") and maj_grp_id in (" + fnSqlLiteralListNormalized(PROD_MAJ_GROUP) + ") ) ";
                 if (PROD_GROUP != "" && PROD_GROUP != null) mSql = mSql + " and E.prod_gr_id in (" + fnSqlLiteralListNormalized(PROD_GROUP) + ") ";
                 if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null) mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlLiteralListNormalized(PROD_SUB_GROUP) + ") ";

@@ -90,7 +90,7 @@ namespace MP_RPT_API.Controllers
 
                 if (GROUP != "" && GROUP != null)
                 {
-                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id= " + fnSqlQuotedInList(GROUP) + ") ";
+                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id in (" + fnSqlQuotedInList(GROUP) + ")) ";
                 }
 
                 if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null)
@@ -383,7 +383,7 @@ namespace MP_RPT_API.Controllers
 
                 if (GROUP != "" && GROUP != null)
                 {
-                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id= " + fnSqlQuotedInList(GROUP) + ") ";
+                    mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id in (" + fnSqlQuotedInList(GROUP) + ")) ";
                 }
 
                 if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null)

@@ -83,7 +83,7 @@ namespace MP_RPT_API.Controllers
                     mSql += " and a.cost_id in (select store_id from str_store where company_id='" + strCompId + "' and cost_gr_id in (" + fnSqlValueListNoCase(strPrntCC) + ")) ";
 
                 if (strSource != "" && strSource != null)
-                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + strCompId + "' and str_gr_id= " + fnSqlValueListNoCase(strSource) + ") ";
+                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + strCompId + "' and str_gr_id in (" + fnSqlValueListNoCase(strSource) + ")) ";
 
                 if (strMajGrp != "" && strMajGrp != null)
                     mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + strCompId + "' and maj_grp_id in (" + fnSqlValueListNoCase(strMajGrp) + ") ) ";
@@ -314,7 +314,7 @@ namespace MP_RPT_API.Controllers
                     mSql += " and a.cost_id in (select store_id from str_store where company_id='" + strCompId + "' and cost_gr_id in (" + fnSqlValueListNoCase(strPrntCC) + ")) ";
 
                 if (strSource != "" && strSource != null)
-                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + strCompId + "' and str_gr_id= " + fnSqlValueListNoCase(strSource) + ") ";
+                    mSql += " and a.cost_id in (select store_id from aastrm0042 where company_id='" + strCompId + "' and str_gr_id in (" + fnSqlValueListNoCase(strSource) + ")) ";
 
                 if (strMajGrp != "" && strMajGrp != null)
                     mSql += " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + strCompId + "' and maj_grp_id in (" + fnSqlValueListNoCase(strMajGrp) + ") ) ";
