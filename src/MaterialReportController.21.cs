@@ -107,7 +107,7 @@ namespace MP_RPT_API.Controllers
                 if (mToCCStore != "") mSql = mSql + "and b.cost_id in (" + fnSqlLiteralList(mToCCStore) + ") ";
                 if (mCostGroup != "")
                 {
-                    mSql = mSql + "and b.cost_id in (select store_id from aastrm0042 where company_id='" + mCompId + "' and str_gr_id= " + fnSqlLiteralList(mCostGroup) + ") ";
+                    mSql = mSql + "and b.cost_id in (select store_id from aastrm0042 where company_id='" + mCompId + "' and str_gr_id in (" + fnSqlLiteralList(mCostGroup) + ")) ";
                 }
 
                 if (mCostParent != "")

@@ -357,6 +357,7 @@ INSERT INTO STR_STORE_PROD_GROUP (COMPANY_ID, STORE_ID, APPL_PROD_GR_ID) VALUES 
     [InlineData("ProdGroup", "'PG2'", "MR/2:P3")]
     [InlineData("SubGroup", "'SG1-PG1'", "MR/1:P1,P2")]
     [InlineData("Department", "'D2'", "MR/1:P1,P2")]
+    [InlineData("CCGroup", "'RG1','RG9'", "MR/2:P3")]
     public void RequestStatusFilters(string key, string value, string expected)
     {
         string co = RequestData();
