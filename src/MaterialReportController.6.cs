@@ -309,7 +309,7 @@ namespace MP_RPT_API.Controllers
                     }
                     if (SortBy == "1")
                     {
-                        MPSql = MPSql + "PG.PROD_GR_NM,CPRODNM,STORE_NM ";
+                        MPSql = MPSql + " PG.PROD_GR_NM,CPRODNM,STORE_NM ";
                     }
                 }
 
@@ -817,6 +817,7 @@ namespace MP_RPT_API.Controllers
                             dRow["SQTY"] = dtrow["SQTY"];
                             dRow["RQ"] = dtrow["RQ"];
                             dRow["RTQ"] = dtrow["RTQ"];
+                            dRow["SIQ"] = dtrow["SIQ"];
                             dRow["TOTAL_RECP_QTY"] = dtrow["TOTAL_RECP_QTY"];
                             dRow["IQ"] = dtrow["IQ"];
                             dRow["ITQ"] = dtrow["ITQ"];
@@ -949,6 +950,7 @@ namespace MP_RPT_API.Controllers
                             dRow["SQTY"] = dtrow["SQTY"];
                             dRow["RQ"] = dtrow["RQ"];
                             dRow["RTQ"] = dtrow["RTQ"];
+                            dRow["SIQ"] = dtrow["SIQ"];
                             dRow["TOTAL_RECP_QTY"] = dtrow["TOTAL_RECP_QTY"];
                             dRow["IQ"] = dtrow["IQ"];
                             dRow["ITQ"] = dtrow["ITQ"];
@@ -1085,6 +1087,7 @@ namespace MP_RPT_API.Controllers
                             dRow["SQTY"] = dtrow["SQTY"];
                             dRow["RQ"] = dtrow["RQ"];
                             dRow["RTQ"] = dtrow["RTQ"];
+                            dRow["SIQ"] = dtrow["SIQ"];
                             dRow["TOTAL_RECP_QTY"] = dtrow["TOTAL_RECP_QTY"];
                             dRow["IQ"] = dtrow["IQ"];
                             dRow["ITQ"] = dtrow["ITQ"];
@@ -1240,6 +1243,7 @@ namespace MP_RPT_API.Controllers
                             dRow["SQTY"] = dtrow["SQTY"];
                             dRow["RQ"] = dtrow["RQ"];
                             dRow["RTQ"] = dtrow["RTQ"];
+                            dRow["SIQ"] = dtrow["SIQ"];
                             dRow["TOTAL_RECP_QTY"] = dtrow["TOTAL_RECP_QTY"];
                             dRow["IQ"] = dtrow["IQ"];
                             dRow["ITQ"] = dtrow["ITQ"];
