@@ -181,7 +181,7 @@ namespace MP_RPT_API.Controllers
                     {
                         mpqueryseelction = mpqueryseelction + " AND A.STORE_ID IN ( " + mpstore.Trim() + ")";
                     }
-                    mpqueryseelction = mpqueryseelction + " WHERE  A.RECPT_ISSUE_IND IN ('Q','I','R','J') AND CAST(A.DN_STOCK_POST_DT AS DATE) BETWEEN '" + mFromDate.Trim() + "' AND '" + mToDate + "' ";
+                    mpqueryseelction = mpqueryseelction + " WHERE  A.COMPANY_ID='" + compId.Trim() + "' AND A.RECPT_ISSUE_IND IN ('Q','I','R','J') AND CAST(A.DN_STOCK_POST_DT AS DATE) BETWEEN '" + mFromDate.Trim() + "' AND '" + mToDate + "' ";
                     if (mpProd_ID != "")
                     {
                         mpqueryseelction = mpqueryseelction + " AND a.PROD_ID='" + mpProd_ID.Trim() + "'";
@@ -243,7 +243,7 @@ namespace MP_RPT_API.Controllers
                     {
                         this.MPSql = this.MPSql + "";
                     }
-                    if (mpGroupBy != "")
+                    if (mpGroupBy != "" && mpSortBy != "1")
                     {
                         this.MPSql = this.MPSql + " order by MG.MAJ_GRP_NM,PG.PROD_GR_NM,SG.PROD_SUB_GR_NM,STORE_NM,CPRODNM";
                     }
@@ -405,7 +405,7 @@ namespace MP_RPT_API.Controllers
                                     }
                                     _row["SAVGRATE"] = Savgrate;
                                 }
-                                else if (dstablestockinfo.Rows[j2]["RECPT_ISSUE_IND"].ToString().Trim() == "Q" || dstablestockinfo.Rows[j2]["RECPT_ISSUE_IND"].ToString().Trim() == "I")
+                                else if (dstablestockinfo.Rows[j2]["RECPT_ISSUE_IND"].ToString().Trim() == "J" || dstablestockinfo.Rows[j2]["RECPT_ISSUE_IND"].ToString().Trim() == "I")
                                 {
                                    iqtysum = Convert.ToDouble(dstablestockinfo.Rows[j2]["QTY"].ToString().Trim() != "" ? dstablestockinfo.Rows[j2]["QTY"] : "0");
                                     _row["ISSUE_QTY"] = iqtysum;
@@ -438,13 +438,13 @@ namespace MP_RPT_API.Controllers
                                 mTTVAL1 = Convert.ToDouble(dsquery.Rows[TTVALIDX]["CQTY"].ToString());
 
                                 _row = dsTemp.NewRow();
-                                _row["SQTY"] = Stockvalue;
+                                _row["SQTY"] = mvarqty;
                                
                                 _row["PROD_ID"] = dt.Rows[i]["PROD_ID"].ToString();
                                 _row["PRODNM"] = dt.Rows[i]["CPRODNM"].ToString();
                                 _row["PARTICULARS"] = ClosingStock;
                                
-                                _row["SVAL"] = alformulavalue;
+                                _row["SVAL"] = opsvalsum;
                                 dsTemp.Rows.Add(_row);
                                 TTVALIDX++;
 
