@@ -307,7 +307,7 @@ namespace MP_RPT_API.Controllers
 
                 if (Prod_Group1 != "" && Prod_Group1 != null)
                 {
-                    MPSql = MPSql + @" AND MG.MAJ_GRP_ID IN (SELECT PROD_GR_ID FROM MST_PROD_GROUP WHERE COMPANY_ID  in (" + company + @") AND MAJ_GRP_ID IN (" + Prod_Group1 + @") ) ";
+                    MPSql = MPSql + @" AND PG.PROD_GR_ID IN (SELECT PROD_GR_ID FROM MST_PROD_GROUP WHERE COMPANY_ID  in (" + company + @") AND MAJ_GRP_ID IN (" + Prod_Group1 + @") ) ";
                 }
                 if (Prod_Group2 != "" && Prod_Group2 != null)
                     MPSql = MPSql + " AND PG.PROD_GR_ID IN (" + Prod_Group2 + ") ";
