@@ -271,7 +271,7 @@ namespace MP_RPT_API.Controllers
                 MPSql = MPSql + " INNER JOIN STR_STORE C ON C.COMPANY_ID=A.COMPANY_ID AND C.STORE_ID=A.STORE_ID   ";
                 MPSql = MPSql + " INNER JOIN MST_COMPANY C1 ON C1.COMPANY_ID=A.COMPANY_ID ";
                 // The store group table is joined only so the filter below can use its group id.
-                MPSql = MPSql + " left outer JOIN  AASTRM0042 SG ON SG.COMPANY_ID=A.COMPANY_ID AND SG.STORE_ID=C.STORE_ID  ";
+                if (STORE_ID != "") MPSql = MPSql + " left outer JOIN  AASTRM0042 SG ON SG.COMPANY_ID=A.COMPANY_ID AND SG.STORE_ID=C.STORE_ID  ";
                 MPSql = MPSql + " WHERE  A.COMPANY_ID in(" + COMP_ID.Trim() + ")";
                 if (STORE_ID != "")
                 {
@@ -378,8 +378,7 @@ namespace MP_RPT_API.Controllers
             /********** Declare Variable  Name Part End Here  **************/
             try
             {
-                // COMPID goes in as a single quoted literal and is not split on commas. For
-                // example, "C1,C2" is matched as one id.
+                // COMPID is one id or a list sent as C1','C2, as GET_STOCKVALUE takes it.
                 if (DIND == "1") // general
                 {
                     mSql = "SELECT MAX(C1.COMPANY_NM) AS COMPANY_NM ,C1.COMPANY_ID,C.STORE_ID, MAX(C.STORE_NM) AS STORE_NM,SUM(K1.SVAL) AS STOCK_VAL,SUM(K1.SVAL) ";
@@ -395,7 +394,6 @@ namespace MP_RPT_API.Controllers
                     mSql = mSql + " INNER JOIN MST_PROD PR ON PR.COMPANY_ID=A.COMPANY_ID AND PR.PROD_ID=A.PROD_ID  ";
                     mSql = mSql + " INNER JOIN STR_STORE_PROD_GROUP APG ON APG.COMPANY_ID=C.COMPANY_ID AND APG.STORE_ID=C.STORE_ID AND APG.APPL_PROD_GR_ID=PR.PROD_GR_ID ";
                     mSql = mSql + " INNER JOIN MST_PROD_GROUP PG ON PG.COMPANY_ID=APG.COMPANY_ID AND PG.PROD_GR_ID=APG.APPL_PROD_GR_ID ";
-                    mSql = mSql + " LEFT JOIN  AASTRM0042 SG ON SG.COMPANY_ID=A.COMPANY_ID AND SG.STORE_ID=C.STORE_ID ";
                     if (GROUP_BY == "3")
                         mSql += " INNER JOIN AAMSTM0061 MG ON MG.COMPANY_ID=PG.COMPANY_ID AND MG.MAJ_GRP_ID=PG.MAJ_GRP_ID";
                     // The function is applied once per stock row, with the date quoted and its
@@ -406,9 +404,9 @@ namespace MP_RPT_API.Controllers
                     // the headers picked out below. HAVING filters on the current STOCK_VAL, even
                     // in the dated branch.
                     if (GROUP_BY == "3")
-                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + COMPID.Replace("'", "''") + "')  GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,MG.MAJ_GRP_ID),(MG.MAJ_GRP_ID),(MG.company_id,MG.MAJ_GRP_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(A.STOCK_VAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(MAJ_GRP_NM),MG.MAJ_GRP_ID";
+                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + fnSqlInListBody(COMPID) + "')  GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,MG.MAJ_GRP_ID),(MG.MAJ_GRP_ID),(MG.company_id,MG.MAJ_GRP_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(A.STOCK_VAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(MAJ_GRP_NM),MG.MAJ_GRP_ID";
                     else
-                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + COMPID.Replace("'", "''") + "')   GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,PG.PROD_GR_ID),(PG.PROD_GR_ID),(pg.company_id,PG.PROD_GR_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(A.STOCK_VAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(PROD_GR_NM),PG.PROD_GR_ID";
+                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + fnSqlInListBody(COMPID) + "')   GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,PG.PROD_GR_ID),(PG.PROD_GR_ID),(pg.company_id,PG.PROD_GR_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(A.STOCK_VAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(PROD_GR_NM),PG.PROD_GR_ID";
 
                 }
                 else //STORE WISE
@@ -424,13 +422,12 @@ namespace MP_RPT_API.Controllers
                     mSql = mSql + " INNER JOIN MST_PROD PR ON PR.COMPANY_ID=A.COMPANY_ID AND PR.PROD_ID=A.PROD_ID  ";
                     mSql = mSql + " INNER JOIN STR_STORE_PROD_GROUP APG ON APG.COMPANY_ID=C.COMPANY_ID AND APG.STORE_ID=C.STORE_ID AND APG.APPL_PROD_GR_ID=PR.PROD_GR_ID ";
                     mSql = mSql + " INNER JOIN MST_PROD_GROUP PG ON PG.COMPANY_ID=APG.COMPANY_ID AND PG.PROD_GR_ID=APG.APPL_PROD_GR_ID ";
-                    mSql = mSql + " LEFT JOIN  AASTRM0042 SG ON SG.COMPANY_ID=A.COMPANY_ID AND SG.STORE_ID=C.STORE_ID  ";
                     if (GROUP_BY == "3")
                         mSql += " INNER JOIN AAMSTM0061 MG ON MG.COMPANY_ID=PG.COMPANY_ID AND MG.MAJ_GRP_ID=PG.MAJ_GRP_ID";
                     if (GROUP_BY == "3")
-                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + COMPID.Replace("'", "''") + "')  GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,MG.MAJ_GRP_ID),(MG.MAJ_GRP_ID),(MG.company_id,MG.MAJ_GRP_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(A.STOCK_VAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(MAJ_GRP_NM),MG.MAJ_GRP_ID";
+                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + fnSqlInListBody(COMPID) + "')  GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,MG.MAJ_GRP_ID),(MG.MAJ_GRP_ID),(MG.company_id,MG.MAJ_GRP_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(A.STOCK_VAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(MAJ_GRP_NM),MG.MAJ_GRP_ID";
                     else
-                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + COMPID.Replace("'", "''") + "')   GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,PG.PROD_GR_ID),(PG.PROD_GR_ID),(pg.company_id,PG.PROD_GR_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(A.STOCK_VAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(PROD_GR_NM),PG.PROD_GR_ID";
+                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + fnSqlInListBody(COMPID) + "')   GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,PG.PROD_GR_ID),(PG.PROD_GR_ID),(pg.company_id,PG.PROD_GR_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(A.STOCK_VAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(PROD_GR_NM),PG.PROD_GR_ID";
                 }
                 DataTable DT = objCon.GetDatatable(mSql);
                 DataTable GridData = new DataTable();
