@@ -216,10 +216,6 @@ namespace MP_RPT_API.Controllers
 
                 // compId is concatenated without fnSqlQuote here and in the later WHERE clauses.
                 MPSql = MPSql + " WHERE A.COMPANY_ID='" + compId.Trim() + "' ";
-                if (ddlGroupCCStore != "")
-                {
-                    MPSql = MPSql + "AND A.COST_GR_ID ='" + fnSqlQuote(ddlGroupCCStore) + "' ";
-                }
                 if (chkprod != "")
                 {
                     MPSql = MPSql + " AND K1.PROD_ID='" + fnSqlQuote(chkprod.Trim()) + "'";
