@@ -182,7 +182,7 @@ namespace MP_RPT_API.Controllers
                 }
                 if (CC_SUB_GRP != "")
                 {
-                    MPSql = MPSql + " AND A.COST_ID IN (SELECT STORE_ID FROM AASTRM0042 WHERE COMPANY_ID in (" + COMP_ID + ") AND STR_GR_ID= " + CC_SUB_GRP + ") ";
+                    MPSql = MPSql + " AND A.COST_ID IN (SELECT STORE_ID FROM AASTRM0042 WHERE COMPANY_ID in (" + COMP_ID + ") AND STR_GR_ID IN (" + CC_SUB_GRP + ")) ";
                 }
                 if (PROD_GRP != "")
                 {
@@ -196,7 +196,7 @@ namespace MP_RPT_API.Controllers
                 {
                     MPSql = MPSql + "AND A.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID  in(" + COMP_ID + ") AND DEPART_ID IN (" + DEPARTMENT + "))";
                 }
-                MPSql = MPSql + "  GROUP BY INP_ITEM_CAT, A.COST_ID, CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN A.PROD_ID WHEN 2 THEN A.PROD_CAT_ID END " +
+                MPSql = MPSql + "  GROUP BY A.COMPANY_ID, INP_ITEM_CAT, A.COST_ID, CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN A.PROD_ID WHEN 2 THEN A.PROD_CAT_ID END " +
                     " ORDER BY COMPANY_NM,INPITEMMCAT,ITEMNAME,PRODID,CCSTORE";
 
 
@@ -483,7 +483,7 @@ namespace MP_RPT_API.Controllers
                 {
                     MPSql = MPSql + "AND A.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID in(" + COMP_ID + ") AND DEPART_ID IN (" + DEPARTMENT + "))";
                 }
-                MPSql = MPSql + "  GROUP BY INP_ITEM_CAT, CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN A.PROD_ID WHEN 2 THEN A.PROD_CAT_ID END " +
+                MPSql = MPSql + "  GROUP BY A.COMPANY_ID, INP_ITEM_CAT, CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN A.PROD_ID WHEN 2 THEN A.PROD_CAT_ID END " +
                     " ORDER BY COMPANY_NM,INPITEMMCAT,ITEMNAME,PRODID";
 
 
