@@ -309,7 +309,7 @@ class Rewriter
     static readonly HashSet<string> OrderEnd = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     { "OFFSET", "FOR", "OPTION", "ROWS", "RANGE", "UNION", "EXCEPT", "INTERSECT" };
 
-    static Tok Nulls(List<Node> o) => Raw(LastSig(o) is Tok d && d.Is("DESC") ? " NULLS LAST" : " NULLS FIRST");
+    static Tok Nulls(List<Node> o) => Raw(LastSig(o) is Tok d && d.Is("DESC") ? " NULLS LAST " : " NULLS FIRST ");
 
     Grp Group(Grp g)
     {
