@@ -72,7 +72,8 @@ INSERT INTO AAMSTM0654 (GRP_ID, UR_ID) VALUES ('{grp}', '{user}');");
 INSERT INTO STR_PRIVLD (COMPANY_ID, USER_ID, APPL_STORE_ID) VALUES ('{co}', 'U1', 'S1'), ('{co}', 'U1', 'CC1');
 INSERT INTO MST_USER (USER_ID, COMPANY_ID, ACTIVE_ID, E1) VALUES ('U2', '{co}', 1, 'User Two'), ('U3', '{co}', 5, 'User Three');");
         Assert.Equal("S1=Main Store", Pairs(Post(co, "GET_STOREIDS")));
-        Assert.Equal("U1=User One;U2=User Two", Pairs(Post(co, "GET_USER"), "UserId", "UserNm"));
+        // The user list has no ORDER BY.
+        Assert.Equal("U1=User One;U2=User Two", string.Join(";", Pairs(Post(co, "GET_USER"), "UserId", "UserNm").Split(';').Order()));
     }
 
     [Fact]
