@@ -593,7 +593,8 @@ namespace MP_RPT_API.Controllers
                         DR["COMAPNYDEC"] = Deci;
                         DT.Rows.Add(DR);
                         DR = DT.NewRow();
-                        DR["SVAL"] = GSVAL;
+                        if (Type == "5")
+                            DR["REORDERSVAL"] = GSVAL; if (Type != "5") DR["SVAL"] = GSVAL;
                         DR["CPRODNM"] = "Gr.Total";
                         DT.Rows.Add(DR);
                     }
@@ -690,7 +691,8 @@ namespace MP_RPT_API.Controllers
                         DR["COMAPNYDEC"] = Deci;
                         DT.Rows.Add(DR);
                         DR = DT.NewRow();
-                        DR["SVAL"] = GSVAL;
+                        if (Type == "5")
+                            DR["REORDERSVAL"] = GSVAL; if (Type != "5") DR["SVAL"] = GSVAL;
                         DR["CPRODNM"] = "Gr.Total";
                         DT.Rows.Add(DR);
                     }

@@ -143,6 +143,10 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
             ("ddlnegativeStock", "0"), ("ddlStoreCC", "S1"), ("ddlDecimalsBaseUnits", "1"), ("ddlReorderItems", "2"));
         Assert.Equal(new[] { "P1|1.5|1|Nos|6|FAST|2|-0.5|5|3.5|red|180", "|||||||||||180" }, Lines(rows.AsArray(), "PROD_ID", "SQTY",
             "SQTYSTR1", "BUOM", "SQTYSTR2", "REORDERGROUP", "REORDERLVL", "REORDERDIFF", "MAXQTY", "ORDERQTY", "COLRE", "REORDERSVAL"));
+        // By major group (2) and by product group (3), the group and grand totals are reorder values too.
+        foreach (string groupBy in new[] { "2", "3" })
+            Assert.Equal(new[] { "P1|180", "|180", "|180" }, Lines(Post("GET_STOCK_SUMMARY_GRID", ("FrmDate", "31/01/2024"), ("ddlReportType", "5"),
+                ("ddlGroupBy", groupBy), ("ddlnegativeStock", "0"), ("ddlStoreCC", "S1"), ("ddlReorderItems", "2")).AsArray(), "PROD_ID", "REORDERSVAL"));
     }
 
     // ---- Stock ledger summary: GET_STOCK_LEDGERSUMMARY_GRID (10/01 to 31/01) ----
