@@ -162,6 +162,7 @@ namespace MP_RPT_API.Controllers
                 if (prodSubGrpId != "")
                     MPSql = MPSql + " AND  SG.PROD_SUB_GR_ID IN (" + prodSubGrpId.Trim() + ")";
                 if (MajorGrpId != "") MPSql = MPSql + " AND  MG.MAJ_GRP_ID IN (" + MajorGrpId.Trim() + ")";
+                if (MajorGrpBy != "") MPSql = MPSql + " AND  MG.MAJ_GRP_ID IN (" + MajorGrpBy.Trim() + ")";
 
                 if (ParentCC != "")
                 {
@@ -210,7 +211,7 @@ namespace MP_RPT_API.Controllers
 
 
                 #region MultiNew
-                if (StoreValue1.Trim() != "")
+                if (StoreValue1.Trim() != "" && StoreValue1.Trim() != "ALL")
                 {
                     MPSql = " WITH CTE1  AS(SELECT K1.COMPANY_ID,K1.STORE_ID,A.STORE_NM,K1.PROD_ID,K1.SQTY,K1.SVAL,K1.SAVGRATE,K1.CQTY,K1.CVAL,K1.CAVGRATE " +
                        " FROM  STR_STORE A CROSS APPLY STR_FN_DTSTOCKINFO_B('" + compId.Trim() + "','" + mFDt + "','0','1',A.STORE_ID,NULL,NULL)" +

@@ -164,6 +164,11 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
             "Apple Juice|Main Store|4|80|||||||4|80||", "Almond Flakes|Main Store|2|30|||||||2|30||", "Gr.Total|||720||||||||616|156|260"
         }, Lines(rows.AsArray(), "CPRODNM", "STORE_NM", "SQTY", "SVAL", "RQ", "SIQ", "IQ", "ITQ", "SOQ", "TOTALISSUED", "C_QTY", "C_VAL",
             "TOTALRECEIPTS", "TOTAL"));
+        // ddlStoreCC1 "ALL" is every store, and ddlGroupByMajore alone keeps its major group (MG2: P3).
+        foreach (var (key, value, expected) in new[] { ("ddlStoreCC1", "ALL", "P1:60,P1:180,P2:66,P3:200,P3:80,P4:30,Gr.Total:616"),
+            ("ddlGroupByMajore", "MG2", "P3:200,P3:80,Gr.Total:280") })
+            Assert.Equal(expected, Seq(Post("GET_STOCK_LEDGERSUMMARY_GRID", ("FrmDate", "10/01/2024"), ("ToDate", "31/01/2024"), ("ddlGroupBy", "1"),
+                ("ddlSortBy", "1"), ("TotalAmount", "2"), (key, value)), "PROD_ID", "CPRODNM", "C_VAL"));
     }
 
     [Theory]
