@@ -535,15 +535,19 @@ namespace MP_RPT_API.Controllers
                         productprev = progrpprev;
 
                     }
-                    // In mode 1, the trailing group total is written, but no closing
-                    // "Property.Total" row is, so the last company's property subtotal does not
-                    // appear.
                     if (din.Rows.Count > 0)
                     {
                         inrow = din.NewRow();
                         inrow["CUOM"] = "Prod.Grp.Total";
                         inrow["SVAL"] = totsvalgrp;
                         din.Rows.Add(inrow);
+                        if (propertygroup == "1")
+                        {
+                            inrow = din.NewRow();
+                            inrow["CUOM"] = "Property.Total";
+                            inrow["SVAL"] = totsvalcom;
+                            din.Rows.Add(inrow);
+                        }
 
                         inrow = din.NewRow();
                         inrow["CUOM"] = "Gr.Total";
