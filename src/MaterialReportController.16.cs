@@ -401,12 +401,11 @@ namespace MP_RPT_API.Controllers
                     mSql = mSql + " CROSS APPLY STR_FN_DTSTOCKINFO_B (A.COMPANY_ID,'" + SDATE.Replace("'", "''") + "','999999',NULL,A.STORE_ID,NULL,A.PROD_ID) K1 ";
                     // Among the grouping sets, the set holding only the group id yields one row
                     // per group with COMPANY_ID, STORE_ID and PG_COMP_ID all NULL. Those rows are
-                    // the headers picked out below. HAVING filters on the current STOCK_VAL, even
-                    // in the dated branch.
+                    // the headers picked out below. HAVING filters on the dated value.
                     if (GROUP_BY == "3")
-                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + fnSqlInListBody(COMPID) + "')  GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,MG.MAJ_GRP_ID),(MG.MAJ_GRP_ID),(MG.company_id,MG.MAJ_GRP_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(A.STOCK_VAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(MAJ_GRP_NM),MG.MAJ_GRP_ID";
+                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + fnSqlInListBody(COMPID) + "')  GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,MG.MAJ_GRP_ID),(MG.MAJ_GRP_ID),(MG.company_id,MG.MAJ_GRP_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(K1.SVAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(MAJ_GRP_NM),MG.MAJ_GRP_ID";
                     else
-                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + fnSqlInListBody(COMPID) + "')   GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,PG.PROD_GR_ID),(PG.PROD_GR_ID),(pg.company_id,PG.PROD_GR_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(A.STOCK_VAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(PROD_GR_NM),PG.PROD_GR_ID";
+                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + fnSqlInListBody(COMPID) + "')   GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,PG.PROD_GR_ID),(PG.PROD_GR_ID),(pg.company_id,PG.PROD_GR_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(K1.SVAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(PROD_GR_NM),PG.PROD_GR_ID";
 
                 }
                 else //STORE WISE

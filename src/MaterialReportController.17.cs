@@ -47,12 +47,12 @@ namespace MP_RPT_API.Controllers
                     // complete an IN list. For example, 01','02 becomes IN('01','02').
                     if (GROUPBY == "3") mSql = mSql + " WHERE  A.COMPANY_ID in('" + COMPANY_ID + "')  GROUP BY grouping " +
                         " SETS((C1.COMPANY_ID, C.STORE_ID ,MG.MAJ_GRP_ID),(MG.MAJ_GRP_ID),(MG.company_id,MG.MAJ_GRP_ID), (C1.COMPANY_ID,C.STORE_ID)) " +
-                        " HAVING SUM(A.STOCK_VAL)<>0 " +
+                        " HAVING SUM(K1.SVAL)<>0 " +
                         " ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(MAJ_GRP_NM),MG.MAJ_GRP_ID";
                     else
                         mSql = mSql + " WHERE  A.COMPANY_ID in('" + COMPANY_ID + "')   GROUP BY grouping " +
                         " SETS((C1.COMPANY_ID, C.STORE_ID ,PG.PROD_GR_ID),(PG.PROD_GR_ID),(pg.company_id,PG.PROD_GR_ID), (C1.COMPANY_ID,C.STORE_ID)) " +
-                        " HAVING SUM(A.STOCK_VAL)<>0 " +
+                        " HAVING SUM(K1.SVAL)<>0 " +
                         " ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(PROD_GR_NM),PG.PROD_GR_ID";
 
                 }

@@ -336,9 +336,16 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
     [Theory]
     [InlineData("0", "", "3", "MG2=Beverages,MG1=Consumables", "Bar Store|200||200,Main Store|80|306|386,Prop Total|280|306|586,Gr Total|280|306|586")]
     [InlineData("1", "2024-01-10", "1", "PG2=Beverage,PG1=Food", "Bar Store|200||200,Main Store|80|360|440,Prop Total|280|360|640,Gr Total|280|360|640")]
+    [InlineData("1", "2024-01-12", "1", "PG3=Spices,PG2=Beverage,PG1=Food", "Bar Store||200||200,Kitchen|25|||25,Main Store||80|360|440,Prop Total|25|280|360|665,Gr Total|25|280|360|665")]
     public void StockValueMatrixByMajorGroupAndAsOnADate(string dind, string date, string groupBy, string headers, string expected)
     {
         Stock();
+        // The kitchen got 10 pepper (PG3) worth 25 on 12/01 and has none today.
+        Api.Sql($@"INSERT INTO MST_PROD_GROUP (COMPANY_ID, PROD_GR_ID, PROD_GR_NM, MAJ_GRP_ID) VALUES ('{co}', 'PG3', 'Spices', 'MG1');
+INSERT INTO MST_PROD (COMPANY_ID, PROD_ID, PROD_NM1, PROD_GR_ID, PROD_UOM, ZB) VALUES ('{co}', 'P5', 'Pepper', 'PG3', 'NOS', 'NOS');
+INSERT INTO STR_STORE_PROD_GROUP (COMPANY_ID, STORE_ID, APPL_PROD_GR_ID, A_IND) VALUES ('{co}', 'CC1', 'PG3', 1);
+INSERT INTO STR_PROD_STOCK (COMPANY_ID, STORE_ID, PROD_ID, STOCK_QTY, STOCK_VAL) VALUES ('{co}', 'CC1', 'P5', 0, 0);");
+        Trn(co, "T11", 11, "CC1", "Q", "Q1", "2024-01-12", "100000", "V1", ("P5", "NOS", 10, 1, 25));
         Assert.Equal(expected.Split(','), Matrix(co, dind, date, groupBy, out string head));
         Assert.Equal(headers, head);
     }
