@@ -78,8 +78,8 @@ namespace MP_RPT_API.Controllers
             try
             {
                 /**********Main Coding Start Here  **************/
-                MPSql = " SELECT A.COMPANY_ID,C1.COMPANY_NM,C.STORE_NM,C.STORE_ID,A.PROD_ID,MG.MAJ_GRP_NM,PG.PROD_GR_NM,SG.PROD_SUB_GR_NM,PR.PROD_ID,PR.PROD_NM1+' ' +PR.PROD_NM2 AS CPRODNM, ";
-                MPSql = MPSql + " MG.MAJ_GRP_NM, PG.PROD_GR_NM,SG.PROD_SUB_GR_NM,PR.PROD_ID,PR.PROD_NM1+' ' +PR.PROD_NM2 AS CPRODNM, ";
+                MPSql = " SELECT A.COMPANY_ID,C1.COMPANY_NM,C.STORE_NM,C.STORE_ID,A.PROD_ID,MG.MAJ_GRP_NM,PG.PROD_GR_NM,SG.PROD_SUB_GR_NM,PR.PROD_ID,PR.PROD_NM1+' ' +ISNULL(PR.PROD_NM2,'') AS CPRODNM, ";
+                MPSql = MPSql + " MG.MAJ_GRP_NM, PG.PROD_GR_NM,SG.PROD_SUB_GR_NM,PR.PROD_ID,PR.PROD_NM1+' ' +ISNULL(PR.PROD_NM2,'') AS CPRODNM, ";
                 MPSql = MPSql + " IIF(ISNULL(UM.SHRT_NM,'')='',UM.UOM_ID,UM.SHRT_NM) AS CUOM,";
                 // When the product's unit differs from ZB, rate and quantity are restated through
                 // CONV_FACTOR and the value is left alone. For example, with factor 12, a quantity
@@ -107,7 +107,7 @@ namespace MP_RPT_API.Controllers
                 {
                     // The item must match the full name exactly, PROD_NM1 and PROD_NM2 joined with
                     // one space.
-                    MPSql = MPSql + " AND PR.PROD_NM1+' ' +PR.PROD_NM2='" + ITEM_NM.Trim().Replace("'", "''") + "'";
+                    MPSql = MPSql + " AND PR.PROD_NM1+' ' +ISNULL(PR.PROD_NM2,'')='" + ITEM_NM.Trim().Replace("'", "''") + "'";
                 }
                 // Ordering by company name is what lets the loop below detect a company change.
                 // Rows for one company must be adjacent, or a company gets split into several

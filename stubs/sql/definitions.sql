@@ -22,6 +22,18 @@ DO $$ BEGIN
   CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;
 
+-- = and <> on strings ignore trailing blanks, as SQL Server pads the shorter string ('abc' = 'abc '). The
+-- stand-in's search path puts pg_catalog last, so these come before PostgreSQL's own. One expression each, so
+-- PostgreSQL inlines them and a join on them can still hash.
+CREATE OR REPLACE FUNCTION tsql_texteq(text, text) RETURNS boolean
+  LANGUAGE sql IMMUTABLE AS 'SELECT rtrim($1, '' '') OPERATOR(pg_catalog.=) rtrim($2, '' '')';
+CREATE OR REPLACE FUNCTION tsql_textne(text, text) RETURNS boolean
+  LANGUAGE sql IMMUTABLE AS 'SELECT rtrim($1, '' '') OPERATOR(pg_catalog.<>) rtrim($2, '' '')';
+DO $$ BEGIN
+  CREATE OPERATOR = (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql_texteq, RESTRICT = eqsel, JOIN = eqjoinsel);
+  CREATE OPERATOR <> (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql_textne, RESTRICT = neqsel, JOIN = neqjoinsel);
+EXCEPTION WHEN duplicate_function THEN NULL; END $$;
+
 -- LEN ignores trailing blanks.
 CREATE OR REPLACE FUNCTION len(text) RETURNS integer
   LANGUAGE sql IMMUTABLE AS 'SELECT length(rtrim($1, '' ''))';

@@ -310,6 +310,10 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
             ("ITEM_NM", "Rice Basmati"), ("STORE", "S2")).AsArray(), "CUOM", "STORE_NM", "SQTY", "SRATE", "STOCK_VAL"));
         Assert.Equal(new[] { "Main Store|386", "Grand.Total|386" }, Lines(Post("GET_STORESUMMARYDQUERIES", ("COMP_ID", co),
             ("STORE_ID", "RG2")).AsArray(), "STORE_NM", "STOCK_VAL"));
+        // A product with no second name keeps its name and is found by it.
+        Api.Sql($"UPDATE MST_PROD SET PROD_NM2 = NULL WHERE COMPANY_ID = '{co}' AND PROD_ID = 'P4'");
+        Assert.Equal(new[] { "Almond|Nos|Main Store|30", "|Gr.Total||30" }, Lines(Post("GET_ITEMSTOREDQUERIES", ("COMP_ID", co),
+            ("ITEM_NM", "Almond")).AsArray(), "CPRODNM", "CUOM", "STORE_NM", "STOCK_VAL"));
     }
 
     // ---- Stock value matrix: GET_STOCKSUMDYNAMIC (headers) and GET_STOCKVALUE; S2 holds only PG2 ----
