@@ -78,8 +78,8 @@ namespace MP_RPT_API.Controllers
             try
             {
                 /**********Main Coding Start Here  **************/
-                MPSql = " SELECT A.COMPANY_ID,C1.COMPANY_NM,C.STORE_NM,C.STORE_ID,A.PROD_ID,MG.MAJ_GRP_NM,PG.PROD_GR_NM,SG.PROD_SUB_GR_NM,PR.PROD_ID,PR.PROD_NM1+' ' +PR.PROD_NM2 AS CPRODNM, ";
-                MPSql = MPSql + " MG.MAJ_GRP_NM, PG.PROD_GR_NM,SG.PROD_SUB_GR_NM,PR.PROD_ID,PR.PROD_NM1+' ' +PR.PROD_NM2 AS CPRODNM, ";
+                MPSql = " SELECT A.COMPANY_ID,C1.COMPANY_NM,C.STORE_NM,C.STORE_ID,A.PROD_ID,MG.MAJ_GRP_NM,PG.PROD_GR_NM,SG.PROD_SUB_GR_NM,PR.PROD_ID,PR.PROD_NM1+' ' +ISNULL(PR.PROD_NM2,'') AS CPRODNM, ";
+                MPSql = MPSql + " MG.MAJ_GRP_NM, PG.PROD_GR_NM,SG.PROD_SUB_GR_NM,PR.PROD_ID,PR.PROD_NM1+' ' +ISNULL(PR.PROD_NM2,'') AS CPRODNM, ";
                 MPSql = MPSql + " IIF(ISNULL(UM.SHRT_NM,'')='',UM.UOM_ID,UM.SHRT_NM) AS CUOM,";
                 // When the product's unit differs from ZB, rate and quantity are restated through
                 // CONV_FACTOR and the value is left alone. For example, with factor 12, a quantity
@@ -107,7 +107,7 @@ namespace MP_RPT_API.Controllers
                 {
                     // The item must match the full name exactly, PROD_NM1 and PROD_NM2 joined with
                     // one space.
-                    MPSql = MPSql + " AND PR.PROD_NM1+' ' +PR.PROD_NM2='" + ITEM_NM.Trim().Replace("'", "''") + "'";
+                    MPSql = MPSql + " AND PR.PROD_NM1+' ' +ISNULL(PR.PROD_NM2,'')='" + ITEM_NM.Trim().Replace("'", "''") + "'";
                 }
                 // Ordering by company name is what lets the loop below detect a company change.
                 // Rows for one company must be adjacent, or a company gets split into several
@@ -401,12 +401,11 @@ namespace MP_RPT_API.Controllers
                     mSql = mSql + " CROSS APPLY STR_FN_DTSTOCKINFO_B (A.COMPANY_ID,'" + SDATE.Replace("'", "''") + "','999999',NULL,A.STORE_ID,NULL,A.PROD_ID) K1 ";
                     // Among the grouping sets, the set holding only the group id yields one row
                     // per group with COMPANY_ID, STORE_ID and PG_COMP_ID all NULL. Those rows are
-                    // the headers picked out below. HAVING filters on the current STOCK_VAL, even
-                    // in the dated branch.
+                    // the headers picked out below. HAVING filters on the dated value.
                     if (GROUP_BY == "3")
-                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + fnSqlInListBody(COMPID) + "')  GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,MG.MAJ_GRP_ID),(MG.MAJ_GRP_ID),(MG.company_id,MG.MAJ_GRP_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(A.STOCK_VAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(MAJ_GRP_NM),MG.MAJ_GRP_ID";
+                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + fnSqlInListBody(COMPID) + "')  GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,MG.MAJ_GRP_ID),(MG.MAJ_GRP_ID),(MG.company_id,MG.MAJ_GRP_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(K1.SVAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(MAJ_GRP_NM),MG.MAJ_GRP_ID";
                     else
-                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + fnSqlInListBody(COMPID) + "')   GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,PG.PROD_GR_ID),(PG.PROD_GR_ID),(pg.company_id,PG.PROD_GR_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(A.STOCK_VAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(PROD_GR_NM),PG.PROD_GR_ID";
+                        mSql = mSql + " WHERE  A.COMPANY_ID in('" + fnSqlInListBody(COMPID) + "')   GROUP BY grouping  SETS((C1.COMPANY_ID, C.STORE_ID ,PG.PROD_GR_ID),(PG.PROD_GR_ID),(pg.company_id,PG.PROD_GR_ID), (C1.COMPANY_ID,C.STORE_ID))  HAVING SUM(K1.SVAL)<>0  ORDER BY  MAX(C1.COMPANY_NM), C1.COMPANY_ID,MAX(C.STORE_NM), C.STORE_ID , MAX(PROD_GR_NM),PG.PROD_GR_ID";
 
                 }
                 else //STORE WISE

@@ -143,6 +143,10 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
             ("ddlnegativeStock", "0"), ("ddlStoreCC", "S1"), ("ddlDecimalsBaseUnits", "1"), ("ddlReorderItems", "2"));
         Assert.Equal(new[] { "P1|1.5|1|Nos|6|FAST|2|-0.5|5|3.5|red|180", "|||||||||||180" }, Lines(rows.AsArray(), "PROD_ID", "SQTY",
             "SQTYSTR1", "BUOM", "SQTYSTR2", "REORDERGROUP", "REORDERLVL", "REORDERDIFF", "MAXQTY", "ORDERQTY", "COLRE", "REORDERSVAL"));
+        // By major group (2) and by product group (3), the group and grand totals are reorder values too.
+        foreach (string groupBy in new[] { "2", "3" })
+            Assert.Equal(new[] { "P1|180", "|180", "|180" }, Lines(Post("GET_STOCK_SUMMARY_GRID", ("FrmDate", "31/01/2024"), ("ddlReportType", "5"),
+                ("ddlGroupBy", groupBy), ("ddlnegativeStock", "0"), ("ddlStoreCC", "S1"), ("ddlReorderItems", "2")).AsArray(), "PROD_ID", "REORDERSVAL"));
     }
 
     // ---- Stock ledger summary: GET_STOCK_LEDGERSUMMARY_GRID (10/01 to 31/01) ----
@@ -160,6 +164,11 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
             "Apple Juice|Main Store|4|80|||||||4|80||", "Almond Flakes|Main Store|2|30|||||||2|30||", "Gr.Total|||720||||||||616|156|260"
         }, Lines(rows.AsArray(), "CPRODNM", "STORE_NM", "SQTY", "SVAL", "RQ", "SIQ", "IQ", "ITQ", "SOQ", "TOTALISSUED", "C_QTY", "C_VAL",
             "TOTALRECEIPTS", "TOTAL"));
+        // ddlStoreCC1 "ALL" is every store, and ddlGroupByMajore alone keeps its major group (MG2: P3).
+        foreach (var (key, value, expected) in new[] { ("ddlStoreCC1", "ALL", "P1:60,P1:180,P2:66,P3:200,P3:80,P4:30,Gr.Total:616"),
+            ("ddlGroupByMajore", "MG2", "P3:200,P3:80,Gr.Total:280") })
+            Assert.Equal(expected, Seq(Post("GET_STOCK_LEDGERSUMMARY_GRID", ("FrmDate", "10/01/2024"), ("ToDate", "31/01/2024"), ("ddlGroupBy", "1"),
+                ("ddlSortBy", "1"), ("TotalAmount", "2"), (key, value)), "PROD_ID", "CPRODNM", "C_VAL"));
     }
 
     [Theory]
@@ -254,7 +263,7 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
     // Two properties; TPV P1 180+60+900, P2 66+700, P3 280 (P4 30 is under 250).
     [Theory]
     [InlineData("0", "P1,P1,P2,P3,P3,Property.Total:586,P1,P2,Property.Total:1600,Gr.Total:2186")]
-    [InlineData("1", "P3,P3,Prod.Grp.Total:280,P1,P1,P2,Prod.Grp.Total:306,Property.Total:586,P1,P2,Prod.Grp.Total:1600,Gr.Total:2186")]
+    [InlineData("1", "P3,P3,Prod.Grp.Total:280,P1,P1,P2,Prod.Grp.Total:306,Property.Total:586,P1,P2,Prod.Grp.Total:1600,Property.Total:1600,Gr.Total:2186")]
     [InlineData("2", "P3,P3,Major.Grp.Total:280,P1,P1,P2,Major.Grp.Total:306,Property.Total:586,P1,P2,Major.Grp.Total:1600,Property.Total:1600,Gr.Total:2186")]
     [InlineData("3", "P1,P3,CC Store.Total:260,P1,P2,P3,CC Store.Total:326,Property.Total:586,P1,P2,CC Store.Total:1600,Property.Total:1600,Gr.Total:2186")]
     public void HighValueGroupingsPerProperty(string groupBy, string expected)
@@ -301,6 +310,10 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
             ("ITEM_NM", "Rice Basmati"), ("STORE", "S2")).AsArray(), "CUOM", "STORE_NM", "SQTY", "SRATE", "STOCK_VAL"));
         Assert.Equal(new[] { "Main Store|386", "Grand.Total|386" }, Lines(Post("GET_STORESUMMARYDQUERIES", ("COMP_ID", co),
             ("STORE_ID", "RG2")).AsArray(), "STORE_NM", "STOCK_VAL"));
+        // A product with no second name keeps its name and is found by it.
+        Api.Sql($"UPDATE MST_PROD SET PROD_NM2 = NULL WHERE COMPANY_ID = '{co}' AND PROD_ID = 'P4'");
+        Assert.Equal(new[] { "Almond|Nos|Main Store|30", "|Gr.Total||30" }, Lines(Post("GET_ITEMSTOREDQUERIES", ("COMP_ID", co),
+            ("ITEM_NM", "Almond")).AsArray(), "CPRODNM", "CUOM", "STORE_NM", "STOCK_VAL"));
     }
 
     // ---- Stock value matrix: GET_STOCKSUMDYNAMIC (headers) and GET_STOCKVALUE; S2 holds only PG2 ----
@@ -327,9 +340,16 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
     [Theory]
     [InlineData("0", "", "3", "MG2=Beverages,MG1=Consumables", "Bar Store|200||200,Main Store|80|306|386,Prop Total|280|306|586,Gr Total|280|306|586")]
     [InlineData("1", "2024-01-10", "1", "PG2=Beverage,PG1=Food", "Bar Store|200||200,Main Store|80|360|440,Prop Total|280|360|640,Gr Total|280|360|640")]
+    [InlineData("1", "2024-01-12", "1", "PG3=Spices,PG2=Beverage,PG1=Food", "Bar Store||200||200,Kitchen|25|||25,Main Store||80|360|440,Prop Total|25|280|360|665,Gr Total|25|280|360|665")]
     public void StockValueMatrixByMajorGroupAndAsOnADate(string dind, string date, string groupBy, string headers, string expected)
     {
         Stock();
+        // The kitchen got 10 pepper (PG3) worth 25 on 12/01 and has none today.
+        Api.Sql($@"INSERT INTO MST_PROD_GROUP (COMPANY_ID, PROD_GR_ID, PROD_GR_NM, MAJ_GRP_ID) VALUES ('{co}', 'PG3', 'Spices', 'MG1');
+INSERT INTO MST_PROD (COMPANY_ID, PROD_ID, PROD_NM1, PROD_GR_ID, PROD_UOM, ZB) VALUES ('{co}', 'P5', 'Pepper', 'PG3', 'NOS', 'NOS');
+INSERT INTO STR_STORE_PROD_GROUP (COMPANY_ID, STORE_ID, APPL_PROD_GR_ID, A_IND) VALUES ('{co}', 'CC1', 'PG3', 1);
+INSERT INTO STR_PROD_STOCK (COMPANY_ID, STORE_ID, PROD_ID, STOCK_QTY, STOCK_VAL) VALUES ('{co}', 'CC1', 'P5', 0, 0);");
+        Trn(co, "T11", 11, "CC1", "Q", "Q1", "2024-01-12", "100000", "V1", ("P5", "NOS", 10, 1, 25));
         Assert.Equal(expected.Split(','), Matrix(co, dind, date, groupBy, out string head));
         Assert.Equal(headers, head);
     }
