@@ -397,30 +397,30 @@ namespace MP_RPT_API.Controllers
                     {
                         if (sortby == "2")
                         {
-                            MPSql = MPSql + " ORDER BY CPRODNM ,STORE_NM";
+                            MPSql = MPSql + " ORDER BY MG.MAJ_GRP_NM,CPRODNM ,STORE_NM";
                         }
                         else if (sortby == "3")
                         {
-                            MPSql = MPSql + "ORDER BY  NONMOVINGDAYS DESC,PR.PROD_ID ,STORE_NM";
+                            MPSql = MPSql + "ORDER BY  MG.MAJ_GRP_NM,NONMOVINGDAYS DESC,PR.PROD_ID ,STORE_NM";
                         }
                         else if (sortby == "1")
                         {
-                            MPSql = MPSql + "ORDER BY PR.PROD_ID ,STORE_NM";
+                            MPSql = MPSql + "ORDER BY MG.MAJ_GRP_NM,PR.PROD_ID ,STORE_NM";
                         }
                     }
                     if (chkPropertyGroup == "1")
                     {
                         if (sortby == "2")
                         {
-                            MPSql = MPSql + " ORDER BY COMPANY_NM,CPRODNM ,STORE_NM";
+                            MPSql = MPSql + " ORDER BY COMPANY_NM,MG.MAJ_GRP_NM,CPRODNM ,STORE_NM";
                         }
                         else if (sortby == "3")
                         {
-                            MPSql = MPSql + "ORDER BY COMPANY_NM, NONMOVINGDAYS DESC,PR.PROD_ID ,STORE_NM";
+                            MPSql = MPSql + "ORDER BY COMPANY_NM,MG.MAJ_GRP_NM, NONMOVINGDAYS DESC,PR.PROD_ID ,STORE_NM";
                         }
                         else if (sortby == "1")
                         {
-                            MPSql = MPSql + "ORDER BY COMPANY_NM,PR.PROD_ID ,STORE_NM";
+                            MPSql = MPSql + "ORDER BY COMPANY_NM,MG.MAJ_GRP_NM,PR.PROD_ID ,STORE_NM";
                         }
                     }
                 }

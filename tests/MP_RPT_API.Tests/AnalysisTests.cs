@@ -188,7 +188,7 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
     }
 
     static string NonMovingRows(string co, params (string, string)[] keys) =>
-        Render(Post("GET_NONMOVING_LIST", co, keys.Concat(new[] { ("FromDt", "31/01/2024"), ("ddlSortBy", "1") }).ToArray()),
+        Render(Post("GET_NONMOVING_LIST", co, new[] { ("FromDt", "31/01/2024"), ("ddlSortBy", "1") }.Concat(keys).ToArray()),
             r => S(r["STORE_NM"]) == "", r => S(r["STORE_NM"]) == "" ? S(r["CUOM"]) + "=" + N(r["SVAL"])
                 : S(r["STORE_NM"]) + "/" + S(r["CPRODNM"]) + "=" + N(r["SVAL"]) + "/" + S(r["NONMOVINGDAYS"]) + "d");
 
@@ -199,6 +199,11 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
         Assert.Equal("Main Store/Sugar White=33/91d [Prod.Grp.Total=33] [Property.Total=33] Bar Store/Apple Juice=60/52d Main Store/Apple Juice=0/10d " +
             "[Prod.Grp.Total=60] Main Store/Rice Basmati=600/61d Main Store/Sugar White=60/20d [Prod.Grp.Total=660] [Property.Total=720] [Gr.Total=753]",
             NonMovingRows(a + "," + b, ("ddlReportType", "1"), ("ddlGroupBy", "3"), ("chkPropertyGroup", "1")));
+        // Major groups (Beverage moved to Drinks in b) total once each, though the days sort interleaves them.
+        Api.Sql($"INSERT INTO AAMSTM0061 VALUES ('{b}', 'MG2', 'Drinks'); UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{b}' AND PROD_GR_ID = 'PG2'");
+        Assert.Equal("Main Store/Sugar White=33/91d [Majore.Grp.Total=33] [Property.Total=33] Main Store/Rice Basmati=600/61d Main Store/Sugar White=60/20d " +
+            "[Majore.Grp.Total=660] Bar Store/Apple Juice=60/52d Main Store/Apple Juice=0/10d [Majore.Grp.Total=60] [Property.Total=720] [Gr.Total=753]",
+            NonMovingRows(a + "," + b, ("ddlReportType", "1"), ("ddlGroupBy", "2"), ("chkPropertyGroup", "1"), ("ddlSortBy", "3")));
     }
 
     [Theory]
