@@ -322,8 +322,8 @@ namespace MP_RPT_API.Controllers
         }
         /// <summary>
         /// Department consumption summed by product group, ordered by company, department, category
-        /// and group. It writes a "Department.Total" after each department, a "Property.Total" plus
-        /// a "Department.Total" when the company changes, and a "Gr.Total" at the end.
+        /// and group. It writes a "Department.Total" after each department, a "Department.Total" plus
+        /// a "Property.Total" when the company changes, and a "Gr.Total" at the end.
         /// </summary>
         private string fnGetProductGroupDeptConsumtion(Hashtable Param, string XCATHDNM)
         {
@@ -390,21 +390,21 @@ namespace MP_RPT_API.Controllers
              
                     CURDEPT = MyRow["DEPARTID"].ToString().Trim();
                     CURGRP = MyRow["COMPANY_ID"].ToString().Trim();
-                    // On a company change the company total comes first, then the last
-                    // department's total. PREVDEPT is cleared so the department check below does
+                    // On a company change the last department's total comes first, then the
+                    // company total. PREVDEPT is cleared so the department check below does
                     // not add that department total a second time.
                     if (CURGRP != PREVGRP && PREVGRP != "")
                     {
-                        row["PRODUCTGROUP"] = "Property.Total"; row["CLR"] = "bgcolor";
-                        row["VALUE"] = PGTOTVAL;
-                        dt.Rows.Add(row); row = dt.NewRow();
-                        PGTOTVAL = 0;
-
                         row["PRODUCTGROUP"] = "Department.Total"; row["CLR"] = "bgcolor";
                         row["VALUE"] = DEPTTOTVAL;
                         dt.Rows.Add(row); row = dt.NewRow();
                         DEPTTOTVAL = 0;
                         PREVDEPT = "";
+
+                        row["PRODUCTGROUP"] = "Property.Total"; row["CLR"] = "bgcolor";
+                        row["VALUE"] = PGTOTVAL;
+                        dt.Rows.Add(row); row = dt.NewRow();
+                        PGTOTVAL = 0;
                         // Records that more than one company appeared. The final company total is
                         // only written in that case, because with a single company it would just
                         // repeat Gr.Total.

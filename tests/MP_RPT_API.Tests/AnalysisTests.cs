@@ -284,8 +284,8 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
 
     [Theory]
     [InlineData("0", "Kitchen Dept=195 Stores Dept=20 [Property.Total=215] Kitchen Dept=70 [Property.Total=70] [Gr.Total=285]")]
-    [InlineData("PRODUCTGROUP", "Kitchen Dept/Beverage=75 Kitchen Dept/Food=120 [Department.Total=195] Stores Dept/Food=20 [Property.Total=215] " +
-        "[Department.Total=20] Kitchen Dept/Food=70 [Department.Total=70] [Property.Total=70] [Gr.Total=285]")]
+    [InlineData("PRODUCTGROUP", "Kitchen Dept/Beverage=75 Kitchen Dept/Food=120 [Department.Total=195] Stores Dept/Food=20 [Department.Total=20] " +
+        "[Property.Total=215] Kitchen Dept/Food=70 [Department.Total=70] [Property.Total=70] [Gr.Total=285]")]
     [InlineData("COSTNM", "Kitchen Dept/Kitchen=195 [Department.Total=195] Stores Dept/Service Store=20 [Department.Total=20] [Property.Total=215] " +
         "Kitchen Dept/Kitchen=70 [Department.Total=70] [Property.Total=70] [Gr.Total=285]")]
     [InlineData("MAJGRPNM", "Stores Dept/Consumables=20 [Department.Total=20] Kitchen Dept/Consumables=195 [Department.Total=195] [Property.Total=215] " +
