@@ -336,6 +336,7 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
             "[Property Total:/,1/130=130] [Total:1/120,3/380=500] Sugar White Service Store:/,2/999=999 Sugar White Service Store:2/20,/=20 " +
             "[Property Total:2/20,2/999=1019] Sugar White Kitchen:7/70,/=70 [Property Total:7/70,/=70] [Total:9/90,2/999=1089] [Gr Total:/285,/1379=1664]",
             MonthlyRows(res, "CCSTORE"));
+        Assert.Equal("Nos Box", string.Join(" ", res["dtResult"].AsArray().Select(r => S(r["UOM"])).Where(u => u != "").Distinct()));
     }
 
     [Theory]
