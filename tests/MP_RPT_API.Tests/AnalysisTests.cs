@@ -413,6 +413,7 @@ INSERT INTO PO_PO_PROD (COMPANY_ID, UNIT_ID, PO_TY_ID, PO_NO, PO_PROD_UID, INP_I
   ('{b}', '1', 'T1', '1', '{b}PO1-1', 0, 'P1', 'CAT1', 'Q', 100, 'BOX', 12, 12, 0, 100, 2)");
         var rows = Post("GET_POITEMQUERY", party == "" ? a + "','" + b : a, ("BASIS", "G"), ("FROM_DT", "2024-01-01"), ("TO_DT", "2024-01-31"),
             ("PARTY_ID", party));
+        Assert.Equal("Rice Basmati", S(rows[0]["PROD_NM"]));
         Assert.Equal(expected, Render(rows, r => S(r["CLR"]) != "",
             r => S(r["PARTY_NM"]) + "=" + N(r["PROD_VAL"]) + " u" + N(r["PO_UNIT"]) + (S(r["CLR"]) != "" ? "" : " b" + N(r["BALUNIT"]))));
     }
