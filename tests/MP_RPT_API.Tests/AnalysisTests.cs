@@ -188,7 +188,7 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
     }
 
     static string NonMovingRows(string co, params (string, string)[] keys) =>
-        Render(Post("GET_NONMOVING_LIST", co, keys.Concat(new[] { ("FromDt", "31/01/2024"), ("ddlSortBy", "1") }).ToArray()),
+        Render(Post("GET_NONMOVING_LIST", co, new[] { ("FromDt", "31/01/2024"), ("ddlSortBy", "1") }.Concat(keys).ToArray()),
             r => S(r["STORE_NM"]) == "", r => S(r["STORE_NM"]) == "" ? S(r["CUOM"]) + "=" + N(r["SVAL"])
                 : S(r["STORE_NM"]) + "/" + S(r["CPRODNM"]) + "=" + N(r["SVAL"]) + "/" + S(r["NONMOVINGDAYS"]) + "d");
 
@@ -199,6 +199,11 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
         Assert.Equal("Main Store/Sugar White=33/91d [Prod.Grp.Total=33] [Property.Total=33] Bar Store/Apple Juice=60/52d Main Store/Apple Juice=0/10d " +
             "[Prod.Grp.Total=60] Main Store/Rice Basmati=600/61d Main Store/Sugar White=60/20d [Prod.Grp.Total=660] [Property.Total=720] [Gr.Total=753]",
             NonMovingRows(a + "," + b, ("ddlReportType", "1"), ("ddlGroupBy", "3"), ("chkPropertyGroup", "1")));
+        // Major groups (Beverage moved to Drinks in b) total once each, though the days sort interleaves them.
+        Api.Sql($"INSERT INTO AAMSTM0061 VALUES ('{b}', 'MG2', 'Drinks'); UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{b}' AND PROD_GR_ID = 'PG2'");
+        Assert.Equal("Main Store/Sugar White=33/91d [Majore.Grp.Total=33] [Property.Total=33] Main Store/Rice Basmati=600/61d Main Store/Sugar White=60/20d " +
+            "[Majore.Grp.Total=660] Bar Store/Apple Juice=60/52d Main Store/Apple Juice=0/10d [Majore.Grp.Total=60] [Property.Total=720] [Gr.Total=753]",
+            NonMovingRows(a + "," + b, ("ddlReportType", "1"), ("ddlGroupBy", "2"), ("chkPropertyGroup", "1"), ("ddlSortBy", "3")));
     }
 
     [Theory]
@@ -279,8 +284,8 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
 
     [Theory]
     [InlineData("0", "Kitchen Dept=195 Stores Dept=20 [Property.Total=215] Kitchen Dept=70 [Property.Total=70] [Gr.Total=285]")]
-    [InlineData("PRODUCTGROUP", "Kitchen Dept/Beverage=75 Kitchen Dept/Food=120 [Department.Total=195] Stores Dept/Food=20 [Property.Total=215] " +
-        "[Department.Total=20] Kitchen Dept/Food=70 [Department.Total=70] [Property.Total=70] [Gr.Total=285]")]
+    [InlineData("PRODUCTGROUP", "Kitchen Dept/Beverage=75 Kitchen Dept/Food=120 [Department.Total=195] Stores Dept/Food=20 [Department.Total=20] " +
+        "[Property.Total=215] Kitchen Dept/Food=70 [Department.Total=70] [Property.Total=70] [Gr.Total=285]")]
     [InlineData("COSTNM", "Kitchen Dept/Kitchen=195 [Department.Total=195] Stores Dept/Service Store=20 [Department.Total=20] [Property.Total=215] " +
         "Kitchen Dept/Kitchen=70 [Department.Total=70] [Property.Total=70] [Gr.Total=285]")]
     [InlineData("MAJGRPNM", "Stores Dept/Consumables=20 [Department.Total=20] Kitchen Dept/Consumables=195 [Department.Total=195] [Property.Total=215] " +
@@ -331,6 +336,7 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
             "[Property Total:/,1/130=130] [Total:1/120,3/380=500] Sugar White Service Store:/,2/999=999 Sugar White Service Store:2/20,/=20 " +
             "[Property Total:2/20,2/999=1019] Sugar White Kitchen:7/70,/=70 [Property Total:7/70,/=70] [Total:9/90,2/999=1089] [Gr Total:/285,/1379=1664]",
             MonthlyRows(res, "CCSTORE"));
+        Assert.Equal("Nos Box", string.Join(" ", res["dtResult"].AsArray().Select(r => S(r["UOM"])).Where(u => u != "").Distinct()));
     }
 
     [Theory]
@@ -407,6 +413,7 @@ INSERT INTO PO_PO_PROD (COMPANY_ID, UNIT_ID, PO_TY_ID, PO_NO, PO_PROD_UID, INP_I
   ('{b}', '1', 'T1', '1', '{b}PO1-1', 0, 'P1', 'CAT1', 'Q', 100, 'BOX', 12, 12, 0, 100, 2)");
         var rows = Post("GET_POITEMQUERY", party == "" ? a + "','" + b : a, ("BASIS", "G"), ("FROM_DT", "2024-01-01"), ("TO_DT", "2024-01-31"),
             ("PARTY_ID", party));
+        Assert.Equal("Rice Basmati", S(rows[0]["PROD_NM"]));
         Assert.Equal(expected, Render(rows, r => S(r["CLR"]) != "",
             r => S(r["PARTY_NM"]) + "=" + N(r["PROD_VAL"]) + " u" + N(r["PO_UNIT"]) + (S(r["CLR"]) != "" ? "" : " b" + N(r["BALUNIT"]))));
     }
