@@ -1632,7 +1632,7 @@ namespace MP_RPT_API.Controllers
                     PuSql += "select *,dbo.PO_FN_GET_POITEMGRNOS_A (po_prod_uid) as grnnos , dbo.PO_FN_GET_POITEMprNOS_A (po_prod_uid) as prnnos from ( ";
                 }
                 PuSql += "  SELECT A.COMPANY_ID,a.po_trn_ind,case ISNULL(A.DS_DISP_SR_NO,'') when '' then cast(A.DISP_SR_NO as varchar(20)) else a.DS_DISP_SR_NO End as DS_DISP_SR_NO, a.disp_sr_no,convert(varchar ,a.po_dt,103) as po_dt,a.currency_id,a.po_trn_uid,a.vend_id,po_prod_uid,  " +
-                    "	(select prod_nm1 +' ' +prod_nm2 from mst_prod where company_id=b.company_id and prod_id=b.prod_id and sale_ind=2) as ProdNm,   " +
+                    "	(select prod_nm1 +' ' +isnull(prod_nm2,'') from mst_prod where company_id=b.company_id and prod_id=b.prod_id and sale_ind=2) as ProdNm,   " +
                     "	iif(b.inp_item_cat=2,(select prod_cat_nm from mst_prod_category where company_id=b.company_id and prod_cat_id=b.prod_cat_id),'') as prod_cat_nm,b.PROD_ID, " +
                     "	 b.INP_ITEM_CAT,b.s_item_nm,b.prod_cat_id, b.uom_id,b.tot_po_unit,b.uom_conv_factor_base,b.TOT_PO_RECPT_UNIT,  " +
                     "	 isnull(b.value_basis,'Q') as valueBasis,b.status_ind,b.rate,  " +
@@ -2453,7 +2453,7 @@ namespace MP_RPT_API.Controllers
            
             try
             {
-                PuSql = " SELECT  A.COMPANY_ID,case ISNULL(A.DS_DISP_SR_NO,'') when '' then cast(A.DISP_SR_NO as varchar(20)) else a.DS_DISP_SR_NO End as DS_DISP_SR_NO,A.DISP_SR_NO,CONVERT(VARCHAR ,A.PO_DT,103) AS PO_DT,A.CURRENCY_ID,A.PO_TRN_UID,pg.PROD_GR_NM,  (SELECT PROD_NM1 +' ' +PROD_NM2 FROM MST_PROD WHERE COMPANY_ID=B.COMPANY_ID AND PROD_ID=B.PROD_ID AND SALE_IND=2) AS PRODNM, " +
+                PuSql = " SELECT  A.COMPANY_ID,case ISNULL(A.DS_DISP_SR_NO,'') when '' then cast(A.DISP_SR_NO as varchar(20)) else a.DS_DISP_SR_NO End as DS_DISP_SR_NO,A.DISP_SR_NO,CONVERT(VARCHAR ,A.PO_DT,103) AS PO_DT,A.CURRENCY_ID,A.PO_TRN_UID,pg.PROD_GR_NM,  (SELECT PROD_NM1 +' ' +ISNULL(PROD_NM2,'') FROM MST_PROD WHERE COMPANY_ID=B.COMPANY_ID AND PROD_ID=B.PROD_ID AND SALE_IND=2) AS PRODNM, " +
                     "	 B.PROD_ID,(SELECT PARTY_NM FROM MST_PARTY WHERE COMPANY_ID=A.COMPANY_ID AND PARTY_ID=A.VEND_ID AND  PARTY_TY_ID='S') AS PARTY_NM, " +
                     "	 B.INP_ITEM_CAT, B.S_ITEM_NM,B.PROD_CAT_ID,B. UOM_ID,ISNULL(b.TOT_PO_RECPT_UNIT,0) as  TOT_PO_RECPT_UNIT,b.TOT_PO_UNIT,B.UOM_CONV_FACTOR_BASE,  B.TOT_PO_RECPT_UNIT, " +
                     "	CASE ISNULL(b.VALUE_BASIS,'') " +

@@ -135,6 +135,7 @@ INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_TRN_UID, STR_PROD_UID, DISP_SRNO, RECP
     public void SupplierWisePoStatusWithValuesRequestsAndReceipts()
     {
         string co = Company();
+        Api.Sql($"UPDATE MST_PROD SET PROD_NM1 = 'Sugar White', PROD_NM2 = NULL WHERE COMPANY_ID = '{co}' AND PROD_ID = 'P2'"); // no second name
         JsonArray rows = Post(co, "GET_PUSUPPLIERWISE", March + "ddlArrangeBy=1;chkPoValue=1;chkPRNo=1;chkGRNNDT=1").AsArray();
         Assert.Equal("PO/1|05/03/2024|Alpha Traders|Regular|8000: " +
             "Rice Basmati|BOX|10|2|8|8|Approved|PR/1|GRN/1, GRN/2|Indian Rupee, Sugar White|NOS|50|0|50|50|Approved|||Indian Rupee / " +
@@ -268,6 +269,7 @@ INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_TRN_UID, STR_PROD_UID, DISP_SRNO, RECP
     public void ItemWisePoLinesWithTotalsPerItem()
     {
         string co = Company();
+        Api.Sql($"UPDATE MST_PROD SET PROD_NM1 = 'Sugar White', PROD_NM2 = NULL WHERE COMPANY_ID = '{co}' AND PROD_ID = 'P2'"); // no second name
         JsonNode rows = Post(co, "GET_ITEMWISE_PURCHASE_REQUEST", March + "ddlPoType=ALL;chkGRNNo=1;chkPRNo=1");
         Assert.Equal("PO/2|Apple Juice|Beverage|NOS|30|30||Beta Supplies|GRN/3||UnApproved|Indian Rupee|Raw Material;" +
             "|||Total|30||||||||;" +
