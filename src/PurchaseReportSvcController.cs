@@ -305,16 +305,16 @@ namespace MP_RPT_API.Controllers
             }
             if (Store_Sub_Group != "")
             {
-                string[] strarray = Store_Sub_Group.Split('-');
+                string[] strarray = Store_Sub_Group.Split(',');
                 Store_Sub_Group = "";
                 if (strarray.Length > 0)
                 {
                     for (int i = 0; i < strarray.Length; i++)
                     {
                         if (Store_Sub_Group == "")
-                            Store_Sub_Group = "'" + strarray[i] + "'";
+                            Store_Sub_Group = "'" + strarray[i].Split('-')[0] + "'";
                         else
-                            Store_Sub_Group = Store_Sub_Group + ",'" + strarray[i] + "'";
+                            Store_Sub_Group = Store_Sub_Group + ",'" + strarray[i].Split('-')[0] + "'";
                     }
                 }
             }

@@ -107,6 +107,7 @@ INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_TRN_UID, STR_PROD_UID, DISP_SRNO, RECP
     [Theory]
     [InlineData("GROUP=PG2", "Apple|Numbers|750;|Gr.Total|750")]
     [InlineData("STORESUBGRP=SG1-PG1", "Rice|Box|6000;Rice|Box|3300;||;Sugar|Numbers|2000;|Gr.Total|11300")]
+    [InlineData("STORESUBGRP=SG1-PG1,SG2-PG2", "Apple|Numbers|750;||;Rice|Box|6000;Rice|Box|3300;||;Sugar|Numbers|2000;|Gr.Total|12050")]
     [InlineData("SUPPLIER=Beta Supplies", "Apple|Numbers|750;||;Rice|Box|3300;|Gr.Total|4050")]
     [InlineData("ITEM=Sugar", "Sugar|Numbers|2000;|Gr.Total|2000")]
     [InlineData("TO_DT=30/04/2024;ITEM=Rice", "Rice|Box|6000;Rice|Box|3300;Rice|Box|1240;|Gr.Total|10540")]
