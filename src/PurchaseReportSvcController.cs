@@ -2500,7 +2500,7 @@ namespace MP_RPT_API.Controllers
                     if (ProductId != "")
                         PuSql += " AND PR.PROD_ID ='" + ProductId.Trim() + "'";
                     if (ProdSubGrpId != "")
-                        PuSql += " AND PR.PROD_SUB_GR_ID IN(" + ProdSubGrpId.Trim() + ") ";
+                        PuSql += " AND PR.PROD_SUB_GR_ID +'-'+PR.PROD_GR_ID IN(" + ProdSubGrpId.Trim() + ") ";
                 }
                 if (DDLSupplier != "")
                 {

@@ -286,7 +286,7 @@ INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_TRN_UID, STR_PROD_UID, DISP_SRNO, RECP
 
     [Theory]
     [InlineData("ddlPoType=ALL;mulProdGrp=PG1", "PO/1 P1,PO/2 P1,Total=15,PO/1 P2,Total=50")]
-    [InlineData("ddlPoType=ALL;mulProdSubGrp=SG2", "PO/2 P3,Total=30")]
+    [InlineData("ddlPoType=ALL;mulProdSubGrp=SG2-PG2", "PO/2 P3,Total=30")]
     [InlineData("ddlPoType=PT1;chkprod=P2", "PO/1 P2,Total=50")]
     [InlineData("ddlPoType=ALL;ddlSupplier=V2;Basis=1", "PO/2 P3,Total=30,-,PO/2 P1,Total=5")]
     [InlineData("ddlPoType=ALL;ddlPoStatus=2", "PO/1 P1,Total=10,PO/1 P2,Total=50")]
