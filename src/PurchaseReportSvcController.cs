@@ -1992,8 +1992,8 @@ namespace MP_RPT_API.Controllers
                     "	left(dbo.PO_FN_STATUS_TXT(a.status_ind,'PR',a.HLD_ind,a.RET_IND),20) as Status1,    " +
                     "	Right(dbo.PO_FN_STATUS_TXT(a.status_ind,'PR',a.HLD_ind,a.RET_IND),10) as PRStatusClr,  " +
                     "	c.prod_nm1,c.prod_nm2 ,dbo.PO_FN_GET_PRITEMPONOS_A(b.indent_prod_uid) as ponos,   " +
-                    "	left(dbo.PO_FN_STATUS_TXT(b.status_ind,'PR',a.HLD_ind,a.RET_IND),10) as POstatus,  " +
-                    "	Right(dbo.PO_FN_STATUS_TXT(b.status_ind,'PR',a.HLD_ind,a.RET_IND),20) as LinepoCLR, " +
+                    "	left(dbo.PO_FN_STATUS_TXT(b.status_ind,'PR',a.HLD_ind,a.RET_IND),20) as POstatus,  " +
+                    "	Right(dbo.PO_FN_STATUS_TXT(b.status_ind,'PR',a.HLD_ind,a.RET_IND),10) as LinepoCLR, " +
                     "	DBO.PO_FN_GET_PRITEMGRNOS_A(B.indent_prod_uid) as grnnos,  " +
                     "	DBO.PO_FN_GET_PRITEMPOSTATUS_A(B.indent_prod_uid) as POSTATUS1,";
                 if (ReportType == "ItemStatus")
@@ -2141,6 +2141,7 @@ namespace MP_RPT_API.Controllers
                     for (int i = 0; i < PO_DT.Rows.Count; i++)
                     {
                         dr = dtdisplay.NewRow();
+                        TotPoUnit = 0; UomConFactor = 0; TotPoreceUnit = 0; PoUnits = 0; reqUnit = 0; reqValue = 0;
                         IndentProdUid = PO_DT.Rows[i]["INDENT_PROD_UID"].ToString().Trim();
                         if (ReportType == "ItemStatus")
                         {
@@ -2195,7 +2196,7 @@ namespace MP_RPT_API.Controllers
                         if (PO_DT.Rows[i]["INP_ITEM_CAT"].ToString().Trim() == "2")
                             dr["ProdNM"] = PO_DT.Rows[i]["S_ITEM_NM"].ToString().Trim(); else
                             dr["ProdNM"] = PO_DT.Rows[i]["prod_nm1"].ToString().Trim() + " " + PO_DT.Rows[i]["prod_nm2"].ToString().Trim();
-                        dr["Uom"] = PO_DT.Rows[i]["UOM_ID"].ToString().Trim();
+                        dr["Uom"] = PO_DT.Rows[i]["Uom"].ToString().Trim();
                         dr["ReqDate"] = PO_DT.Rows[i]["RequireDt"].ToString().Trim();
                         dr["ponos"] = PO_DT.Rows[i]["ponos"].ToString().Trim();
                         dr["POSTATUS"] = PO_DT.Rows[i]["POSTATUS"].ToString().Trim();

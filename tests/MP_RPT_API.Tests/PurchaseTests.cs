@@ -202,16 +202,18 @@ INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_TRN_UID, STR_PROD_UID, DISP_SRNO, RECP
     }
 
     static readonly string[] PrCols = { "Prno", "PoDt", "ProdNM", "Uom", "P.R.Qty", "OrdQty", "ReceiptQty", "PenIndentQt", "PendPoUnits",
-        "ponos", "grnnos", "POstatus1", "POstatusclr", "PRStatus", "Approvedt", "CostNM", "ConsPrno" };
+        "ponos", "grnnos", "POstatus1", "POstatusclr", "POstatus", "LinepoCLR", "PRStatus", "Approvedt", "CostNM", "ConsPrno" };
 
     [Fact]
     public void RequisitionStatusOfEachRequestLine()
     {
         string co = Company();
+        // The last line short-closed, with no order or receipt figures.
+        Api.Sql($"UPDATE PO_INDENT_PROD_V2 SET STATUS_IND = 6, TOT_PO_UNIT = NULL, TOT_RECPT_UNIT = NULL, TOT_PO_RECPT_UNIT = NULL WHERE INDENT_PROD_UID = '{co}-R3'");
         JsonNode rows = Post(co, "GET_LOADREQSITION", March + "SortBy=1;consreqs=0;ReportType=PRStatus");
-        Assert.Equal("PR/1|01/03/2024|Rice Basmati|BOX|15|10|3|4|8|PO/1|GRN/1, GRN/2|Approved|#90EE90|Approved|U1-02/03/2024|Main Store|;" +
-            "PR/2|18/03/2024|Rice Basmati|BOX|5|5|0||5|PO/2||UnApproved|#FFFF00|UnApproved|-|Bar Store|;" +
-            "PR/1|01/03/2024|Sugar White|NOS|40|0|0|40|0|||||Approved|U1-02/03/2024|Main Store|PR/4",
+        Assert.Equal("PR/1|01/03/2024|Rice Basmati|Box|15|10|3|4|8|PO/1|GRN/1, GRN/2|Approved|#90EE90|Approved|#90EE90|Approved|U1-02/03/2024|Main Store|;" +
+            "PR/2|18/03/2024|Rice Basmati|Box|5|5|0||5|PO/2||UnApproved|#FFFF00|UnApproved|#FFFF00|UnApproved|-|Bar Store|;" +
+            "PR/1|01/03/2024|Sugar White|Nos|40|0|0|40|0|||||Short Closed|#D3D3D3|Approved|U1-02/03/2024|Main Store|PR/4",
             Rows(rows, PrCols));
     }
 
