@@ -1257,7 +1257,7 @@ namespace MP_RPT_API.Controllers
             dtdisplay.Columns.Add("PoValue");
             try
             {
-                PuSql = "SELECT  a.disp_sr_no,convert(varchar ,a.po_dt,103) as po_dt,a.currency_id,a.po_trn_uid, " +
+                PuSql = "SELECT  a.disp_sr_no,convert(varchar ,a.po_dt,103) as po_dt,a.currency_id,a.po_trn_uid,a.po_trn_ind, " +
                     "   e.disp_sr_no as centrlPO_No,e.po_dt as centrl_po_dt,c.prod_nm1,c.prod_nm2,c.PROD_ID, " +
                     "	 b.INP_ITEM_CAT,b.s_item_nm,b.prod_cat_id,  b.uom_id,b.tot_po_unit,b.uom_conv_factor_base,b.TOT_PO_RECPT_UNIT, " +
                     "	isnull(b.value_basis,'Q') as valueBasis,b.status_ind,b.rate,f.PARTY_NM,  " +
@@ -1333,11 +1333,11 @@ namespace MP_RPT_API.Controllers
                         dr["PONo"] = PO_DT.Rows[i]["disp_sr_no"].ToString().Trim();
                         dr["PoDt"] = PO_DT.Rows[i]["po_dt"].ToString().Trim();
 
-                        if (MajorGrpCol == "4")
+                        if (PO_DT.Rows[i]["po_trn_ind"].ToString().Trim() == "4")
                         {
                             dr["PotrnType"] = "Central Main";
                         }
-                        else if (MajorGrpCol == "5")
+                        else if (PO_DT.Rows[i]["po_trn_ind"].ToString().Trim() == "5")
                         {
                             dr["PotrnType"] = "Central Sub";
                         }
@@ -1357,6 +1357,7 @@ namespace MP_RPT_API.Controllers
                         dr["PrItmSts"] = PO_DT.Rows[i]["POLineStatus"].ToString().Trim();
                         dr["grnnos"] = PO_DT.Rows[i]["grnnos"].ToString().Trim();
                         dr["PoValue"] = PO_DT.Rows[i]["PoValue"].ToString().Trim();
+                        dr["PARTY_NM"] = PO_DT.Rows[i]["PARTY_NM"].ToString().Trim();
                         dr["ProdNm"] = PO_DT.Rows[i]["prod_nm1"].ToString().Trim() + " " + PO_DT.Rows[i]["prod_nm2"].ToString().Trim();
                         DataRow[] CategoryRows = Category_DT.Select(" prod_cat_id = '" + PO_DT.Rows[i]["prod_cat_id"].ToString().Trim() + "'");
                         if (CategoryRows.Count() > 0)

@@ -179,20 +179,21 @@ INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_TRN_UID, STR_PROD_UID, DISP_SRNO, RECP
     public void EmptyReqTypeGivesPoStatusWithEachPosValue()
     {
         string co = Company();
+        Api.Sql($"UPDATE PO_PO SET PO_TRN_IND = 4 WHERE PO_TRN_UID = '{co}-PO2'"); // a consolidated PO
         var rows = Post(co, "", March + "ddlPoType=ALL;chkPoValue=1").AsArray();
         // Each PO's lines, then a Total row with the PO's value.
         var groups = new List<string>();
         var lines = new List<string>();
         foreach (var r in rows)
         {
-            if (Cell(r, "PoDt") != "Total") { lines.Add(string.Join("|", new[] { "POno", "ProdNM", "ProdNm", "PoUnits", "ShortClsUnit", "PoValue" }.Select(c => Cell(r, c)))); continue; }
+            if (Cell(r, "PoDt") != "Total") { lines.Add(string.Join("|", new[] { "POno", "ProdNM", "ProdNm", "PoUnits", "ShortClsUnit", "PoValue", "PotrnType", "PARTY_NM" }.Select(c => Cell(r, c)))); continue; }
             groups.Add(string.Join(", ", lines.OrderBy(x => x, StringComparer.Ordinal)) + " = " + Cell(r, "PoValue"));
             lines.Clear();
         }
         Assert.Equal(new[]
         {
-            "PO/1|Rice Basmati|Rice Basmati|10|8|8000, PO/1|Sugar White|Sugar White|50|50|8000 = 8000",
-            "PO/2|Apple Juice|Apple Juice|30|0|4050, PO/2|Rice Basmati|Rice Basmati|5|5|4050 = 4050"
+            "PO/1|Rice Basmati|Rice Basmati|10|8|8000|Regular|Alpha Traders, PO/1|Sugar White|Sugar White|50|50|8000|Regular|Alpha Traders = 8000",
+            "PO/2|Apple Juice|Apple Juice|30|0|4050|Central Main|Beta Supplies, PO/2|Rice Basmati|Rice Basmati|5|5|4050|Central Main|Beta Supplies = 4050"
         }, groups);
         Assert.Empty(lines);
         // No REQTYPE at all and chkPoValue 0: the supplier-wise report; chkPoValue missing: nothing.
