@@ -305,16 +305,16 @@ namespace MP_RPT_API.Controllers
             }
             if (Store_Sub_Group != "")
             {
-                string[] strarray = Store_Sub_Group.Split('-');
+                string[] strarray = Store_Sub_Group.Split(',');
                 Store_Sub_Group = "";
                 if (strarray.Length > 0)
                 {
                     for (int i = 0; i < strarray.Length; i++)
                     {
                         if (Store_Sub_Group == "")
-                            Store_Sub_Group = "'" + strarray[i] + "'";
+                            Store_Sub_Group = "'" + strarray[i].Split('-')[0] + "'";
                         else
-                            Store_Sub_Group = Store_Sub_Group + ",'" + strarray[i] + "'";
+                            Store_Sub_Group = Store_Sub_Group + ",'" + strarray[i].Split('-')[0] + "'";
                     }
                 }
             }
@@ -1257,7 +1257,7 @@ namespace MP_RPT_API.Controllers
             dtdisplay.Columns.Add("PoValue");
             try
             {
-                PuSql = "SELECT  a.disp_sr_no,convert(varchar ,a.po_dt,103) as po_dt,a.currency_id,a.po_trn_uid, " +
+                PuSql = "SELECT  a.disp_sr_no,convert(varchar ,a.po_dt,103) as po_dt,a.currency_id,a.po_trn_uid,a.po_trn_ind, " +
                     "   e.disp_sr_no as centrlPO_No,e.po_dt as centrl_po_dt,c.prod_nm1,c.prod_nm2,c.PROD_ID, " +
                     "	 b.INP_ITEM_CAT,b.s_item_nm,b.prod_cat_id,  b.uom_id,b.tot_po_unit,b.uom_conv_factor_base,b.TOT_PO_RECPT_UNIT, " +
                     "	isnull(b.value_basis,'Q') as valueBasis,b.status_ind,b.rate,f.PARTY_NM,  " +
@@ -1333,11 +1333,11 @@ namespace MP_RPT_API.Controllers
                         dr["PONo"] = PO_DT.Rows[i]["disp_sr_no"].ToString().Trim();
                         dr["PoDt"] = PO_DT.Rows[i]["po_dt"].ToString().Trim();
 
-                        if (MajorGrpCol == "4")
+                        if (PO_DT.Rows[i]["po_trn_ind"].ToString().Trim() == "4")
                         {
                             dr["PotrnType"] = "Central Main";
                         }
-                        else if (MajorGrpCol == "5")
+                        else if (PO_DT.Rows[i]["po_trn_ind"].ToString().Trim() == "5")
                         {
                             dr["PotrnType"] = "Central Sub";
                         }
@@ -1357,6 +1357,7 @@ namespace MP_RPT_API.Controllers
                         dr["PrItmSts"] = PO_DT.Rows[i]["POLineStatus"].ToString().Trim();
                         dr["grnnos"] = PO_DT.Rows[i]["grnnos"].ToString().Trim();
                         dr["PoValue"] = PO_DT.Rows[i]["PoValue"].ToString().Trim();
+                        dr["PARTY_NM"] = PO_DT.Rows[i]["PARTY_NM"].ToString().Trim();
                         dr["ProdNm"] = PO_DT.Rows[i]["prod_nm1"].ToString().Trim() + " " + PO_DT.Rows[i]["prod_nm2"].ToString().Trim();
                         DataRow[] CategoryRows = Category_DT.Select(" prod_cat_id = '" + PO_DT.Rows[i]["prod_cat_id"].ToString().Trim() + "'");
                         if (CategoryRows.Count() > 0)
@@ -1632,7 +1633,7 @@ namespace MP_RPT_API.Controllers
                     PuSql += "select *,dbo.PO_FN_GET_POITEMGRNOS_A (po_prod_uid) as grnnos , dbo.PO_FN_GET_POITEMprNOS_A (po_prod_uid) as prnnos from ( ";
                 }
                 PuSql += "  SELECT A.COMPANY_ID,a.po_trn_ind,case ISNULL(A.DS_DISP_SR_NO,'') when '' then cast(A.DISP_SR_NO as varchar(20)) else a.DS_DISP_SR_NO End as DS_DISP_SR_NO, a.disp_sr_no,convert(varchar ,a.po_dt,103) as po_dt,a.currency_id,a.po_trn_uid,a.vend_id,po_prod_uid,  " +
-                    "	(select prod_nm1 +' ' +prod_nm2 from mst_prod where company_id=b.company_id and prod_id=b.prod_id and sale_ind=2) as ProdNm,   " +
+                    "	(select prod_nm1 +' ' +isnull(prod_nm2,'') from mst_prod where company_id=b.company_id and prod_id=b.prod_id and sale_ind=2) as ProdNm,   " +
                     "	iif(b.inp_item_cat=2,(select prod_cat_nm from mst_prod_category where company_id=b.company_id and prod_cat_id=b.prod_cat_id),'') as prod_cat_nm,b.PROD_ID, " +
                     "	 b.INP_ITEM_CAT,b.s_item_nm,b.prod_cat_id, b.uom_id,b.tot_po_unit,b.uom_conv_factor_base,b.TOT_PO_RECPT_UNIT,  " +
                     "	 isnull(b.value_basis,'Q') as valueBasis,b.status_ind,b.rate,  " +
@@ -1992,8 +1993,8 @@ namespace MP_RPT_API.Controllers
                     "	left(dbo.PO_FN_STATUS_TXT(a.status_ind,'PR',a.HLD_ind,a.RET_IND),20) as Status1,    " +
                     "	Right(dbo.PO_FN_STATUS_TXT(a.status_ind,'PR',a.HLD_ind,a.RET_IND),10) as PRStatusClr,  " +
                     "	c.prod_nm1,c.prod_nm2 ,dbo.PO_FN_GET_PRITEMPONOS_A(b.indent_prod_uid) as ponos,   " +
-                    "	left(dbo.PO_FN_STATUS_TXT(b.status_ind,'PR',a.HLD_ind,a.RET_IND),10) as POstatus,  " +
-                    "	Right(dbo.PO_FN_STATUS_TXT(b.status_ind,'PR',a.HLD_ind,a.RET_IND),20) as LinepoCLR, " +
+                    "	left(dbo.PO_FN_STATUS_TXT(b.status_ind,'PR',a.HLD_ind,a.RET_IND),20) as POstatus,  " +
+                    "	Right(dbo.PO_FN_STATUS_TXT(b.status_ind,'PR',a.HLD_ind,a.RET_IND),10) as LinepoCLR, " +
                     "	DBO.PO_FN_GET_PRITEMGRNOS_A(B.indent_prod_uid) as grnnos,  " +
                     "	DBO.PO_FN_GET_PRITEMPOSTATUS_A(B.indent_prod_uid) as POSTATUS1,";
                 if (ReportType == "ItemStatus")
@@ -2141,6 +2142,7 @@ namespace MP_RPT_API.Controllers
                     for (int i = 0; i < PO_DT.Rows.Count; i++)
                     {
                         dr = dtdisplay.NewRow();
+                        TotPoUnit = 0; UomConFactor = 0; TotPoreceUnit = 0; PoUnits = 0; reqUnit = 0; reqValue = 0;
                         IndentProdUid = PO_DT.Rows[i]["INDENT_PROD_UID"].ToString().Trim();
                         if (ReportType == "ItemStatus")
                         {
@@ -2195,7 +2197,7 @@ namespace MP_RPT_API.Controllers
                         if (PO_DT.Rows[i]["INP_ITEM_CAT"].ToString().Trim() == "2")
                             dr["ProdNM"] = PO_DT.Rows[i]["S_ITEM_NM"].ToString().Trim(); else
                             dr["ProdNM"] = PO_DT.Rows[i]["prod_nm1"].ToString().Trim() + " " + PO_DT.Rows[i]["prod_nm2"].ToString().Trim();
-                        dr["Uom"] = PO_DT.Rows[i]["UOM_ID"].ToString().Trim();
+                        dr["Uom"] = PO_DT.Rows[i]["Uom"].ToString().Trim();
                         dr["ReqDate"] = PO_DT.Rows[i]["RequireDt"].ToString().Trim();
                         dr["ponos"] = PO_DT.Rows[i]["ponos"].ToString().Trim();
                         dr["POSTATUS"] = PO_DT.Rows[i]["POSTATUS"].ToString().Trim();
@@ -2453,7 +2455,7 @@ namespace MP_RPT_API.Controllers
            
             try
             {
-                PuSql = " SELECT  A.COMPANY_ID,case ISNULL(A.DS_DISP_SR_NO,'') when '' then cast(A.DISP_SR_NO as varchar(20)) else a.DS_DISP_SR_NO End as DS_DISP_SR_NO,A.DISP_SR_NO,CONVERT(VARCHAR ,A.PO_DT,103) AS PO_DT,A.CURRENCY_ID,A.PO_TRN_UID,pg.PROD_GR_NM,  (SELECT PROD_NM1 +' ' +PROD_NM2 FROM MST_PROD WHERE COMPANY_ID=B.COMPANY_ID AND PROD_ID=B.PROD_ID AND SALE_IND=2) AS PRODNM, " +
+                PuSql = " SELECT  A.COMPANY_ID,case ISNULL(A.DS_DISP_SR_NO,'') when '' then cast(A.DISP_SR_NO as varchar(20)) else a.DS_DISP_SR_NO End as DS_DISP_SR_NO,A.DISP_SR_NO,CONVERT(VARCHAR ,A.PO_DT,103) AS PO_DT,A.CURRENCY_ID,A.PO_TRN_UID,pg.PROD_GR_NM,  (SELECT PROD_NM1 +' ' +ISNULL(PROD_NM2,'') FROM MST_PROD WHERE COMPANY_ID=B.COMPANY_ID AND PROD_ID=B.PROD_ID AND SALE_IND=2) AS PRODNM, " +
                     "	 B.PROD_ID,(SELECT PARTY_NM FROM MST_PARTY WHERE COMPANY_ID=A.COMPANY_ID AND PARTY_ID=A.VEND_ID AND  PARTY_TY_ID='S') AS PARTY_NM, " +
                     "	 B.INP_ITEM_CAT, B.S_ITEM_NM,B.PROD_CAT_ID,B. UOM_ID,ISNULL(b.TOT_PO_RECPT_UNIT,0) as  TOT_PO_RECPT_UNIT,b.TOT_PO_UNIT,B.UOM_CONV_FACTOR_BASE,  B.TOT_PO_RECPT_UNIT, " +
                     "	CASE ISNULL(b.VALUE_BASIS,'') " +
@@ -2500,7 +2502,7 @@ namespace MP_RPT_API.Controllers
                     if (ProductId != "")
                         PuSql += " AND PR.PROD_ID ='" + ProductId.Trim() + "'";
                     if (ProdSubGrpId != "")
-                        PuSql += " AND PR.PROD_SUB_GR_ID IN(" + ProdSubGrpId.Trim() + ") ";
+                        PuSql += " AND PR.PROD_SUB_GR_ID +'-'+PR.PROD_GR_ID IN(" + ProdSubGrpId.Trim() + ") ";
                 }
                 if (DDLSupplier != "")
                 {

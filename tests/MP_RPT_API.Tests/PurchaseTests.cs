@@ -107,6 +107,7 @@ INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_TRN_UID, STR_PROD_UID, DISP_SRNO, RECP
     [Theory]
     [InlineData("GROUP=PG2", "Apple|Numbers|750;|Gr.Total|750")]
     [InlineData("STORESUBGRP=SG1-PG1", "Rice|Box|6000;Rice|Box|3300;||;Sugar|Numbers|2000;|Gr.Total|11300")]
+    [InlineData("STORESUBGRP=SG1-PG1,SG2-PG2", "Apple|Numbers|750;||;Rice|Box|6000;Rice|Box|3300;||;Sugar|Numbers|2000;|Gr.Total|12050")]
     [InlineData("SUPPLIER=Beta Supplies", "Apple|Numbers|750;||;Rice|Box|3300;|Gr.Total|4050")]
     [InlineData("ITEM=Sugar", "Sugar|Numbers|2000;|Gr.Total|2000")]
     [InlineData("TO_DT=30/04/2024;ITEM=Rice", "Rice|Box|6000;Rice|Box|3300;Rice|Box|1240;|Gr.Total|10540")]
@@ -135,6 +136,7 @@ INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_TRN_UID, STR_PROD_UID, DISP_SRNO, RECP
     public void SupplierWisePoStatusWithValuesRequestsAndReceipts()
     {
         string co = Company();
+        Api.Sql($"UPDATE MST_PROD SET PROD_NM1 = 'Sugar White', PROD_NM2 = NULL WHERE COMPANY_ID = '{co}' AND PROD_ID = 'P2'"); // no second name
         JsonArray rows = Post(co, "GET_PUSUPPLIERWISE", March + "ddlArrangeBy=1;chkPoValue=1;chkPRNo=1;chkGRNNDT=1").AsArray();
         Assert.Equal("PO/1|05/03/2024|Alpha Traders|Regular|8000: " +
             "Rice Basmati|BOX|10|2|8|8|Approved|PR/1|GRN/1, GRN/2|Indian Rupee, Sugar White|NOS|50|0|50|50|Approved|||Indian Rupee / " +
@@ -177,20 +179,21 @@ INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_TRN_UID, STR_PROD_UID, DISP_SRNO, RECP
     public void EmptyReqTypeGivesPoStatusWithEachPosValue()
     {
         string co = Company();
+        Api.Sql($"UPDATE PO_PO SET PO_TRN_IND = 4 WHERE PO_TRN_UID = '{co}-PO2'"); // a consolidated PO
         var rows = Post(co, "", March + "ddlPoType=ALL;chkPoValue=1").AsArray();
         // Each PO's lines, then a Total row with the PO's value.
         var groups = new List<string>();
         var lines = new List<string>();
         foreach (var r in rows)
         {
-            if (Cell(r, "PoDt") != "Total") { lines.Add(string.Join("|", new[] { "POno", "ProdNM", "ProdNm", "PoUnits", "ShortClsUnit", "PoValue" }.Select(c => Cell(r, c)))); continue; }
+            if (Cell(r, "PoDt") != "Total") { lines.Add(string.Join("|", new[] { "POno", "ProdNM", "ProdNm", "PoUnits", "ShortClsUnit", "PoValue", "PotrnType", "PARTY_NM" }.Select(c => Cell(r, c)))); continue; }
             groups.Add(string.Join(", ", lines.OrderBy(x => x, StringComparer.Ordinal)) + " = " + Cell(r, "PoValue"));
             lines.Clear();
         }
         Assert.Equal(new[]
         {
-            "PO/1|Rice Basmati|Rice Basmati|10|8|8000, PO/1|Sugar White|Sugar White|50|50|8000 = 8000",
-            "PO/2|Apple Juice|Apple Juice|30|0|4050, PO/2|Rice Basmati|Rice Basmati|5|5|4050 = 4050"
+            "PO/1|Rice Basmati|Rice Basmati|10|8|8000|Regular|Alpha Traders, PO/1|Sugar White|Sugar White|50|50|8000|Regular|Alpha Traders = 8000",
+            "PO/2|Apple Juice|Apple Juice|30|0|4050|Central Main|Beta Supplies, PO/2|Rice Basmati|Rice Basmati|5|5|4050|Central Main|Beta Supplies = 4050"
         }, groups);
         Assert.Empty(lines);
         // No REQTYPE at all and chkPoValue 0: the supplier-wise report; chkPoValue missing: nothing.
@@ -200,16 +203,18 @@ INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_TRN_UID, STR_PROD_UID, DISP_SRNO, RECP
     }
 
     static readonly string[] PrCols = { "Prno", "PoDt", "ProdNM", "Uom", "P.R.Qty", "OrdQty", "ReceiptQty", "PenIndentQt", "PendPoUnits",
-        "ponos", "grnnos", "POstatus1", "POstatusclr", "PRStatus", "Approvedt", "CostNM", "ConsPrno" };
+        "ponos", "grnnos", "POstatus1", "POstatusclr", "POstatus", "LinepoCLR", "PRStatus", "Approvedt", "CostNM", "ConsPrno" };
 
     [Fact]
     public void RequisitionStatusOfEachRequestLine()
     {
         string co = Company();
+        // The last line short-closed, with no order or receipt figures.
+        Api.Sql($"UPDATE PO_INDENT_PROD_V2 SET STATUS_IND = 6, TOT_PO_UNIT = NULL, TOT_RECPT_UNIT = NULL, TOT_PO_RECPT_UNIT = NULL WHERE INDENT_PROD_UID = '{co}-R3'");
         JsonNode rows = Post(co, "GET_LOADREQSITION", March + "SortBy=1;consreqs=0;ReportType=PRStatus");
-        Assert.Equal("PR/1|01/03/2024|Rice Basmati|BOX|15|10|3|4|8|PO/1|GRN/1, GRN/2|Approved|#90EE90|Approved|U1-02/03/2024|Main Store|;" +
-            "PR/2|18/03/2024|Rice Basmati|BOX|5|5|0||5|PO/2||UnApproved|#FFFF00|UnApproved|-|Bar Store|;" +
-            "PR/1|01/03/2024|Sugar White|NOS|40|0|0|40|0|||||Approved|U1-02/03/2024|Main Store|PR/4",
+        Assert.Equal("PR/1|01/03/2024|Rice Basmati|Box|15|10|3|4|8|PO/1|GRN/1, GRN/2|Approved|#90EE90|Approved|#90EE90|Approved|U1-02/03/2024|Main Store|;" +
+            "PR/2|18/03/2024|Rice Basmati|Box|5|5|0||5|PO/2||UnApproved|#FFFF00|UnApproved|#FFFF00|UnApproved|-|Bar Store|;" +
+            "PR/1|01/03/2024|Sugar White|Nos|40|0|0|40|0|||||Short Closed|#D3D3D3|Approved|U1-02/03/2024|Main Store|PR/4",
             Rows(rows, PrCols));
     }
 
@@ -268,6 +273,7 @@ INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_TRN_UID, STR_PROD_UID, DISP_SRNO, RECP
     public void ItemWisePoLinesWithTotalsPerItem()
     {
         string co = Company();
+        Api.Sql($"UPDATE MST_PROD SET PROD_NM1 = 'Sugar White', PROD_NM2 = NULL WHERE COMPANY_ID = '{co}' AND PROD_ID = 'P2'"); // no second name
         JsonNode rows = Post(co, "GET_ITEMWISE_PURCHASE_REQUEST", March + "ddlPoType=ALL;chkGRNNo=1;chkPRNo=1");
         Assert.Equal("PO/2|Apple Juice|Beverage|NOS|30|30||Beta Supplies|GRN/3||UnApproved|Indian Rupee|Raw Material;" +
             "|||Total|30||||||||;" +
@@ -283,7 +289,7 @@ INSERT INTO STR_TRN_PROD (COMPANY_ID, STR_TRN_UID, STR_PROD_UID, DISP_SRNO, RECP
 
     [Theory]
     [InlineData("ddlPoType=ALL;mulProdGrp=PG1", "PO/1 P1,PO/2 P1,Total=15,PO/1 P2,Total=50")]
-    [InlineData("ddlPoType=ALL;mulProdSubGrp=SG2", "PO/2 P3,Total=30")]
+    [InlineData("ddlPoType=ALL;mulProdSubGrp=SG2-PG2", "PO/2 P3,Total=30")]
     [InlineData("ddlPoType=PT1;chkprod=P2", "PO/1 P2,Total=50")]
     [InlineData("ddlPoType=ALL;ddlSupplier=V2;Basis=1", "PO/2 P3,Total=30,-,PO/2 P1,Total=5")]
     [InlineData("ddlPoType=ALL;ddlPoStatus=2", "PO/1 P1,Total=10,PO/1 P2,Total=50")]
