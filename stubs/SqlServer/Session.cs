@@ -138,7 +138,7 @@ class Session
         try
         {
             pg = new NpgsqlConnection("Host=127.0.0.1;Port=" + pgPort + ";Username=postgres;Database=" + db +
-                ";Search Path=public,dbo");
+                ";Search Path=tsql,pg_catalog,public,dbo");
             pg.Open();
         }
         catch (Exception e)

@@ -22,6 +22,25 @@ DO $$ BEGIN
   CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;
 
+-- = and <> on strings ignore trailing blanks, as SQL Server compares them ('a ' = 'a'). In schema tsql, which
+-- the stand-in's sessions search before pg_catalog; a hash class of their own keeps hash joins and IN lists.
+CREATE SCHEMA IF NOT EXISTS tsql;
+-- PL/pgSQL, as the planner would inline SQL functions and then see no operator to hash on.
+CREATE OR REPLACE FUNCTION tsql.text_eq(text, text) RETURNS boolean LANGUAGE plpgsql IMMUTABLE STRICT AS
+  'BEGIN RETURN pg_catalog.texteq(pg_catalog.rtrim($1, '' ''), pg_catalog.rtrim($2, '' '')); END';
+CREATE OR REPLACE FUNCTION tsql.text_ne(text, text) RETURNS boolean LANGUAGE plpgsql IMMUTABLE STRICT AS
+  'BEGIN RETURN pg_catalog.textne(pg_catalog.rtrim($1, '' ''), pg_catalog.rtrim($2, '' '')); END';
+CREATE OR REPLACE FUNCTION tsql.text_hash(text) RETURNS integer LANGUAGE plpgsql IMMUTABLE STRICT AS
+  'BEGIN RETURN pg_catalog.hashtext(pg_catalog.rtrim($1, '' '')); END';
+DO $$ BEGIN
+  CREATE OPERATOR tsql.= (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql.text_eq, COMMUTATOR = OPERATOR(tsql.=),
+    NEGATOR = OPERATOR(tsql.<>), RESTRICT = eqsel, JOIN = eqjoinsel, HASHES);
+  CREATE OPERATOR tsql.<> (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql.text_ne, COMMUTATOR = OPERATOR(tsql.<>),
+    NEGATOR = OPERATOR(tsql.=), RESTRICT = neqsel, JOIN = neqjoinsel);
+  CREATE OPERATOR CLASS tsql.text_ops FOR TYPE text USING hash AS
+    OPERATOR 1 tsql.= (text, text), FUNCTION 1 tsql.text_hash(text);
+EXCEPTION WHEN duplicate_function OR duplicate_object THEN NULL; END $$;
+
 -- LEN ignores trailing blanks.
 CREATE OR REPLACE FUNCTION len(text) RETURNS integer
   LANGUAGE sql IMMUTABLE AS 'SELECT length(rtrim($1, '' ''))';
