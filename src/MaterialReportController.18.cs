@@ -469,7 +469,7 @@ namespace MP_RPT_API.Controllers
                 }
                 if (CC_SUB_GRP != "")
                 {
-                    MPSql = MPSql + " and a.STORE_ID  in(" + CC_SUB_GRP.Trim() + ")";
+                    MPSql = MPSql + " AND A.COST_ID IN (SELECT STORE_ID FROM AASTRM0042 WHERE COMPANY_ID in (" + COMP_ID + ") AND STR_GR_ID IN (" + CC_SUB_GRP + ")) ";
                 }
                 if (PROD_GRP != "")
                 {

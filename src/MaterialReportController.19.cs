@@ -180,7 +180,7 @@ namespace MP_RPT_API.Controllers
                 }
                 if (getCCGroup != "")
                 {
-                    MPSql = MPSql + " and a.STORE_ID  in(" + getCCGroup.Trim() + ")";
+                    MPSql = MPSql + " AND A.COST_ID IN (SELECT STORE_ID FROM AASTRM0042 WHERE COMPANY_ID IN (" + strCompID + ") AND STR_GR_ID IN (" + getCCGroup + ")) ";
                 }
                 if (getProdGRPID != "")
                 {

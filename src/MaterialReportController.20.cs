@@ -213,7 +213,7 @@ namespace MP_RPT_API.Controllers
 
                
                 if (sCCParent != "") { MPSql = MPSql + " AND A.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID IN (" + CompId + ") AND COST_GR_ID IN (" + sCCParent + ")) "; }
-                if (scCGrp != "") { MPSql = MPSql + " and a.STORE_ID  in(" + scCGrp.Trim() + ")"; }
+                if (scCGrp != "") { MPSql = MPSql + " AND A.COST_ID IN (SELECT STORE_ID FROM AASTRM0042 WHERE COMPANY_ID IN (" + CompId + ") AND STR_GR_ID IN (" + scCGrp + ")) "; }
                 if (sProdGrp != "") { MPSql = MPSql + " AND E.PROD_GR_ID IN (" + sProdGrp + ") "; }
                 if (sProdSubGrp != "") { MPSql = MPSql + " AND E.PROD_SUB_GR_ID +'-'+E.PROD_GR_ID IN (" + sProdSubGrp + ") "; }
                 if (sDepart != "") { MPSql = MPSql + "AND A.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID IN (" + CompId + ") AND DEPART_ID IN (" + sDepart + "))"; }

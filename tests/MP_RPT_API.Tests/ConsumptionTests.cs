@@ -217,7 +217,10 @@ UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{co}' AND PROD_
 
     // Store groups are a multi-select: RG2 holds CC2 (160), RG1 and RG2 both cost centres (520).
     [Theory]
+    [InlineData("GET_ITEMCONSUMPTION_SUMMARY", "GROUPLEVEL_1=0", "", "ddlCCGroup", "RG2", "RG1,RG2")]
     [InlineData("GET_ITEMCONSUMPTION_SUMMARY", "GROUPLEVEL_1=1", "", "ddlCCGroup", "RG2", "RG1,RG2")]
+    [InlineData("GET_ITEMCONSUMPTION_SUMMARY", "GROUPLEVEL_1=2", "", "ddlCCGroup", "RG2", "RG1,RG2")]
+    [InlineData("GET_ITEMCONSUMPTION_SUMMARY", "GROUPLEVEL_1=3", "", "ddlCCGroup", "RG2", "RG1,RG2")]
     [InlineData("GET_CCITEMCONSUMPTIONSUMMARY", "GROUPBY=CCSTORE", "GROUPLVL2=0", "GROUP", "'RG2'", "'RG1','RG2'")]
     [InlineData("GET_CCITEMCONSUMPTIONSUMMARY", "GROUPBY=CCSTORE", "GROUPLVL2=PRODUCTGROUP", "GROUP", "RG2", "RG1,RG2")]
     [InlineData("GET_CCITEMCONSUMPTIONSUMMARY", "GROUPBY=CCSTORE", "GROUPLVL2=MAJORGROUP", "GROUP", "'RG2'", "'RG1','RG2'")]
@@ -262,16 +265,12 @@ UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{co}' AND PROD_
         Assert.Equal(total, Total(Post("GET_CCITEMCONSUMPTIONSUMMARY", co, "GROUPBY=CCSTORE", "GROUPLVL2=0", "FROM_DT=" + From, "TO_DT=" + To, filter)));
     }
 
-    // ddlCCGroup names the store group of the cost centre in the cost-centre layout, the issuing store in the others.
     [Theory]
     [InlineData("1", "ITEM_NM=Sugar White", "40")]
     [InlineData("1", "ddlCCParent=CG1", "360")]
     [InlineData("1", "ddlProdGroup=PG2", "120")]
     [InlineData("1", "ddlProdSubGroup=SG1-PG1", "400")]
     [InlineData("1", "ddlDepartment=D1", "160")]
-    [InlineData("0", "ddlCCGroup=S2", "80")]
-    [InlineData("2", "ddlCCGroup=S1", "440")]
-    [InlineData("3", "ddlCCGroup=S1,S2", "520")]
     public void ItemConsumptionFilters(string level, string filter, string total)
     {
         string co = Company();
