@@ -174,7 +174,7 @@ namespace MP_RPT_API.Controllers
                     " ";
                 if (ITEM_ID != "")
                 {
-                    MPSql = MPSql + " AND e.PROD_NM1+' ' +e.PROD_NM2='" + ITEM_ID.Trim() + "'";
+                    MPSql = MPSql + " AND e.PROD_NM1+' ' +ISNULL(e.PROD_NM2,'')='" + ITEM_ID.Trim() + "'";
                 }
                 if (CC_GRP != "")
                 {
@@ -461,7 +461,7 @@ namespace MP_RPT_API.Controllers
 
                 if (ITEM_ID != "")
                 {
-                    MPSql = MPSql + " AND e.PROD_NM1+' ' +e.PROD_NM2='" + ITEM_ID.Trim() + "'";
+                    MPSql = MPSql + " AND e.PROD_NM1+' ' +ISNULL(e.PROD_NM2,'')='" + ITEM_ID.Trim() + "'";
                 }
                 if (CC_GRP != "")
                 {

@@ -171,7 +171,7 @@ namespace MP_RPT_API.Controllers
                       "' AND '" + ToDate.Replace("'", "''") + "'  AND C.APPL_GS_CAT IN('G','S')   AND ISNULL(A.BASE_STR_TRN_TY_ID,'')<>'I2'  ";
                 if (itemname != "")
                 {
-                    MPSql = MPSql + " AND e.PROD_NM1+' ' +e.PROD_NM2='" + itemname.Trim().Replace("'", "''") + "'";
+                    MPSql = MPSql + " AND e.PROD_NM1+' ' +ISNULL(e.PROD_NM2,'')='" + itemname.Trim().Replace("'", "''") + "'";
                 }
                 if (getparentGroup != "")
                 {

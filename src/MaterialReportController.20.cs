@@ -209,7 +209,7 @@ namespace MP_RPT_API.Controllers
                         " AND b.STOCK_POST_DT BETWEEN '" + FromDt + "' AND '" + ToDt + "'" + "  AND C.APPL_GS_CAT IN('G','S') " +
                         "  AND ISNULL(A.BASE_STR_TRN_TY_ID,'')<>'I2'  ";
 
-                if (ItemNm != "") { MPSql = MPSql + " AND e.PROD_NM1+' ' +e.PROD_NM2='" + ItemNm.Trim() + "'"; }
+                if (ItemNm != "") { MPSql = MPSql + " AND e.PROD_NM1+' ' +ISNULL(e.PROD_NM2,'')='" + ItemNm.Trim() + "'"; }
 
                
                 if (sCCParent != "") { MPSql = MPSql + " AND A.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID IN (" + CompId + ") AND COST_GR_ID IN (" + sCCParent + ")) "; }

@@ -265,8 +265,13 @@ UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{co}' AND PROD_
         Assert.Equal(total, Total(Post("GET_CCITEMCONSUMPTIONSUMMARY", co, "GROUPBY=CCSTORE", "GROUPLVL2=0", "FROM_DT=" + From, "TO_DT=" + To, filter)));
     }
 
+    // P3 has no second name here ("Apple").
     [Theory]
     [InlineData("1", "ITEM_NM=Sugar White", "40")]
+    [InlineData("0", "ITEM_NM=Apple", "120")]
+    [InlineData("1", "ITEM_NM=Apple", "120")]
+    [InlineData("2", "ITEM_NM=Apple", "120")]
+    [InlineData("3", "ITEM_NM=Apple", "120")]
     [InlineData("1", "ddlCCParent=CG1", "360")]
     [InlineData("1", "ddlProdGroup=PG2", "120")]
     [InlineData("1", "ddlProdSubGroup=SG1-PG1", "400")]
@@ -274,6 +279,7 @@ UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{co}' AND PROD_
     public void ItemConsumptionFilters(string level, string filter, string total)
     {
         string co = Company();
+        Api.Sql($"UPDATE MST_PROD SET PROD_NM2 = NULL WHERE COMPANY_ID = '{co}' AND PROD_ID = 'P3'");
         Assert.Equal(total, Total(Post("GET_ITEMCONSUMPTION_SUMMARY", co, "GROUPLEVEL_1=" + level, "COMP_ID=" + co, "FROM_DT=" + From, "TO_TM=" + To, filter)));
     }
 
