@@ -430,6 +430,12 @@ namespace MP_RPT_API.Controllers
 
             try
             {
+                var CompParams = new System.Collections.Generic.List<System.Data.SqlClient.SqlParameter>();
+                foreach (string sComp in Convert.ToString(Param["COMP_ID"]).Trim().Split(','))
+                    CompParams.Add(new System.Data.SqlClient.SqlParameter("@COMP" + CompParams.Count, sComp));
+                DataTable DtCompInfo = fnGetParamDatatable("SELECT VAL_DECIM_LIMIT FROM MST_COMPANY WHERE COMPANY_ID IN(" + string.Join(",", CompParams.ConvertAll(p => p.ParameterName)) + ")", CompParams);
+                if (DtCompInfo.Rows.Count > 0 && !string.IsNullOrEmpty(DtCompInfo.Rows[0]["VAL_DECIM_LIMIT"].ToString().Trim()))
+                    MATVALDEC = Convert.ToInt32(DtCompInfo.Rows[0]["VAL_DECIM_LIMIT"].ToString().Trim());
                 MPSql = "SELECT MAX(C1.COMPANY_NM) AS COMPANY_NM,max(c1.COMPANY_ID) as COMPANY_ID,MAX(C.STORE_NM) AS CCSTORE, " +
                     "MAX(C.STORE_ID) AS STORE_ID,ISNULL(A.INP_ITEM_CAT,0) AS INPITEMMCAT,  " +
                     "MAX(CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN ISNULL(E.PROD_NM1,'')+' '+ISNULL(E.PROD_NM2,'') " +

@@ -116,9 +116,9 @@ UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{co}' AND PROD_
 
     // The department layout orders only by company and item, so its rows of one item come in any order.
     [Theory]
-    [InlineData("0", "COMPANY_ID,ITEMNAME,QTY,VALUE,UOM", true,
-        "A|Apple Juice|6|120|Nos;A|Rice Basmati|3|360|Box;A|Sugar White|4|40|Nos;||13|520|;||13|520|Property.Total;" +
-        "B|Apple Juice|3|36|Nos;B|Rice Basmati|1|150|Box;||4|186|;||4|186|Property.Total;||17|706|Gr.Total")]
+    [InlineData("0", "COMPANY_ID,ITEMNAME,QTY,VALUE,UOM,COMPVALDEC", true,
+        "A|Apple Juice|6|120|Nos|;A|Rice Basmati|3|360|Box|;A|Sugar White|4|40|Nos|;||13|520||2;||13|520|Property.Total|2;" +
+        "B|Apple Juice|3|36|Nos|;B|Rice Basmati|1|150|Box|;||4|186||2;||4|186|Property.Total|2;||17|706|Gr.Total|2")]
     [InlineData("2", "COMPANY_ID,CCSTORE,ITEMNAME,VALUE,UOM", true,
         "A|Banquet|Apple Juice|40|Nos;A|Food Outlets|Apple Juice|80|Nos;A|Banquet|Rice Basmati|120|Box;A|Food Outlets|Rice Basmati|240|Box;" +
         "A|Food Outlets|Sugar White|40|Nos;|||520|Property.Total;B|Food Outlets|Apple Juice|36|Nos;B|Food Outlets|Rice Basmati|150|Box;" +
