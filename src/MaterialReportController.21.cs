@@ -130,6 +130,7 @@ namespace MP_RPT_API.Controllers
                 {
                     mSql = mSql + "and b.cost_id in (select STORE_ID from str_store where company_id = '" + mCompId + "' and depart_id in (" + fnSqlLiteralList(mDeptId) + "))";
                 }
+                mSql = mSql + " ORDER BY A.MR_TRN_UID, B.MR_PROD_UID ";
                 DataTable dtTable = objCon.GetDatatable(mSql);
                 String mPrMr = "", mJoinMr = "";
                 bool mChkJoinMr = false;
@@ -140,9 +141,7 @@ namespace MP_RPT_API.Controllers
                     dr = dtMR.NewRow();
                     mPrMr = dtRow["MR_TRN_UID"].ToString().Trim();
                     // Header fields (store, MR number, name, dates, creator) are filled only on
-                    // the first row of each MR. Later lines of the same MR leave them blank. This
-                    // compares against the previous row only, so an MR whose lines are not
-                    // adjacent shows its header again.
+                    // the first row of each MR. Later lines of the same MR leave them blank.
                     mChkJoinMr = false;
                     if (mPrMr != mJoinMr)
                     {

@@ -325,7 +325,7 @@ INSERT INTO STR_PROD_STOCK (COMPANY_ID, STORE_ID, PROD_ID, STOCK_QTY, STOCK_VAL)
         return co;
     }
 
-    // The report has no ORDER BY: the requests (their number on their first line only) and the products, each sorted.
+    // The requests (their number on their first line only) and the products, each sorted.
     static string RequestLines(JsonNode rows) =>
         string.Join(",", rows.AsArray().Select(r => S(r["MRNO"])).Where(m => m != "").Order()) + ":"
         + string.Join(",", rows.AsArray().Select(r => S(r["PRODUCTID"])).Order());
@@ -341,6 +341,10 @@ INSERT INTO STR_PROD_STOCK (COMPANY_ID, STORE_ID, PROD_ID, STOCK_QTY, STOCK_VAL)
                 + "=" + N(r["BALQTY"]) + "," + N(r["ITEMVALUE"]) + "," + S(r["ITEMSTATUS"]) + "," + S(r["AVAILABLESTATUS"]) + "," + N(r["CURRSTOCK"]))));
         JsonNode m1 = rows.AsArray().Single(r => S(r["MRNO"]) == "MR/1");
         Assert.Equal("Main Store|Kitchen|Approved|#90EE90|10/01/2024", S(m1["ISSUECCSTORE"]) + "|" + S(m1["REQCCSTORE"]) + "|" + S(m1["STATUS"]) + "|" + S(m1["STATUSCOLOR"]) + "|" + S(m1["MRDATE"]));
+        // A request's lines stay together, in line order, whatever order the rows come in.
+        Api.Sql($@"INSERT INTO STR_MR_PROD (COMPANY_ID, MR_TRN_UID, MR_PROD_UID, PROD_ID, UOM_ID, COST_ID, STORE_ID, MR_QTY, ISSUE_QTY, RATE, STATUS_IND, UOM_CONV_FACTOR_BASE)
+  VALUES ('{co}', '{co}-M2', '{co}-M2-2', 'P1', 'BOX', 'S1', 'S2', 1, 0, 120, 1, 12)");
+        Assert.Equal("MR/1|P1;|P2;MR/2|P3;|P1", Join(Post(co, "GET_GRDMETERIALREQSTATUS", ("FromDt", "2024-01-01"), ("ToDt", "2024-01-31")), r => S(r["MRNO"]) + "|" + S(r["PRODUCTID"])));
 
         Api.Sql($@"UPDATE STR_STORE_PROD_GROUP SET A_IND = NULL WHERE COMPANY_ID = '{co}';
 INSERT INTO STR_STORE_PROD_GROUP (COMPANY_ID, STORE_ID, APPL_PROD_GR_ID) VALUES ('{co}', 'CC1', 'PG1'), ('{co}', 'S3', 'PG1')");
