@@ -534,7 +534,7 @@ namespace MP_RPT_API.Controllers
                             + "From STR_STORE A  "
                             + "INNER JOIN STR_CONTROL T ON T.COMPANY_ID=A.COMPANY_ID "
                             + "INNER JOIN STR_STORE_PROD_GROUP B ON B.COMPANY_ID=A.COMPANY_ID AND B.STORE_ID=A.STORE_ID AND ISNULL(B.A_IND,0)=0 "
-                            + "INNER JOIN STR_STORE_PROD_GROUP C ON C.COMPANY_ID=A.COMPANY_ID AND C.STORE_ID in (" + reqStore + ") "
+                            + "INNER JOIN STR_STORE_PROD_GROUP C ON C.COMPANY_ID=A.COMPANY_ID AND C.STORE_ID in (" + reqStore + ") AND C.APPL_PROD_GR_ID=B.APPL_PROD_GR_ID "
                             + " LEFT OUTER JOIN STR_PRIVLD_MR D ON D.COMPANY_ID=A.COMPANY_ID AND D.STORE_ID=A.STORE_ID AND D.USER_ID = '" + UserIdSql + "' "
                             + " WHERE (A.COMPANY_ID) = '" + CompId + "' And A.UNIT_ID=1 AND A.STORE_ID not in (" + reqStore + ")"
                             + " AND 	A.stock_ind in 	(1,3,9) AND A.APPL_GS_CAT IN('G','GS')  AND 	A.INACTIVE_IND IS NULL  "

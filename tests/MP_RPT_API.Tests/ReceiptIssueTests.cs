@@ -346,9 +346,10 @@ INSERT INTO STR_PROD_STOCK (COMPANY_ID, STORE_ID, PROD_ID, STOCK_QTY, STOCK_VAL)
   VALUES ('{co}', '{co}-M2', '{co}-M2-2', 'P1', 'BOX', 'S1', 'S2', 1, 0, 120, 1, 12)");
         Assert.Equal("MR/1|P1;|P2;MR/2|P3;|P1", Join(Post(co, "GET_GRDMETERIALREQSTATUS", ("FromDt", "2024-01-01"), ("ToDt", "2024-01-31")), r => S(r["MRNO"]) + "|" + S(r["PRODUCTID"])));
 
+        // The stores that share a product group with the requesting store: CC1 takes PG1 only.
         Api.Sql($@"UPDATE STR_STORE_PROD_GROUP SET A_IND = NULL WHERE COMPANY_ID = '{co}';
 INSERT INTO STR_STORE_PROD_GROUP (COMPANY_ID, STORE_ID, APPL_PROD_GR_ID) VALUES ('{co}', 'CC1', 'PG1'), ('{co}', 'S3', 'PG1')");
-        Assert.Equal("S2=Bar Store;S1=Main Store", Join(Post(co, "GET_MATERIALSTATUSREQSTORE", ("reqStore", "CC1")), r => S(r["id"]) + "=" + S(r["value"])));
+        Assert.Equal("S1=Main Store", Join(Post(co, "GET_MATERIALSTATUSREQSTORE", ("reqStore", "CC1")), r => S(r["id"]) + "=" + S(r["value"])));
         Assert.Equal("S2=Bar Store", Join(Post(co, "GET_MATERIALSTATUSREQSTORE", ("reqStore", "CC1,S1")), r => S(r["id"]) + "=" + S(r["value"])));
     }
 
