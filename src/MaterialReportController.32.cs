@@ -347,7 +347,7 @@ namespace MP_RPT_API.Controllers
 
                             if (dsmn.Rows[i]["SUB_OPER_TY"].ToString().Trim() == "U")
                                 dr["OperSubType"] = "Item Modified";
-                            else
+                            else if (dsmn.Rows[i]["SUB_OPER_TY"].ToString().Trim() != "C" && dsmn.Rows[i]["SUB_OPER_TY"].ToString().Trim() != "D")
                                 dr["OperSubType"] = "Item Short Close";
 
                             if (dsmn.Rows[i]["SUB_OPER_TBL_COL"].ToString().Trim() == "MR QTY")

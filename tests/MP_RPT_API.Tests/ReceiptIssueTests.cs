@@ -412,6 +412,10 @@ INSERT INTO STR_MR (COMPANY_ID, MR_TRN_UID, STORE_ID, MR_SNO) VALUES ('{co}', '{
             "Audit Main Store|1|User One|Approval|Modify||Status|Approved|UnApproved|ok",
             "Audit Bar Store|2|User One|Create||||||"), AuditRows(rows));
         Assert.Equal("10:00", S(rows[0]["Time"]));
+        Api.Sql($@"INSERT INTO AASTRT0010 (COMPANY_ID, STORE_ID, MR_SNO, OPER_NO, OPER_TY, SUB_OPER_TY, SUB_OPER_TBL_IND, C_BY, C_DT, C_TM, PROD_ID)
+  VALUES ('{co}', 'S2', 2, '2', 'A', 'C', '2', 'U1', '2024-01-21', '10:00', 'P3')");
+        rows = Post(co, "GET_MRAUDITREPORTLIST", ("StoreId", "S2"), ("FrmDate", "01/01/2024"), ("Todate", "31/01/2024"), ("SortOn", "1"));
+        Assert.Equal("Audit Bar Store|2|User One|Create||||||;Audit Bar Store|2|User One|Amend|Item Add|Apple||||", AuditRows(rows));
     }
 
     [Theory]
