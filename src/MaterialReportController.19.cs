@@ -171,7 +171,7 @@ namespace MP_RPT_API.Controllers
                       "' AND '" + ToDate.Replace("'", "''") + "'  AND C.APPL_GS_CAT IN('G','S')   AND ISNULL(A.BASE_STR_TRN_TY_ID,'')<>'I2'  ";
                 if (itemname != "")
                 {
-                    MPSql = MPSql + " AND e.PROD_NM1+' ' +e.PROD_NM2='" + itemname.Trim().Replace("'", "''") + "'";
+                    MPSql = MPSql + " AND e.PROD_NM1+' ' +ISNULL(e.PROD_NM2,'')='" + itemname.Trim().Replace("'", "''") + "'";
                 }
                 if (getparentGroup != "")
                 {
@@ -180,7 +180,7 @@ namespace MP_RPT_API.Controllers
                 }
                 if (getCCGroup != "")
                 {
-                    MPSql = MPSql + " and a.STORE_ID  in(" + getCCGroup.Trim() + ")";
+                    MPSql = MPSql + " AND A.COST_ID IN (SELECT STORE_ID FROM AASTRM0042 WHERE COMPANY_ID IN (" + strCompID + ") AND STR_GR_ID IN (" + getCCGroup + ")) ";
                 }
                 if (getProdGRPID != "")
                 {

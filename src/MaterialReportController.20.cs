@@ -209,11 +209,11 @@ namespace MP_RPT_API.Controllers
                         " AND b.STOCK_POST_DT BETWEEN '" + FromDt + "' AND '" + ToDt + "'" + "  AND C.APPL_GS_CAT IN('G','S') " +
                         "  AND ISNULL(A.BASE_STR_TRN_TY_ID,'')<>'I2'  ";
 
-                if (ItemNm != "") { MPSql = MPSql + " AND e.PROD_NM1+' ' +e.PROD_NM2='" + ItemNm.Trim() + "'"; }
+                if (ItemNm != "") { MPSql = MPSql + " AND e.PROD_NM1+' ' +ISNULL(e.PROD_NM2,'')='" + ItemNm.Trim() + "'"; }
 
                
                 if (sCCParent != "") { MPSql = MPSql + " AND A.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID IN (" + CompId + ") AND COST_GR_ID IN (" + sCCParent + ")) "; }
-                if (scCGrp != "") { MPSql = MPSql + " and a.STORE_ID  in(" + scCGrp.Trim() + ")"; }
+                if (scCGrp != "") { MPSql = MPSql + " AND A.COST_ID IN (SELECT STORE_ID FROM AASTRM0042 WHERE COMPANY_ID IN (" + CompId + ") AND STR_GR_ID IN (" + scCGrp + ")) "; }
                 if (sProdGrp != "") { MPSql = MPSql + " AND E.PROD_GR_ID IN (" + sProdGrp + ") "; }
                 if (sProdSubGrp != "") { MPSql = MPSql + " AND E.PROD_SUB_GR_ID +'-'+E.PROD_GR_ID IN (" + sProdSubGrp + ") "; }
                 if (sDepart != "") { MPSql = MPSql + "AND A.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID IN (" + CompId + ") AND DEPART_ID IN (" + sDepart + "))"; }
@@ -534,7 +534,7 @@ namespace MP_RPT_API.Controllers
                             + "From STR_STORE A  "
                             + "INNER JOIN STR_CONTROL T ON T.COMPANY_ID=A.COMPANY_ID "
                             + "INNER JOIN STR_STORE_PROD_GROUP B ON B.COMPANY_ID=A.COMPANY_ID AND B.STORE_ID=A.STORE_ID AND ISNULL(B.A_IND,0)=0 "
-                            + "INNER JOIN STR_STORE_PROD_GROUP C ON C.COMPANY_ID=A.COMPANY_ID AND C.STORE_ID in (" + reqStore + ") "
+                            + "INNER JOIN STR_STORE_PROD_GROUP C ON C.COMPANY_ID=A.COMPANY_ID AND C.STORE_ID in (" + reqStore + ") AND C.APPL_PROD_GR_ID=B.APPL_PROD_GR_ID "
                             + " LEFT OUTER JOIN STR_PRIVLD_MR D ON D.COMPANY_ID=A.COMPANY_ID AND D.STORE_ID=A.STORE_ID AND D.USER_ID = '" + UserIdSql + "' "
                             + " WHERE (A.COMPANY_ID) = '" + CompId + "' And A.UNIT_ID=1 AND A.STORE_ID not in (" + reqStore + ")"
                             + " AND 	A.stock_ind in 	(1,3,9) AND A.APPL_GS_CAT IN('G','GS')  AND 	A.INACTIVE_IND IS NULL  "

@@ -22,17 +22,24 @@ DO $$ BEGIN
   CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;
 
--- = and <> on strings ignore trailing blanks, as SQL Server pads the shorter string ('abc' = 'abc '). The
--- stand-in's search path puts pg_catalog last, so these come before PostgreSQL's own. One expression each, so
--- PostgreSQL inlines them and a join on them can still hash.
-CREATE OR REPLACE FUNCTION tsql_texteq(text, text) RETURNS boolean
-  LANGUAGE sql IMMUTABLE AS 'SELECT rtrim($1, '' '') OPERATOR(pg_catalog.=) rtrim($2, '' '')';
-CREATE OR REPLACE FUNCTION tsql_textne(text, text) RETURNS boolean
-  LANGUAGE sql IMMUTABLE AS 'SELECT rtrim($1, '' '') OPERATOR(pg_catalog.<>) rtrim($2, '' '')';
+-- = and <> on strings ignore trailing blanks, as SQL Server compares them ('a ' = 'a'). In schema tsql, which
+-- the stand-in's sessions search before pg_catalog; a hash class of their own keeps hash joins and IN lists.
+CREATE SCHEMA IF NOT EXISTS tsql;
+-- PL/pgSQL, as the planner would inline SQL functions and then see no operator to hash on.
+CREATE OR REPLACE FUNCTION tsql.text_eq(text, text) RETURNS boolean LANGUAGE plpgsql IMMUTABLE STRICT AS
+  'BEGIN RETURN pg_catalog.texteq(pg_catalog.rtrim($1, '' ''), pg_catalog.rtrim($2, '' '')); END';
+CREATE OR REPLACE FUNCTION tsql.text_ne(text, text) RETURNS boolean LANGUAGE plpgsql IMMUTABLE STRICT AS
+  'BEGIN RETURN pg_catalog.textne(pg_catalog.rtrim($1, '' ''), pg_catalog.rtrim($2, '' '')); END';
+CREATE OR REPLACE FUNCTION tsql.text_hash(text) RETURNS integer LANGUAGE plpgsql IMMUTABLE STRICT AS
+  'BEGIN RETURN pg_catalog.hashtext(pg_catalog.rtrim($1, '' '')); END';
 DO $$ BEGIN
-  CREATE OPERATOR = (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql_texteq, RESTRICT = eqsel, JOIN = eqjoinsel);
-  CREATE OPERATOR <> (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql_textne, RESTRICT = neqsel, JOIN = neqjoinsel);
-EXCEPTION WHEN duplicate_function THEN NULL; END $$;
+  CREATE OPERATOR tsql.= (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql.text_eq, COMMUTATOR = OPERATOR(tsql.=),
+    NEGATOR = OPERATOR(tsql.<>), RESTRICT = eqsel, JOIN = eqjoinsel, HASHES);
+  CREATE OPERATOR tsql.<> (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql.text_ne, COMMUTATOR = OPERATOR(tsql.<>),
+    NEGATOR = OPERATOR(tsql.=), RESTRICT = neqsel, JOIN = neqjoinsel);
+  CREATE OPERATOR CLASS tsql.text_ops FOR TYPE text USING hash AS
+    OPERATOR 1 tsql.= (text, text), FUNCTION 1 tsql.text_hash(text);
+EXCEPTION WHEN duplicate_function OR duplicate_object THEN NULL; END $$;
 
 -- LEN ignores trailing blanks.
 CREATE OR REPLACE FUNCTION len(text) RETURNS integer

@@ -116,9 +116,9 @@ UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{co}' AND PROD_
 
     // The department layout orders only by company and item, so its rows of one item come in any order.
     [Theory]
-    [InlineData("0", "COMPANY_ID,ITEMNAME,QTY,VALUE,UOM", true,
-        "A|Apple Juice|6|120|Nos;A|Rice Basmati|3|360|Box;A|Sugar White|4|40|Nos;||13|520|;||13|520|Property.Total;" +
-        "B|Apple Juice|3|36|Nos;B|Rice Basmati|1|150|Box;||4|186|;||4|186|Property.Total;||17|706|Gr.Total")]
+    [InlineData("0", "COMPANY_ID,ITEMNAME,QTY,VALUE,UOM,COMPVALDEC", true,
+        "A|Apple Juice|6|120|Nos|;A|Rice Basmati|3|360|Box|;A|Sugar White|4|40|Nos|;||13|520||2;||13|520|Property.Total|2;" +
+        "B|Apple Juice|3|36|Nos|;B|Rice Basmati|1|150|Box|;||4|186||2;||4|186|Property.Total|2;||17|706|Gr.Total|2")]
     [InlineData("2", "COMPANY_ID,CCSTORE,ITEMNAME,VALUE,UOM", true,
         "A|Banquet|Apple Juice|40|Nos;A|Food Outlets|Apple Juice|80|Nos;A|Banquet|Rice Basmati|120|Box;A|Food Outlets|Rice Basmati|240|Box;" +
         "A|Food Outlets|Sugar White|40|Nos;|||520|Property.Total;B|Food Outlets|Apple Juice|36|Nos;B|Food Outlets|Rice Basmati|150|Box;" +
@@ -217,7 +217,10 @@ UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{co}' AND PROD_
 
     // Store groups are a multi-select: RG2 holds CC2 (160), RG1 and RG2 both cost centres (520).
     [Theory]
+    [InlineData("GET_ITEMCONSUMPTION_SUMMARY", "GROUPLEVEL_1=0", "", "ddlCCGroup", "RG2", "RG1,RG2")]
     [InlineData("GET_ITEMCONSUMPTION_SUMMARY", "GROUPLEVEL_1=1", "", "ddlCCGroup", "RG2", "RG1,RG2")]
+    [InlineData("GET_ITEMCONSUMPTION_SUMMARY", "GROUPLEVEL_1=2", "", "ddlCCGroup", "RG2", "RG1,RG2")]
+    [InlineData("GET_ITEMCONSUMPTION_SUMMARY", "GROUPLEVEL_1=3", "", "ddlCCGroup", "RG2", "RG1,RG2")]
     [InlineData("GET_CCITEMCONSUMPTIONSUMMARY", "GROUPBY=CCSTORE", "GROUPLVL2=0", "GROUP", "'RG2'", "'RG1','RG2'")]
     [InlineData("GET_CCITEMCONSUMPTIONSUMMARY", "GROUPBY=CCSTORE", "GROUPLVL2=PRODUCTGROUP", "GROUP", "RG2", "RG1,RG2")]
     [InlineData("GET_CCITEMCONSUMPTIONSUMMARY", "GROUPBY=CCSTORE", "GROUPLVL2=MAJORGROUP", "GROUP", "'RG2'", "'RG1','RG2'")]
@@ -262,19 +265,21 @@ UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{co}' AND PROD_
         Assert.Equal(total, Total(Post("GET_CCITEMCONSUMPTIONSUMMARY", co, "GROUPBY=CCSTORE", "GROUPLVL2=0", "FROM_DT=" + From, "TO_DT=" + To, filter)));
     }
 
-    // ddlCCGroup names the store group of the cost centre in the cost-centre layout, the issuing store in the others.
+    // P3 has no second name here ("Apple").
     [Theory]
     [InlineData("1", "ITEM_NM=Sugar White", "40")]
+    [InlineData("0", "ITEM_NM=Apple", "120")]
+    [InlineData("1", "ITEM_NM=Apple", "120")]
+    [InlineData("2", "ITEM_NM=Apple", "120")]
+    [InlineData("3", "ITEM_NM=Apple", "120")]
     [InlineData("1", "ddlCCParent=CG1", "360")]
     [InlineData("1", "ddlProdGroup=PG2", "120")]
     [InlineData("1", "ddlProdSubGroup=SG1-PG1", "400")]
     [InlineData("1", "ddlDepartment=D1", "160")]
-    [InlineData("0", "ddlCCGroup=S2", "80")]
-    [InlineData("2", "ddlCCGroup=S1", "440")]
-    [InlineData("3", "ddlCCGroup=S1,S2", "520")]
     public void ItemConsumptionFilters(string level, string filter, string total)
     {
         string co = Company();
+        Api.Sql($"UPDATE MST_PROD SET PROD_NM2 = NULL WHERE COMPANY_ID = '{co}' AND PROD_ID = 'P3'");
         Assert.Equal(total, Total(Post("GET_ITEMCONSUMPTION_SUMMARY", co, "GROUPLEVEL_1=" + level, "COMP_ID=" + co, "FROM_DT=" + From, "TO_TM=" + To, filter)));
     }
 
