@@ -293,7 +293,7 @@ namespace MP_RPT_API.Controllers
                          + "CONVERT (VARCHAR,A.C_DT,103) AS CREATE_DT ,CONVERT (VARCHAR,A.UPDATE_DT,103) AS UPDATE_DT , CONVERT (VARCHAR(5),A.UPDATE_DT,108) AS CREATE_TM , "
                          + " B.REF_NO,CASE ISNULL(A.PUR_TYPE,0) WHEN 1 THEN 'CREDIT'  WHEN 2 THEN 'CASH'  END as PUR_TYPE,E.PROD_ID,B.PROD_SNO ,"
 
-                         + "U.VAL_DECIM_LIMIT as UMDECIMAL "
+                         + "KPO.PODISPNO AS PONO,KPR.PRDISPNO AS PRNO,U.VAL_DECIM_LIMIT as UMDECIMAL "
 
                     + "  FROM STR_TRN A  INNER JOIN STR_TRN_PROD B ON A.STR_TRN_UID=B.STR_TRN_UID "
                     + " INNER JOIN STR_STORE C ON C.COMPANY_ID=A.COMPANY_ID AND C.STORE_ID=A.STORE_ID  "
@@ -537,6 +537,8 @@ namespace MP_RPT_API.Controllers
                         drnew["CREATE_TM"] = dr["CREATE_TM"];
                         drnew["CREATE_DT"] = dr["CREATE_DT"].ToString().Trim();
                         drnew["REF_NO"] = dr["REF_NO"];
+                        drnew["PONO"] = dr["PONO"];
+                        drnew["PRNO"] = dr["PRNO"];
                         drnew["OX_T"] = dr["OX_T"];
                         drnew["PRODIDPRODCATNM"] = dr["PRODIDPRODCATNM"].ToString().Trim();
                         double LAND_VALUE_SUB = (dr["LAND_VALUE"] != null && dr["LAND_VALUE"].ToString().Trim() != "") ? Convert.ToDouble(dr["LAND_VALUE"].ToString().Trim()) : 0;
@@ -646,6 +648,8 @@ namespace MP_RPT_API.Controllers
                         drnew["CREATE_TM"] = dr["CREATE_TM"];
                         drnew["CREATE_DT"] = dr["CREATE_DT"].ToString().Trim();
                         drnew["REF_NO"] = dr["REF_NO"];
+                        drnew["PONO"] = dr["PONO"];
+                        drnew["PRNO"] = dr["PRNO"];
                         drnew["OX_T"] = dr["OX_T"];
                         drnew["PRODIDPRODCATNM"] = dr["PRODIDPRODCATNM"].ToString().Trim();
                         drnew["COMAPNYDEC"] = VAL_DECIM_LIMIT;

@@ -111,6 +111,11 @@ public class ReceiptIssueTests
         Trn(co, "L2", 1, "S2", "L", "L1", "2024-01-11", "S2", "BILL_NO = 'B-200', PUR_TYPE = 2", ("P3", "NOS", 5, 1, 150));
         Trn(co, "L9", 2, "S1", "L", "L1", "2024-02-10", "S1", null, ("P1", "NOS", 1, 1, 11));
         Api.Sql($"INSERT INTO AASTRT0045 (STR_TRN_UID, TAX_ID, TAX_AMT) VALUES ('{co}-L1', 'AMT', 1470), ('{co}-L2', 'AMT', 160)");
+        Api.Sql($@"INSERT INTO PO_PO (COMPANY_ID, UNIT_ID, PO_TY_ID, PO_NO, DISP_SR_NO, PO_DT) VALUES ('{co}', '1', 'T1', '17', 'PO/25/017', '2024-01-05');
+INSERT INTO PO_PO_PROD (COMPANY_ID, UNIT_ID, PO_TY_ID, PO_NO, PO_PROD_UID, INDENT_PROD_UID) VALUES ('{co}', '1', 'T1', '17', '{co}-PO-1', '{co}-PR-1');
+INSERT INTO PO_INDENT_PROD_V2 (INDENT_PROD_UID, INDENT_TRN_UID) VALUES ('{co}-PR-1', '{co}-PR');
+INSERT INTO PO_INDENT (INDENT_TRN_UID, DISP_NO, INDENT_DT) VALUES ('{co}-PR', 'PR/25/009', '2024-01-02');
+UPDATE STR_TRN_PROD SET PO_PROD_UID = '{co}-PO-1' WHERE STR_PROD_UID = '{co}-L1-1'");
         StoreReceipt(co, "Q1", 1, "S1", "L1", "2024-01-10", "S1", new[] { 1, 2 }, ("P1", "BOX", 6, 12, 720), ("P2", "NOS", 20, 1, 200));
         StoreReceipt(co, "Q2", 2, "S2", "L1", "2024-01-10", "S2", new[] { 1 }, ("P1", "BOX", 4, 12, 480));
         Trn(co, "R1", 1, "S1", "R", "R1", "2024-01-12", "CC1", null, ("P3", "NOS", 3, 1, 90));
@@ -137,6 +142,7 @@ public class ReceiptIssueTests
         string co = ReceiptData();
         JsonNode rows = Receipts(co, ("ddlType", type));
         Assert.Equal(expected, ReceiptRows(co, rows));
+        if (type != "2") Assert.Equal("PO/25/017|PR/25/009;|", string.Join(";", rows.AsArray().Take(2).Select(r => S(r["PONO"]) + "|" + S(r["PRNO"]))));
         if (type == "1")
         {
             Assert.Equal("B-100", S(rows[0]["BILLNO"]));
