@@ -430,7 +430,7 @@ namespace MP_RPT_API.Controllers
                 //Sort Order By 
                 if (ddlType.Trim() == "3")
                 {
-                    MPSql = MPSql + " A.STR_TRN_SNO,B.PROD_SNO";
+                    MPSql = MPSql + " L.STR_TRN_SNO,A.LNK_STR_TRN_UID,A.STR_TRN_SNO,B.PROD_SNO";
                 }
                 if (ddlType == "2")
                 {

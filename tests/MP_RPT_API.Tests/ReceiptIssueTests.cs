@@ -152,8 +152,15 @@ UPDATE STR_TRN_PROD SET PO_PROD_UID = '{co}-PO-1' WHERE STR_PROD_UID = '{co}-L1-
             Assert.Equal("1630", N(rows.AsArray().Last()["BILLAMT"]));
         }
         if (type == "2") Assert.Equal("Bar Store", S(rows[2]["FROM"]));
-        if (type == "3") Assert.Equal("Main Store:6;Sugar White:20;Bar Store:4",
+        if (type != "3") return;
+        Assert.Equal("Main Store:6;Sugar White:20;Bar Store:4",
             string.Join(";", rows.AsArray().Take(3).Select((r, i) => (i == 1 ? S(r["ITEMNAME"]) : S(r["CC_STORENM"])) + ":" + N(r["STOREQTY"]))));
+        // A second note, distributed before and after the first one's distributions: each note's lines stay together.
+        Trn(co, "L3", 3, "S1", "L", "L1", "2024-01-12", "S1", null, ("P2", "NOS", 5, 1, 50));
+        StoreReceipt(co, "Q3", 0, "S1", "L3", "2024-01-12", "S1", new[] { 1 }, ("P2", "NOS", 2, 1, 20));
+        StoreReceipt(co, "Q4", 3, "S2", "L3", "2024-01-12", "S2", new[] { 1 }, ("P2", "NOS", 3, 1, 30));
+        Assert.Equal("L1/P1@S1:720;/P2@S1:200;/P1@S2:480;Total:1400;L3/P2@S1:20;/P2@S2:30;Total:50;Gr.Total:1450",
+            ReceiptRows(co, Receipts(co, ("ddlType", "3"))));
     }
 
     [Theory]
