@@ -130,10 +130,11 @@ namespace MP_RPT_API.Controllers
                 if (PURCHASE != null && PURCHASE.ToString().Trim() != "") mSql = mSql + " AND A.PUR_TYPE ='" + PURCHASE + "'";
                 if (STATUS == "1") mSql = mSql + " AND A.STATUS=1 ";
                 else mSql = mSql + " AND A.STATUS=5 ";
-                mSql = mSql + " AND A.RECPT_ISSUE_IND IN('L') ORDER BY A.STR_TRN_UID ";
-                if (GRP_BY == "2") mSql = mSql + ",R1.PARTY_ID";
-                if (SRT_BY == "1") mSql = mSql + ",TRNNO";
-                else mSql = mSql + ",STOCK_POST_DT";
+                mSql = mSql + " AND A.RECPT_ISSUE_IND IN('L') ORDER BY ";
+                if (GRP_BY == "2") mSql = mSql + "R1.PARTY_ID,";
+                if (SRT_BY == "1") mSql = mSql + "TRNNO";
+                else mSql = mSql + "STOCK_POST_DT";
+                mSql = mSql + ",A.STR_TRN_UID ";
 
                 dt = objCon.GetDatatable(mSql);
                 /////Dynamic////

@@ -241,6 +241,20 @@ INSERT INTO AASTRT0045 (STR_TRN_UID, TAX_ID, TAX_AMT) VALUES ('{co}-G1', 'AMT', 
         Assert.Equal(expected, NoteRows(co, rows));
     }
 
+    // Two more notes in January: G0 numbered G8, and G4 numbered G5, from a store (no supplier).
+    [Theory]
+    [InlineData("SRT_BY", "2", "G1;G8;G5;")]
+    [InlineData("SRT_BY", "1", "G1;G5;G8;")]
+    [InlineData("GRP_BY", "2", "G5;G1;G8;")]
+    public void ReceivingNoteSummarySortsAndGroupsBeforeTheNoteId(string key, string value, string expected)
+    {
+        string co = NoteData(out _);
+        Trn(co, "G0", 5, "S1", "L", "L1", "2024-01-15", "S1", $"DISP_SRNO = '{co}-G8'", ("P1", "NOS", 1, 1, 10));
+        Trn(co, "G4", 6, "S1", "L", "L1", "2024-01-20", "S1", $"DISP_SRNO = '{co}-G5', SUB_AC_TY_IND = 'I', SUB_AC_CD = 'S2'", ("P3", "NOS", 1, 1, 20));
+        JsonNode rows = Post(co, "GET_RECEVING_NOTE_SUMMARY", ("FROM_DT", "2024-01-01"), ("TO_DT", "2024-01-31"), ("RPT_DT", "1"), (key, value));
+        Assert.Equal(expected, Join(rows, r => S(r["TRNNO"]).Replace(co + "-", "")));
+    }
+
     [Fact]
     public void ReceivingNoteSummaryWithDayFirstDateAnswersEmptyString()
     {
