@@ -159,8 +159,10 @@ UPDATE STR_TRN_PROD SET PO_PROD_UID = '{co}-PO-1' WHERE STR_PROD_UID = '{co}-L1-
         Trn(co, "L3", 3, "S1", "L", "L1", "2024-01-12", "S1", null, ("P2", "NOS", 5, 1, 50));
         StoreReceipt(co, "Q3", 0, "S1", "L3", "2024-01-12", "S1", new[] { 1 }, ("P2", "NOS", 2, 1, 20));
         StoreReceipt(co, "Q4", 3, "S2", "L3", "2024-01-12", "S2", new[] { 1 }, ("P2", "NOS", 3, 1, 30));
-        Assert.Equal("L1/P1@S1:720;/P2@S1:200;/P1@S2:480;Total:1400;L3/P2@S1:20;/P2@S2:30;Total:50;Gr.Total:1450",
-            ReceiptRows(co, Receipts(co, ("ddlType", "3"))));
+        Api.Sql($"UPDATE STR_TRN SET SUB_AC_TY_IND = 'I', SUB_AC_CD = 'S2' WHERE STR_TRN_UID = '{co}-Q3'");
+        rows = Receipts(co, ("ddlType", "3"));
+        Assert.Equal("L1/P1@S1:720;/P2@S1:200;/P1@S2:480;Total:1400;L3/P2@S1:20;/P2@S2:30;Total:50;Gr.Total:1450", ReceiptRows(co, rows));
+        Assert.Equal("Bar Store", S(rows[4]["FROM"]));
     }
 
     [Theory]
@@ -253,6 +255,7 @@ INSERT INTO AASTRT0045 (STR_TRN_UID, TAX_ID, TAX_AMT) VALUES ('{co}-G1', 'AMT', 
         Trn(co, "G4", 6, "S1", "L", "L1", "2024-01-20", "S1", $"DISP_SRNO = '{co}-G5', SUB_AC_TY_IND = 'I', SUB_AC_CD = 'S2'", ("P3", "NOS", 1, 1, 20));
         JsonNode rows = Post(co, "GET_RECEVING_NOTE_SUMMARY", ("FROM_DT", "2024-01-01"), ("TO_DT", "2024-01-31"), ("RPT_DT", "1"), (key, value));
         Assert.Equal(expected, Join(rows, r => S(r["TRNNO"]).Replace(co + "-", "")));
+        Assert.Equal("Bar Store", S(rows.AsArray().Single(r => S(r["TRNNO"]) == co + "-G5")["FROM"]));
     }
 
     [Fact]
@@ -284,9 +287,11 @@ INSERT INTO AASTRT0045 (STR_TRN_UID, TAX_ID, TAX_AMT) VALUES ('{co}-G1', 'AMT', 
     public void StoreWiseReceivingTotalsEachReceivingStore()
     {
         string co = StoreWiseData();
+        Api.Sql($"UPDATE STR_TRN SET SUB_AC_TY_IND = 'I', SUB_AC_CD = 'S3' WHERE STR_TRN_UID = '{co}-G2'");
         JsonNode rows = Post(co, "GET_CCSTOREWISE_RECEVING", ("FrmDate", "01/01/2024"), ("Todate", "31/01/2024"));
         Assert.Equal("G1@S2:480;G2@S2:300;Total:780;G1@S1:920;Total:920;Grand.Total:1700", StoreRows(co, rows));
         Assert.Equal("Bar Store|Alpha Traders|B-1|Final", S(rows[0]["CC_STORENM"]) + "|" + S(rows[0]["FROM"]) + "|" + S(rows[0]["BILLNO"]) + "|" + S(rows[0]["TRN_STATUS"]));
+        Assert.Equal("Service Store", S(rows[1]["FROM"]));
     }
 
     [Theory]
