@@ -40,7 +40,7 @@ namespace MP_RPT_API.Controllers
                 DataTable dt4 = objCon.GetDatatable(PuSql.Trim());
                 MPSql = "SELECT DEPART_ID as id, DEPART_NM as value from MST_DEPART WHERE COMPANY_ID = '" + COMPID + "' ORDER BY DEPART_NM";
                 DataTable dt6 = objCon.GetDatatable(MPSql);
-                MPSql = " SELECT STR_TRN_TY_ID AS id ,STR_TRN_TY_NM AS value , * FROM STR_TRN_TYPE_V2 WHERE COMPANY_ID='" + COMPID + "' AND RECPT_ISSUE_IND IN ('I','J')";
+                MPSql = " SELECT STR_TRN_TY_ID AS id ,STR_TRN_TY_NM AS value , * FROM STR_TRN_TYPE_V2 WHERE COMPANY_ID='" + COMPID + "' AND RECPT_ISSUE_IND IN ('L')";
                 DataTable dt7 = objCon.GetDatatable(MPSql);
                 var result = new { dtGrp = dt, dtRtg = dt1, dtStore = dt2, dtSupp = dt4, dtDept = dt6, dtTrnType = dt7 };
                 strResJson = JsonConvert.SerializeObject(result);

@@ -229,7 +229,7 @@ INSERT INTO AASTRT0045 (STR_TRN_UID, TAX_ID, TAX_AMT) VALUES ('{co}-G1', 'AMT', 
         Assert.Equal("S2;S1;S3", Join(popup["dtStore"], r => S(r["id"])));
         Assert.Equal("V1", Join(popup["dtSupp"], r => S(r["id"])));
         Assert.Equal("D2;D1", Join(popup["dtDept"], r => S(r["id"])));
-        Assert.Equal("I1;I2;J1", string.Join(";", popup["dtTrnType"].AsArray().Select(r => S(r["id"])).Order()));
+        Assert.Equal("L1", string.Join(";", popup["dtTrnType"].AsArray().Select(r => S(r["id"])).Order()));
     }
 
     [Theory]
