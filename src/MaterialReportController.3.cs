@@ -263,7 +263,7 @@ namespace MP_RPT_API.Controllers
                          + "  INNER JOIN STR_TRN_TYPE_V2 H ON H.COMPANY_ID=A.COMPANY_ID AND H.RECPT_ISSUE_IND=A.RECPT_ISSUE_IND AND H.STR_TRN_TY_ID=A.STR_TRN_TY_ID  "
                          + "  LEFT OUTER JOIN MST_UOM U ON U.UOM_ID=B.UOM_ID  "
                          + "  LEFT OUTER JOIN MST_PARTY R1 ON R1.COMPANY_ID=A.COMPANY_ID AND R1.PARTY_TY_ID=A.SUB_AC_TY_IND  AND R1.PARTY_ID=A.SUB_AC_CD   "
-                         + "  LEFT OUTER JOIN STR_STORE R2 ON R2.COMPANY_ID=A.COMPANY_ID AND R1.PARTY_TY_ID='I'  AND R2.STORE_ID=A.SUB_AC_CD   "
+                         + "  LEFT OUTER JOIN STR_STORE R2 ON R2.COMPANY_ID=A.COMPANY_ID AND A.SUB_AC_TY_IND='I'  AND R2.STORE_ID=A.SUB_AC_CD   "
                          + "  LEFT OUTER JOIN MST_PROD E ON E.COMPANY_ID=A.COMPANY_ID AND E.PROD_ID=B.PROD_ID  "
                          + "  LEFT JOIN MST_PROD_GROUP PG ON PG.COMPANY_ID=e.COMPANY_ID AND PG.PROD_GR_ID=e.PROD_GR_ID  "
                          + "  LEFT OUTER JOIN MST_PROD_CATEGORY  PC ON  PC.COMPANY_ID=A.COMPANY_ID AND PC.PROD_CAT_ID=B.PROD_CAT_ID  "
@@ -293,7 +293,7 @@ namespace MP_RPT_API.Controllers
                          + "CONVERT (VARCHAR,A.C_DT,103) AS CREATE_DT ,CONVERT (VARCHAR,A.UPDATE_DT,103) AS UPDATE_DT , CONVERT (VARCHAR(5),A.UPDATE_DT,108) AS CREATE_TM , "
                          + " B.REF_NO,CASE ISNULL(A.PUR_TYPE,0) WHEN 1 THEN 'CREDIT'  WHEN 2 THEN 'CASH'  END as PUR_TYPE,E.PROD_ID,B.PROD_SNO ,"
 
-                         + "U.VAL_DECIM_LIMIT as UMDECIMAL "
+                         + "KPO.PODISPNO AS PONO,KPR.PRDISPNO AS PRNO,U.VAL_DECIM_LIMIT as UMDECIMAL "
 
                     + "  FROM STR_TRN A  INNER JOIN STR_TRN_PROD B ON A.STR_TRN_UID=B.STR_TRN_UID "
                     + " INNER JOIN STR_STORE C ON C.COMPANY_ID=A.COMPANY_ID AND C.STORE_ID=A.STORE_ID  "
@@ -430,7 +430,7 @@ namespace MP_RPT_API.Controllers
                 //Sort Order By 
                 if (ddlType.Trim() == "3")
                 {
-                    MPSql = MPSql + " A.STR_TRN_SNO,B.PROD_SNO";
+                    MPSql = MPSql + " L.STR_TRN_SNO,A.LNK_STR_TRN_UID,A.STR_TRN_SNO,B.PROD_SNO";
                 }
                 if (ddlType == "2")
                 {
@@ -537,6 +537,8 @@ namespace MP_RPT_API.Controllers
                         drnew["CREATE_TM"] = dr["CREATE_TM"];
                         drnew["CREATE_DT"] = dr["CREATE_DT"].ToString().Trim();
                         drnew["REF_NO"] = dr["REF_NO"];
+                        drnew["PONO"] = dr["PONO"];
+                        drnew["PRNO"] = dr["PRNO"];
                         drnew["OX_T"] = dr["OX_T"];
                         drnew["PRODIDPRODCATNM"] = dr["PRODIDPRODCATNM"].ToString().Trim();
                         double LAND_VALUE_SUB = (dr["LAND_VALUE"] != null && dr["LAND_VALUE"].ToString().Trim() != "") ? Convert.ToDouble(dr["LAND_VALUE"].ToString().Trim()) : 0;
@@ -646,6 +648,8 @@ namespace MP_RPT_API.Controllers
                         drnew["CREATE_TM"] = dr["CREATE_TM"];
                         drnew["CREATE_DT"] = dr["CREATE_DT"].ToString().Trim();
                         drnew["REF_NO"] = dr["REF_NO"];
+                        drnew["PONO"] = dr["PONO"];
+                        drnew["PRNO"] = dr["PRNO"];
                         drnew["OX_T"] = dr["OX_T"];
                         drnew["PRODIDPRODCATNM"] = dr["PRODIDPRODCATNM"].ToString().Trim();
                         drnew["COMAPNYDEC"] = VAL_DECIM_LIMIT;

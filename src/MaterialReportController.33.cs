@@ -40,7 +40,7 @@ namespace MP_RPT_API.Controllers
                 DataTable dt4 = objCon.GetDatatable(PuSql.Trim());
                 MPSql = "SELECT DEPART_ID as id, DEPART_NM as value from MST_DEPART WHERE COMPANY_ID = '" + COMPID + "' ORDER BY DEPART_NM";
                 DataTable dt6 = objCon.GetDatatable(MPSql);
-                MPSql = " SELECT STR_TRN_TY_ID AS id ,STR_TRN_TY_NM AS value , * FROM STR_TRN_TYPE_V2 WHERE COMPANY_ID='" + COMPID + "' AND RECPT_ISSUE_IND IN ('I','J')";
+                MPSql = " SELECT STR_TRN_TY_ID AS id ,STR_TRN_TY_NM AS value , * FROM STR_TRN_TYPE_V2 WHERE COMPANY_ID='" + COMPID + "' AND RECPT_ISSUE_IND IN ('L')";
                 DataTable dt7 = objCon.GetDatatable(MPSql);
                 var result = new { dtGrp = dt, dtRtg = dt1, dtStore = dt2, dtSupp = dt4, dtDept = dt6, dtTrnType = dt7 };
                 strResJson = JsonConvert.SerializeObject(result);
@@ -118,7 +118,7 @@ namespace MP_RPT_API.Controllers
                    " INNER JOIN STR_STORE C ON C.COMPANY_ID=A.COMPANY_ID AND C.STORE_ID=A.STORE_ID" +
                    " INNER JOIN STR_TRN_TYPE_V2 H ON H.COMPANY_ID=A.COMPANY_ID AND H.RECPT_ISSUE_IND=A.RECPT_ISSUE_IND AND H.STR_TRN_TY_ID=A.STR_TRN_TY_ID" +
                    "  LEFT OUTER JOIN MST_PARTY R1 ON R1.COMPANY_ID=A.COMPANY_ID AND R1.PARTY_TY_ID=A.SUB_AC_TY_IND  AND R1.PARTY_ID=A.SUB_AC_CD  LEFT JOIN MST_COMPANY COMP ON A.COMPANY_ID = COMP.COMPANY_ID" +
-                   "  LEFT OUTER JOIN STR_STORE R2 ON R2.COMPANY_ID=A.COMPANY_ID AND R1.PARTY_TY_ID='I'  AND R2.STORE_ID=A.SUB_AC_CD  WHERE A.COMPANY_ID='" + COMPID + "' ";
+                   "  LEFT OUTER JOIN STR_STORE R2 ON R2.COMPANY_ID=A.COMPANY_ID AND A.SUB_AC_TY_IND='I'  AND R2.STORE_ID=A.SUB_AC_CD  WHERE A.COMPANY_ID='" + COMPID + "' ";
 
 
                 if (RPT_DT == "1") mSql = mSql + " AND (A.STOCK_POST_DT >='" + FROM_DT + "' AND A.STOCK_POST_DT<='" + TO_DT + "') ";
@@ -130,10 +130,11 @@ namespace MP_RPT_API.Controllers
                 if (PURCHASE != null && PURCHASE.ToString().Trim() != "") mSql = mSql + " AND A.PUR_TYPE ='" + PURCHASE + "'";
                 if (STATUS == "1") mSql = mSql + " AND A.STATUS=1 ";
                 else mSql = mSql + " AND A.STATUS=5 ";
-                mSql = mSql + " AND A.RECPT_ISSUE_IND IN('L') ORDER BY A.STR_TRN_UID ";
-                if (GRP_BY == "2") mSql = mSql + ",R1.PARTY_ID";
-                if (SRT_BY == "1") mSql = mSql + ",TRNNO";
-                else mSql = mSql + ",STOCK_POST_DT";
+                mSql = mSql + " AND A.RECPT_ISSUE_IND IN('L') ORDER BY ";
+                if (GRP_BY == "2") mSql = mSql + "R1.PARTY_ID,";
+                if (SRT_BY == "1") mSql = mSql + "TRNNO";
+                else mSql = mSql + "STOCK_POST_DT";
+                mSql = mSql + ",A.STR_TRN_UID ";
 
                 dt = objCon.GetDatatable(mSql);
                 /////Dynamic////

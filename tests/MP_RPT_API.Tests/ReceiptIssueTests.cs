@@ -111,6 +111,11 @@ public class ReceiptIssueTests
         Trn(co, "L2", 1, "S2", "L", "L1", "2024-01-11", "S2", "BILL_NO = 'B-200', PUR_TYPE = 2", ("P3", "NOS", 5, 1, 150));
         Trn(co, "L9", 2, "S1", "L", "L1", "2024-02-10", "S1", null, ("P1", "NOS", 1, 1, 11));
         Api.Sql($"INSERT INTO AASTRT0045 (STR_TRN_UID, TAX_ID, TAX_AMT) VALUES ('{co}-L1', 'AMT', 1470), ('{co}-L2', 'AMT', 160)");
+        Api.Sql($@"INSERT INTO PO_PO (COMPANY_ID, UNIT_ID, PO_TY_ID, PO_NO, DISP_SR_NO, PO_DT) VALUES ('{co}', '1', 'T1', '17', 'PO/25/017', '2024-01-05');
+INSERT INTO PO_PO_PROD (COMPANY_ID, UNIT_ID, PO_TY_ID, PO_NO, PO_PROD_UID, INDENT_PROD_UID) VALUES ('{co}', '1', 'T1', '17', '{co}-PO-1', '{co}-PR-1');
+INSERT INTO PO_INDENT_PROD_V2 (INDENT_PROD_UID, INDENT_TRN_UID) VALUES ('{co}-PR-1', '{co}-PR');
+INSERT INTO PO_INDENT (INDENT_TRN_UID, DISP_NO, INDENT_DT) VALUES ('{co}-PR', 'PR/25/009', '2024-01-02');
+UPDATE STR_TRN_PROD SET PO_PROD_UID = '{co}-PO-1' WHERE STR_PROD_UID = '{co}-L1-1'");
         StoreReceipt(co, "Q1", 1, "S1", "L1", "2024-01-10", "S1", new[] { 1, 2 }, ("P1", "BOX", 6, 12, 720), ("P2", "NOS", 20, 1, 200));
         StoreReceipt(co, "Q2", 2, "S2", "L1", "2024-01-10", "S2", new[] { 1 }, ("P1", "BOX", 4, 12, 480));
         Trn(co, "R1", 1, "S1", "R", "R1", "2024-01-12", "CC1", null, ("P3", "NOS", 3, 1, 90));
@@ -137,6 +142,7 @@ public class ReceiptIssueTests
         string co = ReceiptData();
         JsonNode rows = Receipts(co, ("ddlType", type));
         Assert.Equal(expected, ReceiptRows(co, rows));
+        if (type != "2") Assert.Equal("PO/25/017|PR/25/009;|", string.Join(";", rows.AsArray().Take(2).Select(r => S(r["PONO"]) + "|" + S(r["PRNO"]))));
         if (type == "1")
         {
             Assert.Equal("B-100", S(rows[0]["BILLNO"]));
@@ -146,8 +152,17 @@ public class ReceiptIssueTests
             Assert.Equal("1630", N(rows.AsArray().Last()["BILLAMT"]));
         }
         if (type == "2") Assert.Equal("Bar Store", S(rows[2]["FROM"]));
-        if (type == "3") Assert.Equal("Main Store:6;Sugar White:20;Bar Store:4",
+        if (type != "3") return;
+        Assert.Equal("Main Store:6;Sugar White:20;Bar Store:4",
             string.Join(";", rows.AsArray().Take(3).Select((r, i) => (i == 1 ? S(r["ITEMNAME"]) : S(r["CC_STORENM"])) + ":" + N(r["STOREQTY"]))));
+        // A second note, distributed before and after the first one's distributions: each note's lines stay together.
+        Trn(co, "L3", 3, "S1", "L", "L1", "2024-01-12", "S1", null, ("P2", "NOS", 5, 1, 50));
+        StoreReceipt(co, "Q3", 0, "S1", "L3", "2024-01-12", "S1", new[] { 1 }, ("P2", "NOS", 2, 1, 20));
+        StoreReceipt(co, "Q4", 3, "S2", "L3", "2024-01-12", "S2", new[] { 1 }, ("P2", "NOS", 3, 1, 30));
+        Api.Sql($"UPDATE STR_TRN SET SUB_AC_TY_IND = 'I', SUB_AC_CD = 'S2' WHERE STR_TRN_UID = '{co}-Q3'");
+        rows = Receipts(co, ("ddlType", "3"));
+        Assert.Equal("L1/P1@S1:720;/P2@S1:200;/P1@S2:480;Total:1400;L3/P2@S1:20;/P2@S2:30;Total:50;Gr.Total:1450", ReceiptRows(co, rows));
+        Assert.Equal("Bar Store", S(rows[4]["FROM"]));
     }
 
     [Theory]
@@ -214,7 +229,7 @@ INSERT INTO AASTRT0045 (STR_TRN_UID, TAX_ID, TAX_AMT) VALUES ('{co}-G1', 'AMT', 
         Assert.Equal("S2;S1;S3", Join(popup["dtStore"], r => S(r["id"])));
         Assert.Equal("V1", Join(popup["dtSupp"], r => S(r["id"])));
         Assert.Equal("D2;D1", Join(popup["dtDept"], r => S(r["id"])));
-        Assert.Equal("I1;I2;J1", string.Join(";", popup["dtTrnType"].AsArray().Select(r => S(r["id"])).Order()));
+        Assert.Equal("L1", string.Join(";", popup["dtTrnType"].AsArray().Select(r => S(r["id"])).Order()));
     }
 
     [Theory]
@@ -226,6 +241,21 @@ INSERT INTO AASTRT0045 (STR_TRN_UID, TAX_ID, TAX_AMT) VALUES ('{co}-G1', 'AMT', 
         string co = NoteData(out _);
         JsonNode rows = Post(co, "GET_RECEVING_NOTE_SUMMARY", ("FROM_DT", "2024-01-01"), ("TO_DT", "2024-01-31"), ("RPT_DT", rptDt), ("STATUS", status));
         Assert.Equal(expected, NoteRows(co, rows));
+    }
+
+    // Two more notes in January: G0 numbered G8, and G4 numbered G5, from a store (no supplier).
+    [Theory]
+    [InlineData("SRT_BY", "2", "G1;G8;G5;")]
+    [InlineData("SRT_BY", "1", "G1;G5;G8;")]
+    [InlineData("GRP_BY", "2", "G5;G1;G8;")]
+    public void ReceivingNoteSummarySortsAndGroupsBeforeTheNoteId(string key, string value, string expected)
+    {
+        string co = NoteData(out _);
+        Trn(co, "G0", 5, "S1", "L", "L1", "2024-01-15", "S1", $"DISP_SRNO = '{co}-G8'", ("P1", "NOS", 1, 1, 10));
+        Trn(co, "G4", 6, "S1", "L", "L1", "2024-01-20", "S1", $"DISP_SRNO = '{co}-G5', SUB_AC_TY_IND = 'I', SUB_AC_CD = 'S2'", ("P3", "NOS", 1, 1, 20));
+        JsonNode rows = Post(co, "GET_RECEVING_NOTE_SUMMARY", ("FROM_DT", "2024-01-01"), ("TO_DT", "2024-01-31"), ("RPT_DT", "1"), (key, value));
+        Assert.Equal(expected, Join(rows, r => S(r["TRNNO"]).Replace(co + "-", "")));
+        Assert.Equal("Bar Store", S(rows.AsArray().Single(r => S(r["TRNNO"]) == co + "-G5")["FROM"]));
     }
 
     [Fact]
@@ -257,9 +287,11 @@ INSERT INTO AASTRT0045 (STR_TRN_UID, TAX_ID, TAX_AMT) VALUES ('{co}-G1', 'AMT', 
     public void StoreWiseReceivingTotalsEachReceivingStore()
     {
         string co = StoreWiseData();
+        Api.Sql($"UPDATE STR_TRN SET SUB_AC_TY_IND = 'I', SUB_AC_CD = 'S3' WHERE STR_TRN_UID = '{co}-G2'");
         JsonNode rows = Post(co, "GET_CCSTOREWISE_RECEVING", ("FrmDate", "01/01/2024"), ("Todate", "31/01/2024"));
         Assert.Equal("G1@S2:480;G2@S2:300;Total:780;G1@S1:920;Total:920;Grand.Total:1700", StoreRows(co, rows));
         Assert.Equal("Bar Store|Alpha Traders|B-1|Final", S(rows[0]["CC_STORENM"]) + "|" + S(rows[0]["FROM"]) + "|" + S(rows[0]["BILLNO"]) + "|" + S(rows[0]["TRN_STATUS"]));
+        Assert.Equal("Service Store", S(rows[1]["FROM"]));
     }
 
     [Theory]
