@@ -26,7 +26,7 @@ namespace MP_RPT_API.DAL
                     cn.Open();
                     cmd.Connection = cn;
                     cmd.CommandText = Query;
-                    bytArr = (byte[])(cmd.ExecuteScalar());
+                    bytArr = cmd.ExecuteScalar() as byte[];
                     cmd.Dispose();
                     cn.Close();
                 }
