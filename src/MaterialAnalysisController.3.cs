@@ -323,6 +323,8 @@ namespace MP_RPT_API.Controllers
                 MPSql = MPSql + " AND C.STORE_ID IN (" + STORE.Trim() + ")";
             if (PROD_GROUP != "")
                 MPSql = MPSql + "  AND  E.PROD_GR_ID IN(" + PROD_GROUP.Trim() + ")";
+            if (PROD_MAJ_GROUP != "")
+                MPSql = MPSql + "  AND  PG.MAJ_GRP_ID IN('" + PROD_MAJ_GROUP.Replace("'", "''").Replace(",", "','") + "')";
             if (DEPARTMENT != "")
                 MPSql = MPSql + "AND A.STORE_ID IN  " 
                        +"(SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID IN( "+COMP_ID+") AND DEPART_ID IN ("+DEPARTMENT+"))";
@@ -381,7 +383,7 @@ namespace MP_RPT_API.Controllers
 
                             dr["COMPANY_ID"] = Dt.Rows[j]["COMPANY_ID"].ToString().Trim();
 
-                            COMPVALDEC = Convert.ToInt32(Dt.Rows[j]["COMPVALDEC"]);
+                            if (Dt.Rows[j]["COMPVALDEC"] != DBNull.Value) COMPVALDEC = Convert.ToInt32(Dt.Rows[j]["COMPVALDEC"]);
 
                             dr["COMPANY_NM"] = Dt.Rows[j]["COMPANY_NM"].ToString().Trim();
                             dr["INPITEMMCAT"] = Dt.Rows[j]["INPITEMMCAT"].ToString().Trim();
