@@ -131,7 +131,7 @@ namespace MP_RPT_API.Controllers
                 string FromDt = (fnDateConvertion(FDate) ?? "").Replace("'", "''");
                 string ToDt = (fnDateConvertion(TDate) ?? "").Replace("'", "''");
                 MPSql = @"  SELECT CASE A.TRN_GS_CAT WHEN 'G'  THEN 'Goods' When 'S' Then 'Services' end as GS, A.STORE_ID ,C.STORE_NM as STORENM,A.STR_TRN_SNO , A.STR_TRN_UID,A.DISP_SRNO  AS TRNNO, CONVERT (VARCHAR, A.STR_TRN_DT,103) AS TRNDT,  CONVERT (VARCHAR,A.STR_TRN_DT,103) AS STOCKDT,H.STR_TRN_TY_NM AS TRNTYPENM,A.TRN_GS_CAT, H.SHRT_NM AS TRNTYPE,A.BILL_NO AS BILLNO, CONVERT (VARCHAR, a.bill_dt,103)  AS BILLDT,  CASE A.SUB_AC_TY_IND WHEN 'S' THEN R1.PARTY_NM WHEN 'I' THEN  R2.STORE_NM END AS [FROM],   CASE WHEN STATUS=1 THEN 'Draft' WHEN STATUS=5 AND ISNULL(PUR_POST_IND,0)=0 THEN 'Final'WHEN STATUS=5 AND ISNULL(PUR_POST_IND,1)=1 THEN 'Bill Passed' WHEN STATUS=8  THEN 'Deleted'  END AS TRN_STATUS, SUB_AC_TY_IND,SUB_AC_NM ,    A.C_BY AS CREATE_BY,CONVERT (VARCHAR,A.C_DT,103) AS CREATE_DT ,  CONVERT (VARCHAR,A.UPDATE_DT,103) AS UPDATE_DT , CONVERT (VARCHAR(5),A.UPDATE_DT,108) AS CREATE_TM ,CASE ISNULL(A.PUR_TYPE,0) WHEN 1 THEN 'CREDIT'  WHEN 2 THEN 'CASH'  END as PUR_TYPE  ,K.LANDVALBASE,K.BASICAMTF*CONV_RATE AS BASICAMT, K.DISCAMTF*CONV_RATE AS  DISCAMT,K.OCHGSF*CONV_RATE AS OTHERCHGS,K.TAXF*CONV_RATE AS TAXAMT,A.NARRATION FROM STR_TRN A OUTER APPLY (SELECT SUM(LAND_VAL_BASE) AS LANDVALBASE ,SUM(b.A_T) as  BASICAMTF ,SUM(OX_T) AS DISCAMTF ,SUM(ISNULL(B_T,0)+ISNULL(B1_T,0)) AS OCHGSF, SUM(ISNULL(TC1_AMT,0)+ISNULL(TC2_AMT,0)+ISNULL(TC3_AMT,0)+ISNULL(TC4_AMT,0)) AS TAXF  FROM STR_TRN_PROD B WHERE B.STR_TRN_UID=A.STR_TRN_UID) K  INNER JOIN STR_STORE C ON C.COMPANY_ID=A.COMPANY_ID AND C.STORE_ID=A.STORE_ID  INNER JOIN STR_TRN_TYPE_V2 H ON H.COMPANY_ID=A.COMPANY_ID AND H.RECPT_ISSUE_IND=A.RECPT_ISSUE_IND AND H.STR_TRN_TY_ID=A.STR_TRN_TY_ID  LEFT OUTER JOIN MST_PARTY R1 ON R1.COMPANY_ID=A.COMPANY_ID AND R1.PARTY_TY_ID=A.SUB_AC_TY_IND  AND R1.PARTY_ID=A.SUB_AC_CD  LEFT OUTER JOIN STR_STORE R2 ON R2.COMPANY_ID=A.COMPANY_ID AND A.SUB_AC_TY_IND='I'  AND R2.STORE_ID=A.SUB_AC_CD ";
-                M_Sql = " SELECT B.*FROM STR_TRN A INNER JOIN AASTRT0045 B ON B.STR_TRN_UID=A.STR_TRN_UID  WHERE A.COMPANY_ID='" + compId.Trim() + "' AND (A.STATUS=5 AND A.STOCK_POST_DT  >='" + FromDt + "' AND A.STOCK_POST_DT <='" + ToDt + "') AND A.RECPT_ISSUE_IND IN('L')  ORDER BY A.STR_TRN_UID";
+                M_Sql = " SELECT B.*FROM STR_TRN A INNER JOIN AASTRT0045 B ON B.STR_TRN_UID=A.STR_TRN_UID  WHERE A.COMPANY_ID='" + compId.Trim() + "' AND " + (status == "1" ? "(A.STATUS=1 AND A.TSDT >='" + FromDt + "' AND A.TSDT <='" + ToDt + "')" : "(A.STATUS=5 AND A.STOCK_POST_DT  >='" + FromDt + "' AND A.STOCK_POST_DT <='" + ToDt + "')") + " AND A.RECPT_ISSUE_IND IN('L')  ORDER BY A.STR_TRN_UID";
 
                 if (status == "1")
                 {
@@ -150,7 +150,8 @@ namespace MP_RPT_API.Controllers
                 if (purchasetype == "2") MPSql += " AND A.PUR_TYPE ='" + purchasetype + "'";
                 if (ddlReportdate == "1") MPSql += " AND a.STR_TRN_DT ='" + FromDt.Trim() + "'";
                 if (ddlReportdate == "2") MPSql += " AND a.STR_TRN_DT ='" + ToDt.Trim() + "'";
-                if (type == "1") { MPSql += " AND A.RECPT_ISSUE_IND IN('L') ORDER BY  A.STR_TRN_SNO"; }
+                if (type == "1") { MPSql += " AND A.RECPT_ISSUE_IND IN('L')"; }
+                MPSql += " ORDER BY  A.STR_TRN_SNO";
                 if (GroupBy == "2")
                 {
                     MPSql += " ,R1.PARTY_ID";
@@ -196,7 +197,7 @@ namespace MP_RPT_API.Controllers
                             // Set values for dynamic columns from masterdata
                             foreach (DataRow R in taxtype.Rows)
                             {
-                                Sql1 = " SELECT  B.TAX_AMT  FROM STR_TRN A INNER JOIN AASTRT0045 B ON B.STR_TRN_UID=A.STR_TRN_UID  WHERE A.COMPANY_ID='" + compId + "' AND ( A.STATUS=5  AND A.STOCK_POST_DT >='" + FromDt + "' AND A.STOCK_POST_DT<='" + ToDt + "') AND A.TRN_GS_CAT='G'  AND A.RECPT_ISSUE_IND IN('L')  and B.TAX_ID='" + R["tax_id"].ToString().Trim() + "' AND B.STR_TRN_UID='" + dt.Rows[i]["STR_TRN_UID"].ToString().Trim() + "' ORDER BY A.STR_TRN_UID ";
+                                Sql1 = " SELECT  B.TAX_AMT  FROM STR_TRN A INNER JOIN AASTRT0045 B ON B.STR_TRN_UID=A.STR_TRN_UID  WHERE A.COMPANY_ID='" + compId + "' AND A.RECPT_ISSUE_IND IN('L')  and B.TAX_ID='" + R["tax_id"].ToString().Trim() + "' AND B.STR_TRN_UID='" + dt.Rows[i]["STR_TRN_UID"].ToString().Trim() + "' ORDER BY A.STR_TRN_UID ";
                                 string taxAmt = objCon.Getstringvalue(Sql1);
                                 modifiedDr[R["tax_id"].ToString().Trim()] = taxAmt.Trim();
                             }
@@ -222,7 +223,7 @@ namespace MP_RPT_API.Controllers
                             for (int k = 0; k < tax_info1.Rows.Count; k++)
                             {
                                 selectedRows_1 = new DataView(dsColumns);
-                                selectedRows_1.RowFilter = "TAX_ID='" + tax_info1.Rows[0]["TAX_ID"].ToString().Trim() + "' and " + (Convert.ToString(tax_info1.Rows[0]["STR_TRN_UID"].ToString()) == Convert.ToString(dt.Rows[i]["STR_TRN_UID"].ToString()));
+                                selectedRows_1.RowFilter = "TAX_ID='" + tax_info1.Rows[0]["TAX_ID"].ToString().Trim() + "' and " + (Convert.ToString(amtBrk1.Rows[0]["STR_TRN_UID"].ToString()) == Convert.ToString(dt.Rows[i]["STR_TRN_UID"].ToString()));
                                 tax_info1 = selectedRows_1.ToTable();
                             }
                             if (tax_info1.Rows.Count > 0)
@@ -234,6 +235,9 @@ namespace MP_RPT_API.Controllers
                         }
                         catch (Exception ex)
                         {
+                            clsDbLog.fnCreateLogtoDB(ex.Message.ToString(), compId, UserId, connString, "PUV2", "MP_RPT_API.MaterialReportController.fnRecevingNoteSummary");
+                            if (modifiedDr != null && modifiedDr.RowState == DataRowState.Detached)
+                                modifiedDT.Rows.Add(modifiedDr);
                         }
                     }
                     #region Columnname
