@@ -179,7 +179,7 @@ namespace MP_RPT_API.Controllers
 
                 if (ddlGroupCCStore != "")
                 {
-                    MPSql = MPSql + "AND A.COST_GR_ID ='" + SqlEscape(ddlGroupCCStore) + "' ";
+                    MPSql = MPSql + "AND A.STORE_ID IN (SELECT STORE_ID FROM AASTRM0042 WHERE COMPANY_ID='" + SqlEscape(compId.Trim()) + "' AND STR_GR_ID='" + SqlEscape(ddlGroupCCStore) + "') ";
                 }
 
                 if (chkprod != "")
