@@ -361,10 +361,10 @@ namespace MP_RPT_API.Controllers
                 if (DEPARTMENT != "" && DEPARTMENT != null) mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id IN ('" + COMPANY_ID + "') and depart_id in (" + DEPARTMENT + "))";
                 if (PROD_CAT != "" && PROD_CAT != null) mSql = mSql + " and O.PROD_CAT_ID in (" + PROD_CAT + ") ";
 
-                // E.PROD_GR_ID is part of the grouping, so rows with the same GR_ID are kept apart
-                // by product group. The ORDER BY below must keep company, then PCCID first, for
-                // the break logic to work.
-                mSql += " GROUP BY ISNULL(A.INP_ITEM_CAT,0),IIF ( ISNULL(C.COST_GR_ID,'')='', A.COST_ID,CG.COST_GR_ID),E.PROD_GR_ID,CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN MG.MAJ_GRP_ID ELSE '***' END,COMP.COMPANY_ID,COMP.COMPANY_NM";
+                // GR_ID is grouped by the same CASE as in the SELECT, so rows with category 0 are
+                // kept apart by product group. The ORDER BY below must keep company, then PCCID
+                // first, for the break logic to work.
+                mSql += " GROUP BY ISNULL(A.INP_ITEM_CAT,0),IIF ( ISNULL(C.COST_GR_ID,'')='', A.COST_ID,CG.COST_GR_ID),CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN E.PROD_GR_ID ELSE '***' END,COMP.COMPANY_ID,COMP.COMPANY_NM";
                 mSql += "  ORDER BY COMP.COMPANY_ID,PCCID,INPITEMMCAT,GR_ID";
 
                 DataTable data = objCon.GetDatatable(mSql);
