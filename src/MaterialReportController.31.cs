@@ -144,8 +144,8 @@ namespace MP_RPT_API.Controllers
                                     GrandTotal = 0;
                                     for (int j = 0; j < dty.Rows.Count; j++)
                                     {
-                                        // When VAL is empty, exis2 keeps its value from the row
-                                        // before, and that value is added again.
+                                        // When VAL is empty, the row adds nothing to the total.
+                                        exis2 = 0;
                                         if (!string.IsNullOrEmpty(dty.Rows[j]["VAL"].ToString()))
                                             exis2 = Convert.ToDouble(dty.Rows[j]["VAL"].ToString());
                                         GrandTotal = GrandTotal + exis2;
@@ -172,6 +172,7 @@ namespace MP_RPT_API.Controllers
                         GrandTotal = 0;
                         for (int i = 0; i < dty1.Rows.Count; i++)
                         {
+                            exis2 = 0;
                             if (!string.IsNullOrEmpty(dty1.Rows[i]["VAL"].ToString()))
                                 exis2 = Convert.ToDouble(dty1.Rows[i]["VAL"].ToString());
                             GrandTotal = GrandTotal + exis2;
@@ -420,6 +421,7 @@ namespace MP_RPT_API.Controllers
                             GrandTotal = 0;
                             for (int i = 0; i < dty1.Rows.Count; i++)
                             {
+                                exis2 = 0;
                                 if (!string.IsNullOrEmpty(dty1.Rows[i]["VAL"].ToString()))
                                     exis2 = Convert.ToDouble(dty1.Rows[i]["VAL"].ToString());
                                 GrandTotal = GrandTotal + exis2;
