@@ -48,16 +48,16 @@ namespace MP_RPT_API.Controllers
 
         private string fnGetConsolidatePo(Hashtable Param)
         {
-            string mCompId = Param["COMPID"] == null ? "" : Param["COMPID"].ToString().Trim();
-            string FromDt = Param["FROM_DT"] == null ? "" : Param["FROM_DT"].ToString().Trim();
-            string ToDt = Param["TO_DT"] == null ? "" : Param["TO_DT"].ToString().Trim();
-            string Basis = Param["BASIS"] == null ? "" : Param["BASIS"].ToString().Trim();
-            string PoType = Param["PO_TY_ID"] == null ? "" : Param["PO_TY_ID"].ToString().Trim();
-            string PrdGr = Param["PROD_GR_ID"] == null ? "" : Param["PROD_GR_ID"].ToString().Trim();
-            string PrdSubGr = Param["PROD_SUB_GR_ID"] == null ? "" : Param["PROD_SUB_GR_ID"].ToString().Trim();
-            string Supp = Param["SUPPLIER"] == null ? "" : Param["SUPPLIER"].ToString().Trim();
-            string PoStatus = Param["PO_STATUS"] == null ? "" : Param["PO_STATUS"].ToString().Trim();
-            string PrdMaj = Param["MAJ_GR_ID"] == null ? "" : Param["MAJ_GR_ID"].ToString().Trim();
+            string mCompId = Param["COMPID"] == null ? "" : Param["COMPID"].ToString().Trim().Replace("'", "''");
+            string FromDt = Param["FROM_DT"] == null ? "" : Param["FROM_DT"].ToString().Trim().Replace("'", "''");
+            string ToDt = Param["TO_DT"] == null ? "" : Param["TO_DT"].ToString().Trim().Replace("'", "''");
+            string Basis = Param["BASIS"] == null ? "" : Param["BASIS"].ToString().Trim().Replace("'", "''");
+            string PoType = Param["PO_TY_ID"] == null ? "" : Param["PO_TY_ID"].ToString().Trim().Replace("'", "''");
+            string PrdGr = Param["PROD_GR_ID"] == null ? "" : fnSqlInListBody(Param["PROD_GR_ID"].ToString().Trim());
+            string PrdSubGr = Param["PROD_SUB_GR_ID"] == null ? "" : fnSqlInListBody(Param["PROD_SUB_GR_ID"].ToString().Trim());
+            string Supp = Param["SUPPLIER"] == null ? "" : Param["SUPPLIER"].ToString().Trim().Replace("'", "''");
+            string PoStatus = Param["PO_STATUS"] == null ? "" : Param["PO_STATUS"].ToString().Trim().Replace("'", "''");
+            string PrdMaj = Param["MAJ_GR_ID"] == null ? "" : fnSqlInListBody(Param["MAJ_GR_ID"].ToString().Trim());
             string PrNo = Param["PR_NO"] == null ? "" : Param["PR_NO"].ToString().Trim();
             string GRNNo = Param["GR_NO"] == null ? "" : Param["GR_NO"].ToString().Trim();
             string ordBy = Param["ORD_BY"] == null ? "" : Param["ORD_BY"].ToString().Trim();
@@ -93,10 +93,10 @@ namespace MP_RPT_API.Controllers
                     if (PrdMaj != "")
                         this.mSql = this.mSql + " AND PROD_GR_ID IN (SELECT PROD_GR_ID FROM MST_PROD_GROUP WHERE COMPANY_ID='" + mCompId + "' and MAJ_GRP_ID in ('" + PrdMaj + "'))";
                 }
+                mSql = mSql + " WHERE A.COMPANY_ID ='" + mCompId + "'";
+
                 if (!string.IsNullOrEmpty(PoType))
                     mSql = mSql + " AND a.po_ty_id='" + PoType + "' ";
-
-                mSql = mSql + " WHERE A.COMPANY_ID ='" + mCompId + "'";
 
                 if (PoStatus != "")
                     mSql = mSql + " AND B.STATUS_IND='" + PoStatus + "'";
@@ -203,10 +203,10 @@ namespace MP_RPT_API.Controllers
 
         private string fnGetConsolidationFilter(Hashtable Param)
         {
-            string mStoreId = Param["STORE_ID"] == null ? "" : Param["STORE_ID"].ToString().Trim();
-            string mMGrp = Param["MAJ_GRP_ID"] == null ? "" : Param["MAJ_GRP_ID"].ToString().Trim();
-            string mCGr = Param["COST_GR_ID"] == null ? "" : Param["COST_GR_ID"].ToString().Trim();
-            string mCompId = Param["COMPID"] == null ? "" : Param["COMPID"].ToString().Trim();
+            string mStoreId = Param["STORE_ID"] == null ? "" : fnSqlInListBody(Param["STORE_ID"].ToString().Trim());
+            string mMGrp = Param["MAJ_GRP_ID"] == null ? "" : fnSqlInListBody(Param["MAJ_GRP_ID"].ToString().Trim());
+            string mCGr = Param["COST_GR_ID"] == null ? "" : fnSqlInListBody(Param["COST_GR_ID"].ToString().Trim());
+            string mCompId = Param["COMPID"] == null ? "" : fnSqlInListBody(Param["COMPID"].ToString().Trim());
             string mBasis = Param["Basis"] == null ? "" : Param["Basis"].ToString().Trim();
             string mPermit = Param["NFIND"] == null ? "" : Param["NFIND"].ToString().Trim();
             string mprocesstyp = Param["vCaseId"] == null ? "" : Param["vCaseId"].ToString().Trim();
@@ -232,7 +232,7 @@ namespace MP_RPT_API.Controllers
                     PuSql = "Select "
                             + " PO_TY_ID   as id,PO_TY_NM as value FROM PO_TYPE "
                             + " WHERE (INDENT_APPL_IND = 2 or INDENT_APPL_IND = 1) and "
-                            + "PO_TY_ID IN (SELECT PO_TY_ID FROM AAPO0M0004 WHERE COMPANY_ID = '" + compId.Trim() + "' AND "
+                            + "PO_TY_ID IN (SELECT PO_TY_ID FROM AAPO0M0004 WHERE COMPANY_ID = '" + compId.Trim().Replace("'", "''") + "' AND "
                             + " upper(USER_ID) = '" + UserId + "') and"
                             + " UPPER(COMPANY_ID) = '" + mCompId + "'";
                     if (mBasis == "G")
