@@ -380,7 +380,7 @@ namespace MP_RPT_API.Controllers
                 // them.
                 if (ddlIncludeZeroStock == "0")
                     MPSql = MPSql + "AND ( SQTY<>0 OR SVAL<>0 )";
-                if (ddlnegativeStock != "0")
+                if (ddlnegativeStock != "0" && ddlnegativeStock != "")
                     MPSql = MPSql + "AND ( SQTY<=0 OR SVAL<=0 )";
 
                 if (chkprod != "")
@@ -549,7 +549,7 @@ namespace MP_RPT_API.Controllers
                             DR["REORDERDIFF"] = ROW["REORDERDIFF"];
                             DR["MAXQTY"] = ROW["MAXQTY"].ToString();
                             DR["MINORDERQTY"] = ROW["MINORDERQTY"];
-                            Double OrdrQty = Convert.ToDouble(ROW["ORDERQTY"].ToString());
+                            Double OrdrQty = ROW["ORDERQTY"] != DBNull.Value ? Convert.ToDouble(ROW["ORDERQTY"].ToString()) : 0;
                             // A zero order quantity leaves the cell empty rather than showing 0.
                             if (OrdrQty != 0)
                                 DR["ORDERQTY"] = ROW["ORDERQTY"];
@@ -559,7 +559,7 @@ namespace MP_RPT_API.Controllers
                             DR["REORDERGROUP"] = ROW["SHRT_NM"].ToString().Trim();
                             // A difference of exactly zero is shown red together with items below
                             // their level.
-                            Double REORSVAL = Convert.ToDouble(ROW["REORDERDIFF"]);
+                            Double REORSVAL = ROW["REORDERDIFF"] != DBNull.Value ? Convert.ToDouble(ROW["REORDERDIFF"]) : 0;
                             if (REORSVAL > 0)
                             {
                                 DR["COLRE"] = "green";
@@ -654,13 +654,13 @@ namespace MP_RPT_API.Controllers
                             DR["REORDERDIFF"] = ROW["REORDERDIFF"];
                             DR["MAXQTY"] = ROW["MAXQTY"].ToString();
                             DR["MINORDERQTY"] = ROW["MINORDERQTY"];
-                            Double OrdrQty = Convert.ToDouble(ROW["ORDERQTY"].ToString());
+                            Double OrdrQty = ROW["ORDERQTY"] != DBNull.Value ? Convert.ToDouble(ROW["ORDERQTY"].ToString()) : 0;
                             if (OrdrQty != 0)
                                 DR["ORDERQTY"] = ROW["ORDERQTY"];
                             DR["REORDRATE"] = ROW["SRATE"];
                             DR["REORDERSVAL"] = ROW["SVAL"];
                             DR["REORDERGROUP"] = ROW["SHRT_NM"].ToString().Trim();
-                            Double REORSVAL = Convert.ToDouble(ROW["REORDERDIFF"]);
+                            Double REORSVAL = ROW["REORDERDIFF"] != DBNull.Value ? Convert.ToDouble(ROW["REORDERDIFF"]) : 0;
                             if (REORSVAL > 0)
                             {
                                 DR["COLRE"] = "green";
@@ -740,13 +740,13 @@ namespace MP_RPT_API.Controllers
                             DR["REORDERDIFF"] = ROW["REORDERDIFF"];
                             DR["MAXQTY"] = ROW["MAXQTY"].ToString();
                             DR["MINORDERQTY"] = ROW["MINORDERQTY"];
-                            Double OrdrQty = Convert.ToDouble(ROW["ORDERQTY"].ToString());
+                            Double OrdrQty = ROW["ORDERQTY"] != DBNull.Value ? Convert.ToDouble(ROW["ORDERQTY"].ToString()) : 0;
                             if (OrdrQty != 0)
                                 DR["ORDERQTY"] = ROW["ORDERQTY"];
                             DR["REORDRATE"] = ROW["SRATE"];
                             DR["REORDERSVAL"] = ROW["SVAL"];
                             DR["REORDERGROUP"] = ROW["SHRT_NM"].ToString().Trim();
-                            Double REORSVAL = Convert.ToDouble(ROW["REORDERDIFF"]);
+                            Double REORSVAL = ROW["REORDERDIFF"] != DBNull.Value ? Convert.ToDouble(ROW["REORDERDIFF"]) : 0;
                             if (REORSVAL > 0)
                             {
                                 DR["COLRE"] = "green";
@@ -849,12 +849,12 @@ namespace MP_RPT_API.Controllers
                             DR["REORDERDIFF"] = ROW["REORDERDIFF"];
                             DR["MAXQTY"] = ROW["MAXQTY"].ToString();
                             DR["MINORDERQTY"] = ROW["MINORDERQTY"];
-                            Double OrdrQty = Convert.ToDouble(ROW["ORDERQTY"].ToString());
+                            Double OrdrQty = ROW["ORDERQTY"] != DBNull.Value ? Convert.ToDouble(ROW["ORDERQTY"].ToString()) : 0;
                             if (OrdrQty != 0)
                                 DR["ORDERQTY"] = ROW["ORDERQTY"];
                             DR["REORDRATE"] = ROW["SRATE"];
                             DR["REORDERSVAL"] = ROW["SVAL"];
-                            Double REORSVAL = Convert.ToDouble(ROW["REORDERDIFF"]);
+                            Double REORSVAL = ROW["REORDERDIFF"] != DBNull.Value ? Convert.ToDouble(ROW["REORDERDIFF"]) : 0;
                             DR["REORDERGROUP"] = ROW["SHRT_NM"].ToString().Trim();
                             if (REORSVAL > 0)
                             {
