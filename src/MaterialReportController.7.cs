@@ -327,7 +327,7 @@ namespace MP_RPT_API.Controllers
 
                 if (ddlGroupBy1 == "3") ////Cost Center
                 {
-                    MPSql += " order by PG.PROD_GR_NM,PR.PROD_ID";
+                    if (cboStoreCC == "") MPSql += " order by PG.PROD_GR_NM,PR.PROD_ID";
                     if (cboStoreCC != "")
                     {
                         MPSql += " ORDER BY CPRODNM,PG.PROD_GR_NM,CTE1.STORE_NM,PR.PROD_ID";
@@ -341,7 +341,7 @@ namespace MP_RPT_API.Controllers
                     {
                         MPSql += " ORDER BY PG.PROD_GR_NM,SG.PROD_SUB_GR_NM,CPRODNM,CTE1.STORE_NM";
                     }
-                    if (ddlSortBy == "1")
+                    else if (ddlSortBy == "1")
                     {
                         MPSql += " ORDER BY PG.PROD_GR_NM,SG.PROD_SUB_GR_NM, PR.PROD_ID,CTE1.STORE_NM";
                     }
