@@ -398,6 +398,9 @@ namespace MP_RPT_API.Controllers
                         DataRow[] drProdValue = dtPrvDtl.Select(" STORE_ID = '" + dtLedger.Rows[i]["STORE_ID"].ToString().Trim() + "' and PROD_ID ='" + dtLedger.Rows[i]["PROD_ID"].ToString().Trim() + "'");
 
 
+                        receivedQty = 0; receivedRetQty = 0; surpPlusIssQty = 0; recpVal = 0;
+                        issueQty = 0; issueRetQty = 0; stockOutQty = 0; issueVal = 0; issueRetVal = 0; stockOutVal = 0; recpRetVal = 0;
+                        surpIssueVal = 0; tempRcptVal = 0; tempIssVal = 0; C_Val = 0;
                         int rCnt = 0;
                         // Only the first matching transaction row is read (rCnt stays 0). Zero
                         // amounts are left empty in the row rather than written as 0.
@@ -611,8 +614,8 @@ namespace MP_RPT_API.Controllers
 
                             }
 
-                            // Counters are cleared only at a group change, so they feed the next
-                            // row's rowTotal check.
+                            // Counters are also cleared here at a group change, as at the start
+                            // of each row.
                             receivedQty = 0; receivedRetQty = 0; surpPlusIssQty = 0; recpVal = 0;
                             issueQty = 0; issueRetQty = 0; stockOutQty = 0; issueVal = 0; issueRetVal = 0; stockOutVal = 0; recpRetVal = 0;
                             surpIssueVal = 0; tempRcptVal = 0; tempIssVal = 0; C_Val = 0;
