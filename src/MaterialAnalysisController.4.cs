@@ -234,6 +234,8 @@ namespace MP_RPT_API.Controllers
                     MPSql += " AND C.STORE_ID IN (" + STORE.Trim() + ")";
                 if (PROD_GROUP != "")
                     MPSql += "  AND  E.PROD_GR_ID IN(" + PROD_GROUP.Trim() + ")";
+                if (PROD_MAJ_GROUP != "")
+                    MPSql += "  AND  PG.MAJ_GRP_ID IN('" + PROD_MAJ_GROUP.Replace("'", "''").Replace(",", "','") + "')";
                 if (DEPARTMENT != "")
                     MPSql += "AND A.STORE_ID IN " +
                         " (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID IN( " + COMP_ID + ")" +
