@@ -300,7 +300,7 @@ namespace MP_RPT_API.Controllers
                     MPSql = MPSql + "AND ( SQTY<>0 OR SVAL<>0 )";
                 }
 
-                if (ddlnegativeStock != "0")
+                if (ddlnegativeStock != "0" && ddlnegativeStock != "")
                 {
                     MPSql = MPSql + "AND ( SQTY<=0 OR SVAL<=0 )";
                 }
