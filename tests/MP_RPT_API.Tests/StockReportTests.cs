@@ -126,6 +126,7 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
     [InlineData("ddlGroupCCStore", "RG3", "P1:60,P3:200,Gr.Total:260")] // store group of S2 only
     [InlineData("ddlMajoreGroup", "MG2", "P3:200,P3:80,Gr.Total:280")]
     [InlineData("ddlproductGroup", "PG1", "P1:60,P1:180,P2:66,P4:30,Gr.Total:336")]
+    [InlineData("ddlnegativeStock", "", "P1:60,P3:200,P1:180,P2:66,P3:80,P4:30,Gr.Total:616")] // blank: no negative-stock filter
     public void StockSummaryFilters(string key, string value, string expected)
     {
         Api.Sql($"INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S2', 'RG3')");
@@ -147,6 +148,11 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
         foreach (string groupBy in new[] { "2", "3" })
             Assert.Equal(new[] { "P1|180", "|180", "|180" }, Lines(Post("GET_STOCK_SUMMARY_GRID", ("FrmDate", "31/01/2024"), ("ddlReportType", "5"),
                 ("ddlGroupBy", groupBy), ("ddlnegativeStock", "0"), ("ddlStoreCC", "S1"), ("ddlReorderItems", "2")).AsArray(), "PROD_ID", "REORDERSVAL"));
+        // All items of the group: P2 is above its level (17 - 10), and P4, put in RO1 with no reorder level, is listed red.
+        Api.Sql($"UPDATE STR_PROD_STOCK SET REORDER_GR_ID = 'RO1' WHERE COMPANY_ID = '{co}' AND STORE_ID = 'S1' AND PROD_ID = 'P4'");
+        Assert.Equal(new[] { "P1|2|-0.5|3.5|red|180", "P2|10|7||green|66", "P4||||red|30", "|||||276" }, Lines(Post("GET_STOCK_SUMMARY_GRID",
+            ("FrmDate", "31/01/2024"), ("ddlReportType", "5"), ("ddlGroupBy", "1"), ("ddlnegativeStock", "0"), ("ddlStoreCC", "S1")).AsArray(),
+            "PROD_ID", "REORDERLVL", "REORDERDIFF", "ORDERQTY", "COLRE", "REORDERSVAL"));
     }
 
     // ---- Stock ledger summary: GET_STOCK_LEDGERSUMMARY_GRID (10/01 to 31/01) ----
