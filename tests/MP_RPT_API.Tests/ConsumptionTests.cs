@@ -296,6 +296,12 @@ UPDATE STR_STORE SET DEPART_ID = NULL WHERE COMPANY_ID = '{co}' AND STORE_ID = '
         // The other layouts head category rows with STR_CONTROL.CAT_HD_NM.
         JsonNode cc = Post("GET_CCCONSUMPTIONSUMMARY", co, "GROUPBY=CCSTORE", "GROUPLVL2=MAJORGROUP", "FROM_DT=" + From, "TO_DT=" + To);
         Assert.Equal("Kitchen|MG1|Consumables|100;Kitchen|***|Category|30;||CC.Total|130;||Gr.Total|130", Rows(cc, "CCSTORE,MGRPID,MAJORGROUP,VALUE"));
+        // Category lines of two product groups (P2 in PG1, P3 in PG2) make one category row of the parent cost centre.
+        Seed.Trn(co, co + "-2", 2, "S1", "I", "I1", "2024-01-10", "100000", "CC1", ("P2", "NOS", 4, 1, 20));
+        Api.Sql($"UPDATE STR_TRN_PROD SET INP_ITEM_CAT = 2 WHERE COMPANY_ID = '{co}' AND PROD_ID = 'P2'");
+        JsonNode parent = Post("GET_CCCONSUMPTIONSUMMARY", co, "GROUPBY=PARENTCCSTORE", "GROUPLVL2=PRODUCTGROUP", "FROM_DT=" + From, "TO_DT=" + To);
+        Assert.Equal("Food Outlets|PG1|Food|100;Food Outlets|***|Category|50;||ParentCC.Total|150;||Gr.Total|150",
+            Rows(parent, "PARENTCCSTORE,GR_ID,PRODUCTGROUP,VALUE"));
     }
 
     [Theory]
