@@ -531,6 +531,7 @@ INSERT INTO AAPO0M0004 (COMPANY_ID, PO_TY_ID, USER_ID) VALUES ('{co}', 'T1', 'U1
     [InlineData("ORD_BY", "1", "CPO/2;CPO/1;")]
     [InlineData("SUPPLIER", "V2", "CPO/1;")]
     [InlineData("PO_STATUS", "5", "CPO/1")]
+    [InlineData("PO_TY_ID", "T2", "")]
     [InlineData("PROD_GR_ID", "PG2", "CPO/2")]
     [InlineData("PROD_SUB_GR_ID", "SG1-PG1", "CPO/1;")]
     [InlineData("BASIS", "", "")]
