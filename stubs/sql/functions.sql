@@ -159,7 +159,7 @@ LANGUAGE sql STABLE AS $$
   ORDER BY l.prod_sno, l.str_prod_uid LIMIT 1
 $$;
 
--- A quantity as text, as fnDecimalStr (MaterialReportController.32.cs) does it: with exactly
+-- A quantity as text, as fnDecimalStr (MaterialReportController.MaterialRequestAudit.cs) does it: with exactly
 -- p_sdec decimals when it has no more than that (p_sdec 0 to 4); otherwise rounded to p_mdec
 -- decimals (1 to 4), or as it is (at most 15 significant digits) when p_mdec is 0; else ''.
 CREATE OR REPLACE FUNCTION dbo.str_fn_decimalstr(p_val numeric, p_sdec integer, p_mdec integer)
@@ -175,7 +175,7 @@ $$;
 
 -- Status of a document ('PO', 'PR', 'MR') or of its line: a label in the first 20 characters and
 -- a colour ('#rrggbb', right-aligned) in the last 10. Hold (HLD_IND 1) and return (RET_IND 1) come
--- first; the codes' labels are those of the request audit trail (MaterialReportController.32.cs),
+-- first; the codes' labels are those of the request audit trail (MaterialReportController.MaterialRequestAudit.cs),
 -- the same for the three document types. Status and hold come as int or varchar, so polymorphic.
 CREATE OR REPLACE FUNCTION dbo.po_fn_status_txt(p_status anycompatible, p_type text, p_hold anyelement,
     p_ret integer)
