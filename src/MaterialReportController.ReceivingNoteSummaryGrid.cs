@@ -304,7 +304,7 @@ namespace MP_RPT_API.Controllers
                     modifiedDT.Rows.Add(lt);
                 }
                 #endregion
-                ReportTablePair<DataTable, DataTable> ErrMsg = new ReportTablePair<DataTable, DataTable>(modifiedDT, taxtype);
+                Tuple<DataTable, DataTable> ErrMsg = new Tuple<DataTable, DataTable>(modifiedDT, taxtype);
                 returnjson = JsonConvert.SerializeObject(ErrMsg);
 
             }

@@ -740,7 +740,7 @@ namespace MP_RPT_API.Controllers
                 mSql = " select PROD_CAT_ID as  id,PROD_CAT_NM  as value  from MST_PROD_category WHERE COMPANY_ID IN ('" + compId + "')";
                 DataTable gr_category = objCon.GetDatatable(mSql);
 
-                MaterialLookupTables<DataTable, DataTable, DataTable, DataTable, DataTable, DataTable> Storeinfo = new MaterialLookupTables<DataTable, DataTable, DataTable, DataTable, DataTable, DataTable>(dt1, dt2, CCGroup, mDepart, str_gr, gr_category);
+                Tuple<DataTable, DataTable, DataTable, DataTable, DataTable, DataTable> Storeinfo = new Tuple<DataTable, DataTable, DataTable, DataTable, DataTable, DataTable>(dt1, dt2, CCGroup, mDepart, str_gr, gr_category);
                 returnjson = JsonConvert.SerializeObject(Storeinfo);
             }
             catch (Exception ex)
