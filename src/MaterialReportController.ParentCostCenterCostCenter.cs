@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Web;
 using System.Web.Routing;
@@ -49,6 +51,8 @@ namespace MP_RPT_API.Controllers
             try
             {
                 if (XCATHDNM == null || XCATHDNM == "") { XCATHDNM = "Product Category"; }
+                List<SqlParameter> sqlParams = new List<SqlParameter>();
+                string compIn = fnSqlParamList("'" + COMPID + "'", sqlParams);
 
                 mSql = " SELECT IIF ( ISNULL(C.COST_GR_ID,'')='', A.COST_ID,CG.COST_GR_ID) AS PCCID," +
                         " A.COST_ID AS CCID, COMP.COMPANY_ID,COMP.COMPANY_NM," +
@@ -73,29 +77,29 @@ namespace MP_RPT_API.Controllers
                  " LEFT OUTER " +
                  " JOIN STR_COST_CENTER_GROUP CG ON CG.COMPANY_ID=C.COMPANY_ID AND CG.COST_GR_ID=C.COST_GR_ID " +
                  " WHERE " +
-                 "   A.COMPANY_ID IN ('" + COMPID + "') and B.STATUS=5 AND b.recpt_issue_ind in ('I','J') " +
+                 "   A.COMPANY_ID IN (" + compIn + ") and B.STATUS=5 AND b.recpt_issue_ind in ('I','J') " +
                  " AND b.STOCK_POST_DT BETWEEN '" + FROM_DT.Replace("'", "''") + "' AND '" + TO_DT.Replace("'", "''") + "' " +
                  " and C.APPL_GS_CAT IN('G','S') " +
                  "  AND ISNULL(A.BASE_STR_TRN_TY_ID,'')<>'I2' ";
 
-                if (STORE != "" && STORE != null) { mSql = mSql + " and a.store_id in (" + STORE + ") "; }
+                if (STORE != "" && STORE != null) { mSql = mSql + " and a.store_id in (" + fnSqlParamList(STORE, sqlParams) + ") "; }
 
                 if (BASIS == "G") { mSql += " AND B.TRN_GS_CAT='G' "; }
                 else if (BASIS == "S") { mSql += " AND B.TRN_GS_CAT='S' "; }
 
-                if (PARENT != "" && PARENT != null) { mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id IN ('" + COMPID + "') and cost_gr_id in (" + PARENT + ")) "; }
-                if (GROUP != "" && GROUP != null) { mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN ('" + COMPID + "') and str_gr_id in (" + GROUP + ")) "; }
-                if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null) { mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id IN ('" + COMPID + "') and maj_grp_id in (" + PROD_MAJ_GROUP + ") ) "; }
-                if (PROD_GROUP != "" && PROD_GROUP != null) { mSql = mSql + " and E.prod_gr_id in (" + PROD_GROUP + ") "; }
-                if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null) { mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + PROD_SUB_GROUP + ") "; }
+                if (PARENT != "" && PARENT != null) { mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id IN (" + compIn + ") and cost_gr_id in (" + fnSqlParamList(PARENT, sqlParams) + ")) "; }
+                if (GROUP != "" && GROUP != null) { mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id IN (" + compIn + ") and str_gr_id in (" + fnSqlParamList(GROUP, sqlParams) + ")) "; }
+                if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null) { mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id IN (" + compIn + ") and maj_grp_id in (" + fnSqlParamList(PROD_MAJ_GROUP, sqlParams) + ") ) "; }
+                if (PROD_GROUP != "" && PROD_GROUP != null) { mSql = mSql + " and E.prod_gr_id in (" + fnSqlParamList(PROD_GROUP, sqlParams) + ") "; }
+                if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null) { mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlParamList(PROD_SUB_GROUP, sqlParams) + ") "; }
                 if (PRODUCT != "" && PRODUCT != null) { mSql = mSql + "and E.prod_id='" + PRODUCT.Replace("'", "''") + "' "; }
-                if (DEPARTMENT != "" && DEPARTMENT != null) { mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id IN ('" + COMPID + "') and depart_id in (" + DEPARTMENT + "))"; }
-                if (PROD_CAT != "" && PROD_CAT != null) { mSql = mSql + " and O.PROD_CAT_ID in (" + PROD_CAT + ") "; }
+                if (DEPARTMENT != "" && DEPARTMENT != null) { mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id IN (" + compIn + ") and depart_id in (" + fnSqlParamList(DEPARTMENT, sqlParams) + "))"; }
+                if (PROD_CAT != "" && PROD_CAT != null) { mSql = mSql + " and O.PROD_CAT_ID in (" + fnSqlParamList(PROD_CAT, sqlParams) + ") "; }
 
                 mSql += " GROUP BY A.COST_ID,C.COST_GR_ID,CG.COST_GR_ID,COMP.COMPANY_ID,COMP.COMPANY_NM " +
                 " ORDER BY COMP.COMPANY_ID,PCCID, CCID ";
 
-                DataTable dtb = objCon.GetDatatable(mSql);
+                DataTable dtb = fnGetParamDatatable(mSql, sqlParams);
                 DataTable dt = new DataTable();
 
                 dt.Columns.Add("PCCID");
@@ -263,6 +267,7 @@ namespace MP_RPT_API.Controllers
 
             try
             {
+                List<SqlParameter> sqlParams = new List<SqlParameter> { new SqlParameter("@COMPID", COMPID) };
                 mSql = " SELECT ISNULL(A.INP_ITEM_CAT,0) AS INPITEMMCAT,IIF ( ISNULL(C.DEPART_ID,'')='', 'No Department',DP.DEPART_ID) AS DEPARTID," +
                     "    MAX(IIF (ISNULL(C.DEPART_ID,'')='', 'No Department',DP.DEPART_NM)) AS DEPARTNM," +
                     "    CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN A.PROD_ID WHEN 2 THEN A.PROD_CAT_ID END as PRODID," +
@@ -291,7 +296,7 @@ namespace MP_RPT_API.Controllers
                  " JOIN MST_PROD_category O ON O.COMPANY_ID=A.COMPANY_ID AND O.PROD_CAT_ID=A.PROD_CAT_ID    " +
                  " LEFT OUTER JOIN" +
                  " MST_DEPART DP ON DP.COMPANY_ID=C.COMPANY_ID AND DP.DEPART_ID=C.DEPART_ID " +
-                 " WHERE   A.COMPANY_ID='" + COMPID + "' and B.STATUS=5 AND b.recpt_issue_ind in ('I','J') " +
+                 " WHERE   A.COMPANY_ID=@COMPID and B.STATUS=5 AND b.recpt_issue_ind in ('I','J') " +
                  " AND b.STOCK_POST_DT BETWEEN '" + FROM_DT.Replace("'", "''") + "' AND '" + TO_DT.Replace("'", "''") + "' " +
                  "  and C.APPL_GS_CAT IN('G','S')  " +
                  "  AND ISNULL(A.BASE_STR_TRN_TY_ID,'')<>'I2' ";
@@ -299,21 +304,21 @@ namespace MP_RPT_API.Controllers
                 if (BASIS == "G") { mSql += " AND B.TRN_GS_CAT='G' "; }
                 else if (BASIS == "S") { mSql += " AND B.TRN_GS_CAT='S' "; }
 
-                if (PARENT != "" && PARENT != null) { mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id='" + COMPID + "' and cost_gr_id in (" + PARENT + ")) "; }
-                if (GROUP != "" && GROUP != null) { mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id='" + COMPID + "' and str_gr_id in (" + GROUP + ")) "; }
-                if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null) { mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id='" + COMPID + "' and maj_grp_id in (" + PROD_MAJ_GROUP + ") ) "; }
-                if (PROD_GROUP != "" && PROD_GROUP != null) { mSql = mSql + " and E.prod_gr_id in (" + PROD_GROUP + ") "; }
-                if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null) { mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + PROD_SUB_GROUP + ") "; }
+                if (PARENT != "" && PARENT != null) { mSql = mSql + " and a.cost_id in (select store_id from str_store where company_id=@COMPID and cost_gr_id in (" + fnSqlParamList(PARENT, sqlParams) + ")) "; }
+                if (GROUP != "" && GROUP != null) { mSql = mSql + " and a.cost_id in (select store_id from aastrm0042 where company_id=@COMPID and str_gr_id in (" + fnSqlParamList(GROUP, sqlParams) + ")) "; }
+                if (PROD_MAJ_GROUP != "" && PROD_MAJ_GROUP != null) { mSql = mSql + " and E.prod_gr_id in (select prod_gr_id from mst_prod_group where company_id=@COMPID and maj_grp_id in (" + fnSqlParamList(PROD_MAJ_GROUP, sqlParams) + ") ) "; }
+                if (PROD_GROUP != "" && PROD_GROUP != null) { mSql = mSql + " and E.prod_gr_id in (" + fnSqlParamList(PROD_GROUP, sqlParams) + ") "; }
+                if (PROD_SUB_GROUP != "" && PROD_SUB_GROUP != null) { mSql = mSql + " and E.prod_sub_gr_id +'-'+E.prod_gr_id in (" + fnSqlParamList(PROD_SUB_GROUP, sqlParams) + ") "; }
                 if (PRODUCT != "" && PRODUCT != null) { mSql = mSql + "and E.prod_id='" + PRODUCT.Replace("'", "''") + "' "; }
-                if (DEPARTMENT != "" && DEPARTMENT != null) { mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id = '" + COMPID + "' and depart_id in (" + DEPARTMENT + "))"; }
-                if (PROD_CAT != "" && PROD_CAT != null) { mSql = mSql + " and O.PROD_CAT_ID in (" + PROD_CAT + ") "; }
+                if (DEPARTMENT != "" && DEPARTMENT != null) { mSql = mSql + "and a.cost_id in (select STORE_ID from str_store where company_id = @COMPID and depart_id in (" + fnSqlParamList(DEPARTMENT, sqlParams) + "))"; }
+                if (PROD_CAT != "" && PROD_CAT != null) { mSql = mSql + " and O.PROD_CAT_ID in (" + fnSqlParamList(PROD_CAT, sqlParams) + ") "; }
 
                 mSql += " GROUP BY ISNULL(A.INP_ITEM_CAT,0),IIF ( ISNULL(C.DEPART_ID,'')='', 'No Department',DP.DEPART_ID)," +
                     "  CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN A.PROD_ID WHEN 2 THEN A.PROD_CAT_ID END ," +
                     "  CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN A.PROD_ID WHEN 2 THEN A.PROD_CAT_ID END  " +
                     "  ORDER BY DEPARTNM,INPITEMMCAT,ITEMNAME";
 
-                DataTable dtb = objCon.GetDatatable(mSql);
+                DataTable dtb = fnGetParamDatatable(mSql, sqlParams);
                 DataTable dt = new DataTable();
 
                 dt.Columns.Add("INPITEMMCAT");
@@ -402,6 +407,23 @@ namespace MP_RPT_API.Controllers
                 clsDbLog.fnCreateLogtoDB(ex.Message.ToString(), compId, UserId, connString, "INV2", "MP_RPT_API.MaterialReportController.fnGetDepartment");
             }
             return strResJson;
+        }
+
+        /// <summary>
+        /// Adds each item of a comma-separated filter list, such as 'S1','S2', to sqlParams as a
+        /// parameter (outer quotes removed, doubled quotes undone) and returns the parameter names
+        /// for an IN (...) list, such as @P0,@P1.
+        /// </summary>
+        private static string fnSqlParamList(string list, List<SqlParameter> sqlParams)
+        {
+            return string.Join(",", list.Split(',').Select(item =>
+            {
+                string value = item.Trim();
+                if (value.Length > 1 && value.StartsWith("'") && value.EndsWith("'"))
+                    value = value.Substring(1, value.Length - 2).Replace("''", "'");
+                sqlParams.Add(new SqlParameter("@P" + sqlParams.Count, value));
+                return "@P" + (sqlParams.Count - 1);
+            }));
         }
     }
 }

@@ -265,6 +265,18 @@ UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{co}' AND PROD_
         Assert.Equal(total, Total(Post("GET_CCITEMCONSUMPTIONSUMMARY", co, "GROUPBY=CCSTORE", "GROUPLVL2=0", "FROM_DT=" + From, "TO_DT=" + To, filter)));
     }
 
+    // These layouts take the company and filter ids as values, so an id holding a quote is found like any other.
+    [Theory]
+    [InlineData("GET_CCCONSUMPTIONSUMMARY", "GROUPBY=PARENTCCSTORE", "GROUPLVL2=CCSTORE", "PARENT='CG1'")]
+    [InlineData("GET_DEPARTMENTITOMSUMMARY", "GROUPLVL1=DEPARTNM", "GROUPLVL2=0", "DEPARTMENT='D2'")]
+    public void CompanyIdWithAQuote(string reqType, string layout1, string layout2, string filter)
+    {
+        string co = Api.NewId("Q") + "'S", sqlCo = co.Replace("'", "''");
+        Seed.Masters(sqlCo);
+        Seed.Trn(sqlCo, sqlCo + "-1", 1, "S1", "I", "I1", "2024-01-10", "100000", "CC1", ("P2", "NOS", 5, 1, 50));
+        Assert.Equal("50", Total(Post(reqType, co, layout1, layout2, "FROM_DT=" + From, "TO_DT=" + To, filter)));
+    }
+
     // P3 has no second name here ("Apple").
     [Theory]
     [InlineData("1", "ITEM_NM=Sugar White", "40")]
