@@ -223,8 +223,8 @@ namespace MP_RPT_API.Controllers
             }
             catch (Exception ex)
             {
-                // On failure, strResJson is not set in this method. The caller gets whatever the
-                // shared field held before, possibly an earlier report's output.
+                // On failure, strResJson is not set in this method. The caller gets the "" it
+                // starts with in each request's controller, the API's answer for a failed request.
                 clsDbLog.fnCreateLogtoDB(ex.Message.ToString(), compId, UserId, connString, "INV2", "MP_RPT_API.MaterialReportController.fnGetCostCenterProdGroup", null, null, null, null, null);
             }
             return strResJson;
