@@ -125,7 +125,7 @@ namespace MP_RPT_API.Controllers
                 {
 
                     mCompCd = dtmatval.Rows[ll]["COMPANY_ID"].ToString().Trim();
-                    mIsNewItemCd = dtmatval.Rows[ll]["PROD_ID"] == null ? "" : dtmatval.Rows[ll]["PROD_ID"].ToString().Trim();
+                    mIsNewItemCd = dtmatval.Rows[ll]["PRODID"] == null ? "" : dtmatval.Rows[ll]["PRODID"].ToString().Trim();
                     mPartyCd = dtmatval.Rows[ll]["PARTY_ID"] == null ? "" : dtmatval.Rows[ll]["PARTY_ID"].ToString().Trim();
                     mDecim = (dtmatval.Rows[ll]["VAL_DECIM_LIMIT"] == null) ? "0" : (dtmatval.Rows[ll]["VAL_DECIM_LIMIT"].ToString().Trim() != "" ? dtmatval.Rows[ll]["VAL_DECIM_LIMIT"].ToString().Trim() : "0");
 

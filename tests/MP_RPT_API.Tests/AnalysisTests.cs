@@ -425,5 +425,16 @@ INSERT INTO PO_PO_PROD (COMPANY_ID, UNIT_ID, PO_TY_ID, PO_NO, PO_PROD_UID, INP_I
         Assert.Equal("Rice Basmati", S(rows[0]["PROD_NM"]));
         Assert.Equal(expected, Render(rows, r => S(r["CLR"]) != "",
             r => S(r["PARTY_NM"]) + "=" + N(r["PROD_VAL"]) + " u" + N(r["PO_UNIT"]) + (S(r["CLR"]) != "" ? "" : " b" + N(r["BALUNIT"]))));
+        // Category lines (no product id) of two categories make an item each.
+        Api.Sql($@"INSERT INTO MST_PROD_CATEGORY (COMPANY_ID, PROD_CAT_ID, PROD_CAT_NM, A_IND) VALUES ('{a}', 'CAT2', 'Spares', 1);
+INSERT INTO PO_PO (COMPANY_ID, UNIT_ID, PO_TY_ID, PO_NO, PO_TRN_UID, DISP_SR_NO, PO_DT, VEND_ID, TRN_GS_CAT, STATUS_IND) VALUES
+  ('{a}', '1', 'T1', '4', '{a}PO4', 'PO/4', '2024-01-09', 'V2', 'S', 2);
+INSERT INTO PO_PO_PROD (COMPANY_ID, UNIT_ID, PO_TY_ID, PO_NO, PO_PROD_UID, INP_ITEM_CAT, PROD_CAT_ID, S_ITEM_NM, VALUE_BASIS, RATE, UOM_ID,
+  UOM_CONV_FACTOR_BASE, TOT_PO_UNIT, TOT_PO_RECPT_UNIT, PROD_VAL, STATUS_IND) VALUES
+  ('{a}', '1', 'T1', '4', '{a}PO4-1', 2, 'CAT1', 'Flour', 'Q', 10, 'NOS', 1, 4, 0, 40, 2), ('{a}', '1', 'T1', '4', '{a}PO4-2', 2, 'CAT2', 'Bearing', 'Q', 20, 'NOS', 1, 3, 0, 60, 2)");
+        rows = Post("GET_POITEMQUERY", party == "" ? a + "','" + b : a, ("BASIS", "S"), ("FROM_DT", "2024-01-01"), ("TO_DT", "2024-01-31"), ("PARTY_ID", party));
+        Assert.Equal("Raw Material=40 u4 [Property Total=40 u4] [Item Total=40 u4] Spares=60 u3 [Property Total=60 u3] [Item Total=60 u3] [Gr.Total=100 u]",
+            Render(rows, r => S(r["CLR"]) != "", r => S(r["CLR"]) != "" ? S(r["PARTY_NM"]) + "=" + N(r["PROD_VAL"]) + " u" + N(r["PO_UNIT"])
+                : S(r["PRODID"]) + "=" + N(r["PROD_VAL"]) + " u" + N(r["PO_UNIT"])));
     }
 }
