@@ -246,9 +246,9 @@ namespace MP_RPT_API.Controllers
                     dtMonthEnd.Rows.Add(drow);
 
                 }
-                // Every row added above sets STORE_NM. If the table is empty, CopyToDataTable
-                // throws and "Failed" is returned instead of an empty array.
-                DataTable dt1 = dtMonthEnd.AsEnumerable().Where(r => r["STORE_NM"].ToString().Trim() != "").CopyToDataTable();
+                // Every row added above sets STORE_NM. An empty table (no stock) is returned as
+                // it is, an empty array, since CopyToDataTable throws on no rows.
+                DataTable dt1 = dtMonthEnd.Rows.Count > 0 ? dtMonthEnd.AsEnumerable().Where(r => r["STORE_NM"].ToString().Trim() != "").CopyToDataTable() : dtMonthEnd;
                 returnjson = JsonConvert.SerializeObject(dt1);
 
             }

@@ -365,7 +365,7 @@ INSERT INTO STR_PROD_STOCK (COMPANY_ID, STORE_ID, PROD_ID, STOCK_QTY, STOCK_VAL)
     {
         string empty = Seed.Company();
         Assert.Empty(Post("GET_STOCKSUMDYNAMIC", ("COMPID", empty), ("DIND", "0"), ("GROUP_BY", "1")).AsArray());
-        Assert.Equal("Failed", (string)Post("GET_STOCKVALUE", ("COMPID", empty), ("DIND", "0"), ("GROUP_BY", "1")));
+        Assert.Empty(Post("GET_STOCKVALUE", ("COMPID", empty), ("DIND", "0"), ("GROUP_BY", "1")).AsArray());
     }
 
     // ---- Physical stock reconciliation: GET_STOCKRECONRPOT ----
