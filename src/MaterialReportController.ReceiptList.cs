@@ -319,11 +319,11 @@ namespace MP_RPT_API.Controllers
                 }
                 if (ddlStatus == "1")
                 {
-                    MPSql = MPSql + "  WHERE A.COMPANY_ID='" + compId.Trim() + "' AND (A.STATUS=1 AND A.TSDT >='" + fnDateConvertion(FrmDate) + "' AND A.TSDT <='" + fnDateConvertion(Todate) + "')";
+                    MPSql = MPSql + "  WHERE A.COMPANY_ID='" + compId.Trim() + "' AND (A.STATUS=1 AND A.TSDT >='" + Fdate + "' AND A.TSDT <='" + TDate + "')";
                 }
                 else
                 {
-                    MPSql = MPSql + " WHERE A.COMPANY_ID='" + compId.Trim() + "' AND ( A.STATUS=5  AND A.STOCK_POST_DT >='" + fnDateConvertion(FrmDate) + "' AND A.STOCK_POST_DT<='" + fnDateConvertion(Todate) + "')";
+                    MPSql = MPSql + " WHERE A.COMPANY_ID='" + compId.Trim() + "' AND ( A.STATUS=5  AND A.STOCK_POST_DT >='" + Fdate + "' AND A.STOCK_POST_DT<='" + TDate + "')";
                 }
                 if (Basics == "S")  // Stock wise(S) / Group wise(G)
                 {

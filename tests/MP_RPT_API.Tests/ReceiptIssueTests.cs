@@ -150,6 +150,9 @@ UPDATE STR_TRN_PROD SET PO_PROD_UID = '{co}-PO-1' WHERE STR_PROD_UID = '{co}-L1-
             Assert.Equal("Alpha Traders", S(rows[0]["FROM"]));
             Assert.Equal("CREDIT", S(rows[0]["PUR_TYPE"]));
             Assert.Equal("1630", N(rows.AsArray().Last()["BILLAMT"]));
+            // A company whose date format is not 1 (here 2, month first) has its dates used as sent.
+            Api.Sql($"UPDATE MST_COMPANY SET DEF_DT_FORMAT = '2' WHERE COMPANY_ID = '{co}'");
+            Assert.Equal(expected, ReceiptRows(co, Receipts(co, ("ddlType", type), ("Todate", "01/31/2024"))));
         }
         if (type == "2") Assert.Equal("Bar Store", S(rows[2]["FROM"]));
         if (type != "3") return;
