@@ -390,9 +390,8 @@ namespace MP_RPT_API.Controllers
                 }
                 dtt = objCon.GetDatatable(MPSql);
                
-                // Mode 0 writes a "Property.Total" row on every company change whether or not
-                // PROPERTYGROUP is "1". The closing "Property.Total" row is written only when
-                // PROPERTYGROUP is "1".
+                // Mode 0 writes a "Property.Total" row on every company change and a closing one
+                // only when PROPERTYGROUP is "1", as the rows are then sorted by company first.
                 if (GroupBy == "0")
                 {
                     foreach (DataRow lk in dtt.Rows)
@@ -402,7 +401,7 @@ namespace MP_RPT_API.Controllers
                         // storenmprev holds the previous row's company name, despite its name. The
                         // empty check keeps a total row from being emitted before the first data
                         // row.
-                        if (comprev != storenmprev && storenmprev != "")
+                        if (comprev != storenmprev && storenmprev != "" && propertygroup == "1")
                         {
                             inrow["CUOM"] = "Property.Total";
                             inrow["SVAL"] = totsvalcom;

@@ -277,6 +277,10 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
         JsonNode rows = Post("GET_HIGH_VALUE_STOCK_ITEMS", ("COMP_ID", co + "," + other), ("FROM_DT", "2024-01-31"), ("GROUPBY", groupBy),
             ("PROPERTYGROUP", "1"), ("HIGH_VALUE", "250"));
         Assert.Equal(expected, Seq(rows, "PROD_ID", "CUOM", "SVAL", false));
+        // Without property grouping, mode 0 sorts by TPV and writes no property totals.
+        if (groupBy == "0")
+            Assert.Equal("P1,P1,P1,P2,P2,P3,P3,Gr.Total:2186", Seq(Post("GET_HIGH_VALUE_STOCK_ITEMS", ("COMP_ID", co + "," + other),
+                ("FROM_DT", "2024-01-31"), ("GROUPBY", "0"), ("HIGH_VALUE", "250")), "PROD_ID", "CUOM", "SVAL", false));
     }
 
     [Theory]
