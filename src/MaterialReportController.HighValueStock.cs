@@ -467,9 +467,9 @@ namespace MP_RPT_API.Controllers
                         comprev = lk["COMPANY_NM"].ToString().Trim();
                         // On a company change, the open group subtotal is closed first and then
                         // the company subtotal, so a group total never spans two companies. In
-                        // mode 1, this happens only when PROPERTYGROUP is "1"; modes 2 and 3 do it
-                        // always. Clearing productprev stops the group-change check below from
-                        // writing a second subtotal for the same break.
+                        // modes 1 to 3, this happens only when PROPERTYGROUP is "1", which sorts
+                        // the rows by company first. Clearing productprev stops the group-change
+                        // check below from writing a second subtotal for the same break.
                         if (comprev != storenmprev && storenmprev != "")
                         {
                             if (propertygroup == "1")
@@ -561,7 +561,7 @@ namespace MP_RPT_API.Controllers
                         inrow = din.NewRow();
                         progrpprev = lk["MAJ_GRP_NM"].ToString().Trim();
                         comprev = lk["COMPANY_NM"].ToString().Trim();
-                        if (comprev != storenmprev && storenmprev != "")
+                        if (comprev != storenmprev && storenmprev != "" && propertygroup == "1")
                         {
                             inrow["CUOM"] = "Major.Grp.Total";
                             inrow["SVAL"] = totsvalgrp;
@@ -646,7 +646,7 @@ namespace MP_RPT_API.Controllers
                         inrow = din.NewRow();
                         progrpprev = lk["STORE_NM"].ToString().Trim();
                         comprev = lk["COMPANY_NM"].ToString().Trim();
-                        if (comprev != storenmprev && storenmprev != "")
+                        if (comprev != storenmprev && storenmprev != "" && propertygroup == "1")
                         {
                             inrow["CUOM"] = "CC Store.Total";
                             inrow["SVAL"] = totsvalgrp;

@@ -268,19 +268,22 @@ INSERT INTO AASTRM0042 (COMPANY_ID, STORE_ID, STR_GR_ID) VALUES ('{co}', 'S1', '
 
     // Two properties; TPV P1 180+60+900, P2 66+700, P3 280 (P4 30 is under 250).
     [Theory]
-    [InlineData("0", "P1,P1,P2,P3,P3,Property.Total:586,P1,P2,Property.Total:1600,Gr.Total:2186")]
-    [InlineData("1", "P3,P3,Prod.Grp.Total:280,P1,P1,P2,Prod.Grp.Total:306,Property.Total:586,P1,P2,Prod.Grp.Total:1600,Property.Total:1600,Gr.Total:2186")]
-    [InlineData("2", "P3,P3,Major.Grp.Total:280,P1,P1,P2,Major.Grp.Total:306,Property.Total:586,P1,P2,Major.Grp.Total:1600,Property.Total:1600,Gr.Total:2186")]
-    [InlineData("3", "P1,P3,CC Store.Total:260,P1,P2,P3,CC Store.Total:326,Property.Total:586,P1,P2,CC Store.Total:1600,Property.Total:1600,Gr.Total:2186")]
-    public void HighValueGroupingsPerProperty(string groupBy, string expected)
+    [InlineData("0", "P1,P1,P2,P3,P3,Property.Total:586,P1,P2,Property.Total:1600,Gr.Total:2186",
+        "P1,P1,P1,P2,P2,P3,P3,Gr.Total:2186")]
+    [InlineData("1", "P3,P3,Prod.Grp.Total:280,P1,P1,P2,Prod.Grp.Total:306,Property.Total:586,P1,P2,Prod.Grp.Total:1600,Property.Total:1600,Gr.Total:2186",
+        "P3,P3,Prod.Grp.Total:280,P1,P1,P2,P1,P2,Prod.Grp.Total:1906,Gr.Total:2186")]
+    [InlineData("2", "P3,P3,Major.Grp.Total:280,P1,P1,P2,Major.Grp.Total:306,Property.Total:586,P1,P2,Major.Grp.Total:1600,Property.Total:1600,Gr.Total:2186",
+        "P3,P3,Major.Grp.Total:280,P1,P1,P2,P1,P2,Major.Grp.Total:1906,Gr.Total:2186")]
+    [InlineData("3", "P1,P3,CC Store.Total:260,P1,P2,P3,CC Store.Total:326,Property.Total:586,P1,P2,CC Store.Total:1600,Property.Total:1600,Gr.Total:2186",
+        "P1,P3,CC Store.Total:260,P1,P2,P3,P1,P2,CC Store.Total:1926,Gr.Total:2186")]
+    public void HighValueGroupingsPerProperty(string groupBy, string expected, string withoutPropertyGroup)
     {
         JsonNode rows = Post("GET_HIGH_VALUE_STOCK_ITEMS", ("COMP_ID", co + "," + other), ("FROM_DT", "2024-01-31"), ("GROUPBY", groupBy),
             ("PROPERTYGROUP", "1"), ("HIGH_VALUE", "250"));
         Assert.Equal(expected, Seq(rows, "PROD_ID", "CUOM", "SVAL", false));
-        // Without property grouping, mode 0 sorts by TPV and writes no property totals.
-        if (groupBy == "0")
-            Assert.Equal("P1,P1,P1,P2,P2,P3,P3,Gr.Total:2186", Seq(Post("GET_HIGH_VALUE_STOCK_ITEMS", ("COMP_ID", co + "," + other),
-                ("FROM_DT", "2024-01-31"), ("GROUPBY", "0"), ("HIGH_VALUE", "250")), "PROD_ID", "CUOM", "SVAL", false));
+        // Without property grouping, rows are not sorted by company first and no property totals are written.
+        Assert.Equal(withoutPropertyGroup, Seq(Post("GET_HIGH_VALUE_STOCK_ITEMS", ("COMP_ID", co + "," + other),
+            ("FROM_DT", "2024-01-31"), ("GROUPBY", groupBy), ("HIGH_VALUE", "250")), "PROD_ID", "CUOM", "SVAL", false));
     }
 
     [Theory]
