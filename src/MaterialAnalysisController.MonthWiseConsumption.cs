@@ -337,8 +337,8 @@ namespace MP_RPT_API.Controllers
                     }
 
                     DataRow _r = dtFinal.NewRow();
-                    _r[mnth] = (row["QTY"] != null || row["QTY"].ToString().Trim() != "") ? row["QTY"].ToString().Trim() : "0";
-                    _r[amtId] = (row["VALUE"] != null || row["VALUE"].ToString().Trim() != "") ? row["VALUE"].ToString().Trim() : "0";
+                    _r[mnth] = (row["QTY"] != null && row["QTY"].ToString().Trim() != "") ? row["QTY"].ToString().Trim() : "0";
+                    _r[amtId] = (row["VALUE"] != null && row["VALUE"].ToString().Trim() != "") ? row["VALUE"].ToString().Trim() : "0";
                     _r["COMPANY_ID"] = row["COMPANY_ID"].ToString().Trim();
                     _r["COMPANY_NM"] = row["COMPANY_NM"].ToString().Trim();
                     _r["ITEMNAME"] = row["ITEMNAME"].ToString().Trim();

@@ -346,6 +346,11 @@ INSERT INTO AAMSTM0061 VALUES ('{co}', 'MG2', 'Drinks'); UPDATE MST_PROD_GROUP S
             "[Property Total:2/20,2/999=1019] Sugar White Kitchen:7/70,/=70 [Property Total:7/70,/=70] [Total:9/90,2/999=1089] [Gr Total:/285,/1379=1664]",
             MonthlyRows(res, "CCSTORE"));
         Assert.Equal("Nos Box", string.Join(" ", res["dtResult"].AsArray().Select(r => S(r["UOM"])).Where(u => u != "").Distinct()));
+        // Without Rice's box factor its quantity comes back NULL: it counts as 0 and the report still answers.
+        Api.Sql($"DELETE FROM MST_UOM_ALTERNATIVE WHERE COMPANY_ID = '{a}' AND PROD_ID = 'P1'");
+        Assert.Equal("Apple Juice Kitchen:6/75,/=75 [Total:6/75,/=75] Rice Basmati Kitchen:/,0/250=250 Rice Basmati Kitchen:0/120,/=120 [Total:/120,/250=370] " +
+            "Sugar White Service Store:/,2/999=999 Sugar White Service Store:2/20,/=20 [Total:2/20,2/999=1019] [Gr Total:/215,/1249=1464]",
+            MonthlyRows(Monthly(a, ("FORMAT", "1")), "CCSTORE"));
     }
 
     [Theory]
