@@ -34,10 +34,10 @@ namespace MP_RPT_API.Controllers
             string GROUPBY = (Param["GROUPBY"] == null ? "" : Param["GROUPBY"].ToString().Trim());
             // When CLASS_ITEM_A is present, it is read as a percentage and may have decimals.
             double CLASS_ITEM_A = (Param["CLASS_ITEM_A"] == "" ? 0 : Convert.ToDouble(Param["CLASS_ITEM_A"]));
-            // CLASS_ITEM_B and CLASS_ITEM_C go through Convert.ToInt16. They must be whole numbers
-            // within the Int16 range, or the conversion throws outside the try block.
-            int CLASS_ITEM_B = (Param["CLASS_ITEM_B"] != "" ? Convert.ToInt16(Param["CLASS_ITEM_B"]) : 0);
-            int CLASS_ITEM_C = (Param["CLASS_ITEM_C"] != "" ? Convert.ToInt16(Param["CLASS_ITEM_C"]) : 0);
+            // CLASS_ITEM_B and CLASS_ITEM_C are read the same way. A value that is not a number
+            // throws outside the try block.
+            double CLASS_ITEM_B = (Param["CLASS_ITEM_B"] != "" ? Convert.ToDouble(Param["CLASS_ITEM_B"]) : 0);
+            double CLASS_ITEM_C = (Param["CLASS_ITEM_C"] != "" ? Convert.ToDouble(Param["CLASS_ITEM_C"]) : 0);
             string CLASSTOTAL = (Param["CLASSTOTAL"] == null ? "" : Param["CLASSTOTAL"].ToString().Trim());
 
             // FROM_DT and TO_DT must be parseable by Convert.ToDateTime under the server culture,

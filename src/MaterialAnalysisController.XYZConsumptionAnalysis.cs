@@ -25,8 +25,8 @@ namespace MP_RPT_API.Controllers
             string GROUPBY = Param["GROUPBY"] == null ? "" : Param["GROUPBY"].ToString().Trim();
 
             double CLASS_ITEM_A = Param["CLASS_ITEM_A"] == "" ? 0 : Convert.ToDouble(Param["CLASS_ITEM_A"]);
-            int CLASS_ITEM_B = Param["CLASS_ITEM_B"] != "" ? Convert.ToInt16((Param["CLASS_ITEM_B"])) : 0;
-            int CLASS_ITEM_C = Param["CLASS_ITEM_C"] != "" ? Convert.ToInt16((Param["CLASS_ITEM_C"])) : 0;
+            double CLASS_ITEM_B = Param["CLASS_ITEM_B"] != "" ? Convert.ToDouble((Param["CLASS_ITEM_B"])) : 0;
+            double CLASS_ITEM_C = Param["CLASS_ITEM_C"] != "" ? Convert.ToDouble((Param["CLASS_ITEM_C"])) : 0;
             string CLASSTOTAL = Param["CLASSTOTAL"] == null ? "" : Param["CLASSTOTAL"].ToString().Trim();
 
             string[] str;

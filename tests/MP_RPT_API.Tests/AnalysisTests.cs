@@ -168,14 +168,15 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
     [InlineData("G", "", "", "Rice Basmati=360 X q3 [Total.X=360] Apple Juice=100 Y q10 [Total.Y=100] Sugar White=25 Z q2.5 [Total.Z=25] [Gr.Total=485]")]
     [InlineData("All", "Z", "", "Apple Juice=150 Z q15 Sugar White=25 Z q2.5 [Total.Z=175] [Gr.Total=175]")]
     [InlineData("G", "", "MG1", "Rice Basmati=360 Y q3 [Total.Y=360] Sugar White=25 Z q2.5 [Total.Z=25] [Gr.Total=385]")]
-    public void XyzClassesByStockValue(string basis, string classTotal, string majGroup, string expected)
+    [InlineData("G", "", "", "Rice Basmati=360 X q3 [Total.X=360] Apple Juice=100 Z q10 Sugar White=25 Z q2.5 [Total.Z=125] [Gr.Total=485]", "14.6")]
+    public void XyzClassesByStockValue(string basis, string classTotal, string majGroup, string expected, string classB = "15")
     {
         string co = Seed.Company(), other = Seed.Company();
         Api.Sql($@"INSERT INTO STR_PROD_STOCK (COMPANY_ID, STORE_ID, PROD_ID, STOCK_QTY, STOCK_VAL, AVG_RATE) VALUES
   ('{co}', 'S1', 'P1', 30, 300, 10), ('{co}', 'S2', 'P1', 6, 60, 10), ('{co}', 'S1', 'P2', 2.5, 25, 10), ('{co}', 'S1', 'P3', 10, 100, 10),
   ('{co}', 'S3', 'P3', 5, 50, 10), ('{co}', 'S2', 'P2', 0, 0, 0), ('{other}', 'S1', 'P2', 12, 900, 75);
 INSERT INTO AAMSTM0061 VALUES ('{co}', 'MG2', 'Drinks'); UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{co}' AND PROD_GR_ID = 'PG2'");
-        var rows = Post("GET_XYZ_CONSUMPTION_ANALYSIS", co, ("COMP_ID", co), ("CLASS_ITEM_A", "80"), ("CLASS_ITEM_B", "15"), ("CLASS_ITEM_C", "5"),
+        var rows = Post("GET_XYZ_CONSUMPTION_ANALYSIS", co, ("COMP_ID", co), ("CLASS_ITEM_A", "80"), ("CLASS_ITEM_B", classB), ("CLASS_ITEM_C", "5"),
             ("BASIS", basis), ("CLASSTOTAL", classTotal), ("PROD_MAJ_GROUP", majGroup));
         Assert.Equal(expected, AbcRows(rows, "STOCK_VAL"));
     }
