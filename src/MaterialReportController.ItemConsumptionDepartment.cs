@@ -217,12 +217,14 @@ namespace MP_RPT_API.Controllers
                 if (sProdGrp != "") { MPSql = MPSql + " AND E.PROD_GR_ID IN (" + sProdGrp + ") "; }
                 if (sProdSubGrp != "") { MPSql = MPSql + " AND E.PROD_SUB_GR_ID +'-'+E.PROD_GR_ID IN (" + sProdSubGrp + ") "; }
                 if (sDepart != "") { MPSql = MPSql + "AND A.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID IN (" + CompId + ") AND DEPART_ID IN (" + sDepart + "))"; }
+                var MajGrpParams = new System.Collections.Generic.List<System.Data.SqlClient.SqlParameter>();
+                if (sProdMajGroup != "") { MPSql = MPSql + " AND E.PROD_GR_ID IN (SELECT PROD_GR_ID FROM MST_PROD_GROUP WHERE COMPANY_ID = E.COMPANY_ID AND MAJ_GRP_ID IN (" + fnSqlParamList(sProdMajGroup, MajGrpParams) + ")) "; }
 
                 MPSql = MPSql + " GROUP BY A.COMPANY_ID, INP_ITEM_CAT, IIF ( ISNULL(C.DEPART_ID,'')='', 'No Department',DP.DEPART_ID) , " +
                         "CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN A.PROD_ID WHEN 2 THEN A.PROD_CAT_ID " +
                         "END  ORDER BY COMPANY_NM,INPITEMMCAT,ITEMNAME,PRODID";
 
-                DataTable DT = objCon.GetDatatable(MPSql);
+                DataTable DT = fnGetParamDatatable(MPSql, MajGrpParams);
                 DataRow dr = null;
 
                 foreach (DataRow DTR in DT.Rows)

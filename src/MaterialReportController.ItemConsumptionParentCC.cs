@@ -195,8 +195,14 @@ namespace MP_RPT_API.Controllers
                     MPSql = MPSql + "AND A.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID IN (" + strCompID +
                             ") AND DEPART_ID IN (" + getDeparment + "))";
                 }
+                var MajGrpParams = new System.Collections.Generic.List<System.Data.SqlClient.SqlParameter>();
+                if (getProdMajorGroup != "")
+                {
+                    MPSql = MPSql + " AND E.PROD_GR_ID IN (SELECT PROD_GR_ID FROM MST_PROD_GROUP WHERE COMPANY_ID = E.COMPANY_ID" +
+                            " AND MAJ_GRP_ID IN (" + fnSqlParamList(getProdMajorGroup, MajGrpParams) + ")) ";
+                }
                 MPSql += "  GROUP BY A.COMPANY_ID, INP_ITEM_CAT, CASE ISNULL(D.COST_GR_ID,'') WHEN '' THEN '0'+C.STORE_ID ELSE '1'+D.COST_GR_ID END , CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN A.PROD_ID WHEN 2 THEN A.PROD_CAT_ID END  ORDER BY COMPANY_NM,INPITEMMCAT,ITEMNAME,PRODID,CCSTORE ";
-                DataTable DT = objCon.GetDatatable(MPSql);
+                DataTable DT = fnGetParamDatatable(MPSql, MajGrpParams);
                 double COMP_TOT_VALUE = 0;
                 double COMP_TOT_QTY = 0;
                 foreach (DataRow dr1 in DT.Rows)

@@ -196,12 +196,17 @@ namespace MP_RPT_API.Controllers
                 {
                     MPSql = MPSql + "AND A.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID  in(" + COMP_ID + ") AND DEPART_ID IN (" + DEPARTMENT + "))";
                 }
+                var MajGrpParams = new System.Collections.Generic.List<System.Data.SqlClient.SqlParameter>();
+                if (PROD_MAJ_GROUP != "")
+                {
+                    MPSql = MPSql + " AND E.PROD_GR_ID IN (SELECT PROD_GR_ID FROM MST_PROD_GROUP WHERE COMPANY_ID = E.COMPANY_ID AND MAJ_GRP_ID IN (" + fnSqlParamList(PROD_MAJ_GROUP, MajGrpParams) + ")) ";
+                }
                 MPSql = MPSql + "  GROUP BY A.COMPANY_ID, INP_ITEM_CAT, A.COST_ID, CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN A.PROD_ID WHEN 2 THEN A.PROD_CAT_ID END " +
                     " ORDER BY COMPANY_NM,INPITEMMCAT,ITEMNAME,PRODID,CCSTORE";
 
 
                 DataTable oDataTable;
-                oDataTable = objCon.GetDatatable(MPSql);
+                oDataTable = fnGetParamDatatable(MPSql, MajGrpParams);
                 DataRow objInfoReturn;
                 string COMPNM1 = "", COMPNM = "";
 
@@ -489,12 +494,17 @@ namespace MP_RPT_API.Controllers
                 {
                     MPSql = MPSql + "AND A.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID in(" + COMP_ID + ") AND DEPART_ID IN (" + DEPARTMENT + "))";
                 }
+                var MajGrpParams = new System.Collections.Generic.List<System.Data.SqlClient.SqlParameter>();
+                if (PROD_MAJ_GROUP != "")
+                {
+                    MPSql = MPSql + " AND E.PROD_GR_ID IN (SELECT PROD_GR_ID FROM MST_PROD_GROUP WHERE COMPANY_ID = E.COMPANY_ID AND MAJ_GRP_ID IN (" + fnSqlParamList(PROD_MAJ_GROUP, MajGrpParams) + ")) ";
+                }
                 MPSql = MPSql + "  GROUP BY A.COMPANY_ID, INP_ITEM_CAT, CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN A.PROD_ID WHEN 2 THEN A.PROD_CAT_ID END " +
                     " ORDER BY COMPANY_NM,INPITEMMCAT,ITEMNAME,PRODID";
 
 
                 DataTable oDataTable;
-                oDataTable = objCon.GetDatatable(MPSql);
+                oDataTable = fnGetParamDatatable(MPSql, MajGrpParams);
                 DataRow objInfoReturn = null;
                 foreach (DataRow oDORow in oDataTable.Rows)
                 {

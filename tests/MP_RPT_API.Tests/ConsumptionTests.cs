@@ -288,6 +288,10 @@ UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{co}' AND PROD_
     [InlineData("1", "ddlProdGroup=PG2", "120")]
     [InlineData("1", "ddlProdSubGroup=SG1-PG1", "400")]
     [InlineData("1", "ddlDepartment=D1", "160")]
+    [InlineData("0", "ddlProdMajGroup=MG2", "120")]
+    [InlineData("1", "ddlProdMajGroup=MG2", "120")]
+    [InlineData("2", "ddlProdMajGroup=MG2", "120")]
+    [InlineData("3", "ddlProdMajGroup=MG2", "120")]
     public void ItemConsumptionFilters(string level, string filter, string total)
     {
         string co = Company();
