@@ -390,7 +390,7 @@ namespace MP_RPT_API.Controllers
                 }
                 dtt = objCon.GetDatatable(MPSql);
                
-                // Mode 0 writes a "Property.Total" row on every company change and a closing one
+                // Mode 0 writes "Property.Total" rows, on each company change and a closing one,
                 // only when PROPERTYGROUP is "1", as the rows are then sorted by company first.
                 if (GroupBy == "0")
                 {
