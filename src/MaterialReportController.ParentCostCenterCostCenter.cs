@@ -52,6 +52,7 @@ namespace MP_RPT_API.Controllers
             {
                 if (XCATHDNM == null || XCATHDNM == "") { XCATHDNM = "Product Category"; }
                 List<SqlParameter> sqlParams = new List<SqlParameter>();
+                // COMPID may hold several companies joined as A','B; quoted, it splits like the filter lists.
                 string compIn = fnSqlParamList("'" + COMPID + "'", sqlParams);
 
                 mSql = " SELECT IIF ( ISNULL(C.COST_GR_ID,'')='', A.COST_ID,CG.COST_GR_ID) AS PCCID," +
