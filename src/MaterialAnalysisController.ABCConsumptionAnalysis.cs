@@ -334,11 +334,11 @@ namespace MP_RPT_API.Controllers
                 MPSql = MPSql + "  AND  E.PROD_SUB_GR_ID +'-'+ E.PROD_GR_ID IN(" + PROD_SUB_GROUP.Trim() + ")";
 
             // The second grouping set, (A.COMPANY_ID) alone, adds one total row per company whose
-            // item columns come back null. Ordering by LANDVALUE DESC inside each company puts
-            // that total first whenever item values are non-negative, and the loop below depends
-            // on that.
+            // item columns come back null. Ordering by GROUPING(INP_ITEM_CAT) DESC puts that total
+            // first inside each company, whatever the item values, and the loop below depends on
+            // that; the items follow by LANDVALUE DESC.
             MPSql += " GROUP BY GROUPING SETS ((A.COMPANY_ID,INP_ITEM_CAT,CASE ISNULL(A.INP_ITEM_CAT,0) WHEN 0 THEN A.PROD_ID WHEN 2 THEN A.PROD_CAT_ID END),(A.COMPANY_ID)) "
-                         + " ORDER BY A.COMPANY_ID DESC, LANDVALUE DESC";
+                         + " ORDER BY A.COMPANY_ID DESC, GROUPING(INP_ITEM_CAT) DESC, LANDVALUE DESC";
 
             // Any failure in the query or in the grouping is logged to file and to the database
             // and then swallowed. The caller receives whatever returnjson held before this call.

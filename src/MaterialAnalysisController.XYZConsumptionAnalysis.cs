@@ -244,7 +244,7 @@ namespace MP_RPT_API.Controllers
                     MPSql += "  AND  E.PROD_SUB_GR_ID +'-'+ E.PROD_GR_ID IN(" + PROD_SUB_GROUP.Trim() + ")";
 
                 MPSql += "  GROUP BY GROUPING SETS ((A.COMPANY_ID,A.PROD_ID),(A.COMPANY_ID)) " +
-                    " ORDER BY A.COMPANY_ID DESC, STOCK_VAL DESC";
+                    " ORDER BY A.COMPANY_ID DESC, GROUPING(A.PROD_ID) DESC, STOCK_VAL DESC";
 
                 DataTable dataTable = objCon.GetDatatable(MPSql);
                 if (dataTable.Rows.Count > 0)

@@ -136,6 +136,9 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
         // A company without a value-decimal limit reports as well.
         Api.Sql($"UPDATE MST_COMPANY SET VAL_DECIM_LIMIT = NULL WHERE COMPANY_ID = '{a}'");
         Assert.Equal(all, AbcRows(Abc(a, ("CLASSTOTAL", ""))));
+        // A return of 150 leaves Sugar at -50, so MG1's total (650) is below Rice's 700 and still comes first.
+        Seed.Trn(a, a + "J1", 5, "S1", "J", "J1", "2024-01-28", "100000", "CC1", ("P2", "NOS", -15, 1, -150));
+        Assert.Equal("Rice Basmati=700 C q5 Sugar White=-50 C q-5 [Total.C=650] [Gr.Total=650]", AbcRows(Abc(a, ("CLASSTOTAL", ""), ("PROD_MAJ_GROUP", "MG1"))));
     }
 
     [Theory]
@@ -169,13 +172,16 @@ UPDATE STR_TRN SET SUB_AC_CD = '{supplier}', BILL_NO = '{uid}' WHERE STR_TRN_UID
     [InlineData("All", "Z", "", "Apple Juice=150 Z q15 Sugar White=25 Z q2.5 [Total.Z=175] [Gr.Total=175]")]
     [InlineData("G", "", "MG1", "Rice Basmati=360 Y q3 [Total.Y=360] Sugar White=25 Z q2.5 [Total.Z=25] [Gr.Total=385]")]
     [InlineData("G", "", "", "Rice Basmati=360 X q3 [Total.X=360] Apple Juice=100 Z q10 Sugar White=25 Z q2.5 [Total.Z=125] [Gr.Total=485]", "14.6")]
-    public void XyzClassesByStockValue(string basis, string classTotal, string majGroup, string expected, string classB = "15")
+    // The other company's total (800, with a negative stock value) is below its item's 900.
+    [InlineData("G", "", "", "Sugar White=900 Z q12 Apple Juice=-100 Z q-10 [Total.Z=800] [Gr.Total=800]", "15", true)]
+    public void XyzClassesByStockValue(string basis, string classTotal, string majGroup, string expected, string classB = "15", bool ofOther = false)
     {
         string co = Seed.Company(), other = Seed.Company();
         Api.Sql($@"INSERT INTO STR_PROD_STOCK (COMPANY_ID, STORE_ID, PROD_ID, STOCK_QTY, STOCK_VAL, AVG_RATE) VALUES
   ('{co}', 'S1', 'P1', 30, 300, 10), ('{co}', 'S2', 'P1', 6, 60, 10), ('{co}', 'S1', 'P2', 2.5, 25, 10), ('{co}', 'S1', 'P3', 10, 100, 10),
-  ('{co}', 'S3', 'P3', 5, 50, 10), ('{co}', 'S2', 'P2', 0, 0, 0), ('{other}', 'S1', 'P2', 12, 900, 75);
+  ('{co}', 'S3', 'P3', 5, 50, 10), ('{co}', 'S2', 'P2', 0, 0, 0), ('{other}', 'S1', 'P2', 12, 900, 75), ('{other}', 'S1', 'P3', -10, -100, 10);
 INSERT INTO AAMSTM0061 VALUES ('{co}', 'MG2', 'Drinks'); UPDATE MST_PROD_GROUP SET MAJ_GRP_ID = 'MG2' WHERE COMPANY_ID = '{co}' AND PROD_GR_ID = 'PG2'");
+        if (ofOther) co = other;
         var rows = Post("GET_XYZ_CONSUMPTION_ANALYSIS", co, ("COMP_ID", co), ("CLASS_ITEM_A", "80"), ("CLASS_ITEM_B", classB), ("CLASS_ITEM_C", "5"),
             ("BASIS", basis), ("CLASSTOTAL", classTotal), ("PROD_MAJ_GROUP", majGroup));
         Assert.Equal(expected, AbcRows(rows, "STOCK_VAL"));
