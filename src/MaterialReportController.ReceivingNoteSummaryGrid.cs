@@ -146,6 +146,8 @@ namespace MP_RPT_API.Controllers
 
                 if (Transcation != "") MPSql += "  AND  H.STR_TRN_TY_ID IN(" + Transcation.Trim() + ")";
                 if (supplier != "") MPSql += " and R1.PARTY_ID='" + supplier.Trim().Replace("'", "''") + "'";
+                var DeptParams = new System.Collections.Generic.List<System.Data.SqlClient.SqlParameter>();
+                if (dept != "") MPSql += " AND EXISTS (SELECT 1 FROM STR_TRN_PROD B WHERE B.STR_TRN_UID=A.STR_TRN_UID AND B.COST_ID IN (SELECT STORE_ID FROM STR_STORE WHERE COMPANY_ID = A.COMPANY_ID AND DEPART_ID IN (" + fnSqlParamList(dept, DeptParams) + ")))";
                 if (purchasetype == "1") MPSql += " AND A.PUR_TYPE ='" + purchasetype + "'";
                 if (purchasetype == "2") MPSql += " AND A.PUR_TYPE ='" + purchasetype + "'";
                 if (ddlReportdate == "1") MPSql += " AND a.STR_TRN_DT ='" + FromDt.Trim() + "'";
@@ -159,7 +161,7 @@ namespace MP_RPT_API.Controllers
 
                 if (ddlLSort == "1") { MPSql += ",TRNNO "; }
                 if (ddlLSort != "2") { MPSql += ",STOCK_POST_DT "; }
-                dt = objCon.GetDatatable(MPSql);
+                dt = fnGetParamDatatable(MPSql, DeptParams);
                 DataTable M_Dt = objCon.GetDatatable(M_Sql);
 
                 decimal B_Cost = 0, L_Cost = 0, SUP_Cost = 0, B_GStot = 0, B_DiscAmt = 0, B_BasCost = 0, B_LandCost = 0, B_OTHCost = 0, B_TAXAMT = 0, SUP_BOCost = 0, Sup_bTot = 0, Sup_bBTot = 0;
